@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using Headliner.Core.Singers;
+
+namespace Headliner.Core.Catalog;
+
+/// <summary>Finds the catalog song behind a history row.</summary>
+public sealed class HistoryRelinker
+{
+    /// <summary>The matcher's normalisation, so changing it changes matching.</summary>
+    public static string Key(string artist, string title) => TextNorm.SongKey(artist, title);
+
+    readonly Dictionary<string, CatalogSong> _byKey = new();
+    readonly Dictionary<string, CatalogSong> _byNumber = new(StringComparer.OrdinalIgnoreCase);
+
+    public HistoryRelinker(SongCatalog catalog)
+    {
+        foreach (var s in catalog.Songs)
+        {
+            // TryAdd keeps the first song per key, so catalogue order decides between songs with
+            // identical text.
+            _byKey.TryAdd(Key(s.Artist, s.Title), s);
+            var alt = SwapArtist(s.Artist);
+            // Indexing the swapped name lets "KENNY ROGERS" history find a "ROGERS, KENNY" song.
+            if (alt != null) _byKey.TryAdd(Key(alt, s.Title), s);
+            foreach (var v in s.Versions)
+            {
+                var n = v.SongNumber;
+                // Copies without a disc give "" and are skipped; the first song claiming a number
+                // keeps it, ignoring case.
+                if (n.Length > 0) _byNumber.TryAdd(n, s);
+            }
+        }
+    }
+
+    /// <summary>By text alone; what the app falls back to when the copy has gone.</summary>
+    public CatalogSong? FindByText(string artist, string title)
+        => _byKey.TryGetValue(Key(artist, title), out var s) ? s
+            : SwapArtist(artist) is { } alt && _byKey.TryGetValue(Key(alt, title), out s) ? s
+            : null;
+
+    /// <summary>"ROGERS, KENNY" -> "KENNY ROGERS". Null unless the name has exactly one
+    /// comma with text on both sides, and null when the part after the comma is an article.</summary>
+    public static string? SwapArtist(string artist)
+    {
+        if (string.IsNullOrWhiteSpace(artist)) return null;
+        var comma = artist.IndexOf(',');
+        // Rejects no comma, a leading comma, or a second comma.
+        if (comma <= 0 || artist.IndexOf(',', comma + 1) >= 0) return null;
+        var a = artist.Substring(0, comma).Trim();
+        var b = artist.Substring(comma + 1).Trim();
+        if (a.Length == 0 || b.Length == 0) return null;
+        // "BEATLES, THE" stays as written rather than becoming "THE BEATLES".
+        if (b.Equals("the", StringComparison.OrdinalIgnoreCase) || b.Equals("a", StringComparison.OrdinalIgnoreCase)
+            || b.Equals("an", StringComparison.OrdinalIgnoreCase))
+            return null;
+        return b + " " + a;
+    }
+
+    /// <summary>Ref first, checked against its own song's text; text as the fallback.</summary>
+    public CatalogSong? Find(HistoryEntry h)
+    {
+        var byText = FindByText(h.Artist, h.Title);
+        // A number hit counts only when that song's text key equals the row's, so a number reused
+        // for another song falls back to text.
+        if (!string.IsNullOrWhiteSpace(h.CatalogRef) && _byNumber.TryGetValue(h.CatalogRef, out var s)
+            && Key(s.Artist, s.Title) == Key(h.Artist, h.Title))
+            return s;
+        return byText;
+    }
+}

@@ -1,0 +1,3 @@
+namespace Headliner.Core.Playback;
+
+public enum StageState { Idle, Playing, Paused }
