@@ -24,7 +24,7 @@ public sealed class SqliteSingerRepository : ISingerRepository
     private static DateTime? ParseNullable(object? v) =>
         v is DBNull ? null : DateTime.Parse((string)v!, null, System.Globalization.DateTimeStyles.RoundtripKind);
 
-    public (Singer singer, bool created) GetOrCreate(string name, DateTime? nowUtc = null)
+    public (Singer Singer, bool Created) GetOrCreate(string name, DateTime? nowUtc = null)
     {
         name = name.Trim();
         if (name.Length == 0) throw new ArgumentException("Singer name is required.", nameof(name));

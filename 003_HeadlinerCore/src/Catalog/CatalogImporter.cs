@@ -127,7 +127,7 @@ public static class CatalogImporter
             }
 
             var key = TextNorm.SongKey(artist, title);
-            if (o.Duplicates == Duplicates.Skip && existingKeys.Contains(key)) { res.DuplicatesSkipped++; continue; }
+            if (o.Duplicates == DuplicateMode.Skip && existingKeys.Contains(key)) { res.DuplicatesSkipped++; continue; }
 
             // New paths and keys join the sets, so two files of the same song in this scan are
             // also caught when duplicates are skipped.

@@ -1,22 +1,5 @@
 namespace Headliner.Core.Dj;
 
-/// <summary>Video transition shape between two decks during a crossfade.</summary>
-public enum VideoTransition
-{
-    /// <summary>Hard switch at the crossfader midpoint.</summary>
-    Cut,
-    /// <summary>Outgoing fades to black, then incoming fades up.</summary>
-    FadeThroughBlack,
-    /// <summary>Outgoing out, incoming in, at the same time.</summary>
-    Dissolve,
-    /// <summary>A horizontal wipe reveals the incoming video.</summary>
-    HorizontalWipe,
-    /// <summary>Audio cut with the visual as a wipe.</summary>
-    AudioCutWipe,
-    /// <summary>Pick another transition at random for each fade.</summary>
-    Random,
-}
-
 /// <summary>DJ behavior persisted with the session.</summary>
 public sealed class DjSettings
 {

@@ -2,8 +2,3 @@ namespace Headliner.Core.Licensing;
 
 /// <summary>What the app says about your licence.</summary>
 public sealed record LicenseNotice(NoticeKind Kind, string Title, string Message, string OtherComputer = "");
-
-/// <summary>
-/// Kinds of licence notice the UI can show.
-/// </summary>
-public enum NoticeKind { Ok, Grace, ComputerLimit, Invalid, RefundRequested, Server }

@@ -174,9 +174,9 @@ public sealed partial class RotationEngine
 
     private FinishResult Apply(IReadOnlyList<long> ids, bool savedFlag)
     {
-        // Ask is resolved here as Stay, so no choice is ever left pending from this path.
-        var rule = Rule == AfterSongRule.Ask ? AfterSongRule.Stay : Rule;
-        ApplyRule(ids, rule);
+        // Select leaves the choice to the host, which answers through ResolveAfterSong.
+        if (Rule == AfterSongRule.Select) { _pendingChoice = ids; return new FinishResult(savedFlag, true, ids); }
+        ApplyRule(ids, Rule);
         return new FinishResult(savedFlag, false, ids);
     }
 
@@ -184,8 +184,8 @@ public sealed partial class RotationEngine
     public void ResolveAfterSong(AfterSongRule choice)
     {
         if (_pendingChoice is null) throw new InvalidOperationException("Nothing is waiting for a choice.");
-        // Ask cannot answer itself; a concrete rule is required.
-        if (choice == AfterSongRule.Ask) throw new ArgumentException("Pick Rotate, Stay, Delete or Auto.");
+        // Select cannot answer itself; a concrete rule is required.
+        if (choice == AfterSongRule.Select) throw new ArgumentException("Pick Rotate, Stay, Delete or Auto.");
         var ids = _pendingChoice; _pendingChoice = null;
         ApplyRule(ids, choice);
     }
@@ -251,7 +251,7 @@ public sealed partial class RotationEngine
         var candidates = _rotation.Except(currentSingers).ToList();
         // Newcomers are those with a break marker, no songs tonight and no songs ever. Everyone
         // else counts as returning.
-        var newUnsung = candidates.Where(s => s.Marker != BreakType.None && s.SongsTonight == 0 && s.NeverSungBefore).ToList();
+        var newUnsung = candidates.Where(s => s.Marker != NewSingerMarker.HasSungTonight && s.SongsTonight == 0 && s.NeverSungBefore).ToList();
         var returning = candidates.Except(newUnsung).ToList();
         var list = new List<RotationSinger>(currentSingers);
         int r = 0, n = 0;
