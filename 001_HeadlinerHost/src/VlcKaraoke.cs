@@ -220,7 +220,7 @@ public sealed class VlcKaraoke : Headliner.Core.Playback.IVideoSongPlayer, IDisp
     public void SetChannel(int mode) => _chan = Math.Clamp(mode, 0, 2);
 
     // Peak hold (0..1, L/R), for the deck's output meter.
-    public (float L, float R) Levels => (_lvL, _lvR);
+    public (float Left, float Right) Levels => (_lvL, _lvR);
     private volatile int _chan;
     private float _lvL, _lvR;
 

@@ -124,7 +124,7 @@ public sealed class NaudioPlayer : IAudioPlayer, IDisposable
     }
 
     /// <summary>Live output meter: the song stream's peak levels, 0 when nothing is loaded.</summary>
-    public (float L, float R) Levels => _stream?.Levels ?? (0, 0);
+    public (float Left, float Right) Levels => _stream?.Levels ?? (0, 0);
 
     public void Play()
     {
