@@ -70,7 +70,7 @@ public partial class App : System.Windows.Application
 
         // windows treat the wheel as scrolling the page unless a list steals it —
         // every list scrolls one item per detent instead
-        EventManager.RegisterClassHandler(typeof(ListBox), PreviewMouseWheelEvent, new System.Windows.Input.MouseWheelEventHandler(OnListWheel));
+        EventManager.RegisterClassHandler(typeof(ListBox), UIElement.PreviewMouseWheelEvent, new System.Windows.Input.MouseWheelEventHandler(OnListWheel));
         // one handler for every window's caption buttons — no per-window wiring
         EventManager.RegisterClassHandler(typeof(Window), System.Windows.Controls.Primitives.ButtonBase.ClickEvent,
             new RoutedEventHandler((sender, ev) =>

@@ -31,8 +31,7 @@ namespace Headliner.Host
             ["star"] = ("★", "#FFD21F", "SUPERSTAR!"),
         };
         static readonly Random Rng = new();
-        readonly WriteableBitmap _bmp = new(300, 216, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null);
-        readonly byte[] _buf = new byte[300 * 216 * 4];
+        readonly FrameBitmap _frame = new();
         readonly DispatcherTimer _demoTimer = new() { Interval = TimeSpan.FromMilliseconds(700) };
         string _demoWhy = "";
 
@@ -41,7 +40,7 @@ namespace Headliner.Host
         [DllImport("dwmapi.dll")] static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
         [StructLayout(LayoutKind.Sequential)] struct Pt { public int X, Y; }
         string[]? _lastLines, _lastFonts;
-        static readonly string[] CodeColors = { "", "#FFFFFF", "#FFE600", "#FF4040", "#6CC8FF", "#C8FF3C", "#FF9A1F", "#FF3C9B", "#DA70D6", "#FFD21F" };
+        internal static readonly string[] CodeColors = { "", "#FFFFFF", "#FFE600", "#FF4040", "#6CC8FF", "#C8FF3C", "#FF9A1F", "#FF3C9B", "#DA70D6", "#FFD21F" };
         static readonly string[] ScrollerBorders = { "#2F6BFF", "#FFC400", "#19C46B", "#C8D0E0" };
         bool _floating, _reallyClose, _forceFloating;
         int _clockState;
@@ -51,7 +50,7 @@ namespace Headliner.Host
         {
             InitializeComponent();
             MinWidth = 320; MinHeight = 240;
-            Picture.Source = _bmp;
+            Picture.Source = _frame.Bitmap;
             SizeChanged += delegate { ApplyScale(); ApplyOffsets(); };
             Loaded += delegate { ApplyScale(); };
             SystemEvents.DisplaySettingsChanged += OnDisplaysChanged;
@@ -493,18 +492,12 @@ namespace Headliner.Host
         {
             bool fade = Picture.Visibility != System.Windows.Visibility.Visible || _exiting; _exiting = false;
             CancelOutro(); ResetIdle();
-            if (!ReferenceEquals(Picture.Source, _bmp)) Picture.Source = _bmp;
+            if (!ReferenceEquals(Picture.Source, _frame.Bitmap)) Picture.Source = _frame.Bitmap;
             // An unchanged frame skips the copy and the return also skips the entry fade. The
             // picture's visibility is left as it was.
             if (!f.Changed) return;
-            var rgba = f.Rgba;
-            // Assumes f.Rgba holds at least 300×216×4 bytes in RGBA order, the same size as _buf.
-            for (int i = 0; i < _buf.Length; i += 4)      // RGBA → opaque BGRA
-            {
-                _buf[i] = rgba[i + 2]; _buf[i + 1] = rgba[i + 1]; _buf[i + 2] = rgba[i]; _buf[i + 3] = 255;
-            }
-            _bmp.WritePixels(new Int32Rect(0, 0, 300, 216), _buf, 300 * 4, 0);
-            var bg = BackgroundOf(rgba);
+            _frame.Update(f);
+            var bg = BackgroundOf(f.Rgba);
             // A new brush is created only when the matte colour changes, or when the bars were
             // hidden.
             if (bg != _barColor || BarFill.Visibility != System.Windows.Visibility.Visible)

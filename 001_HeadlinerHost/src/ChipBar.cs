@@ -46,11 +46,11 @@ internal sealed class ChipBar : WrapPanel
         var segs = CelebrationArt.Split(text);
         // When the text opens with an art segment, the art is drawn first and the remaining
         // segments follow as one trimmed caption. The caption is left out if it is blank.
-        if (segs.Count > 0 && segs[0].art)
+        if (segs.Count > 0 && segs[0].IsEmoji)
         {
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
-            panel.Children.Add(CelebrationArt.Create(segs[0].v, compact ? 26 : 22));
-            var words = string.Concat(segs.Skip(1).Select(x => x.v)).Trim();
+            panel.Children.Add(CelebrationArt.Create(segs[0].Text, compact ? 26 : 22));
+            var words = string.Concat(segs.Skip(1).Select(x => x.Text)).Trim();
             if (words.Length > 0)
                 panel.Children.Add(new TextBlock { Text = words, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Foreground = Brushes.White });
             content = panel;

@@ -281,7 +281,7 @@ namespace Headliner.Host
         }
         private const string DragFormat = "Headliner.DjDrag";
         private System.Windows.UIElement? _dropEl;
-        private DjDropAdorner? _dropAdorner;
+        private DropAdorner? _dropAdorner;
         /// <summary>
         /// Accepts drags from inside this window and files from Windows Explorer, and nothing else.
         /// </summary>
@@ -373,7 +373,7 @@ namespace Headliner.Host
             var layer = System.Windows.Documents.AdornerLayer.GetAdornerLayer(el);
             // An element without an adorner layer above it simply gets no highlight.
             if (layer is null) return;
-            _dropAdorner = new DjDropAdorner(el); layer.Add(_dropAdorner); _dropEl = el;
+            _dropAdorner = new DropAdorner(el); layer.Add(_dropAdorner); _dropEl = el;
         }
         private void HideDrop()
         {
@@ -381,23 +381,6 @@ namespace Headliner.Host
             // target may be a different one.
             if (_dropAdorner != null && _dropEl != null) System.Windows.Documents.AdornerLayer.GetAdornerLayer(_dropEl)?.Remove(_dropAdorner);
             _dropAdorner = null; _dropEl = null;
-        }
-        private sealed class DjDropAdorner : System.Windows.Documents.Adorner
-        {
-            /// <summary>
-            /// The adorner must not take hit tests, or it would swallow the DragOver and Drop
-            /// events meant for the element beneath it.
-            /// </summary>
-            public DjDropAdorner(System.Windows.UIElement el) : base(el) { IsHitTestVisible = false; }
-            protected override void OnRender(System.Windows.Media.DrawingContext dc)
-            {
-                // The rectangle is inset by half the 3-pixel pen width so the border is drawn
-                // fully inside the element. Max(0, …) keeps it valid while the size is still zero.
-                var r = new System.Windows.Rect(1.5, 1.5, Math.Max(0, ActualWidth - 3), Math.Max(0, ActualHeight - 3));
-                dc.DrawRoundedRectangle(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 255, 194, 26)),
-                                        new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 194, 26)), 3),
-                                        r, 6, 6);
-            }
         }
         /// <summary>
         /// FromQueue decides between a reorder and an add. Items holds only queue entries; Paths
@@ -1427,13 +1410,13 @@ namespace Headliner.Host
                     topEl.Clip = new RectangleGeometry(new Rect(0, 0, w * p, h)); break;
                 case VideoTransition.WipeRight:
                     topEl.Clip = new RectangleGeometry(new Rect(w * (1 - p), 0, w * p, h)); break;
-                case VideoTransition.SlideLeft:
+                case VideoTransition.PushLeft:
                     // The incoming picture slides in from the right while the outgoing one leaves
                     // to the left by the same amount.
                     topEl.RenderTransform = new TranslateTransform(w * (1 - p), 0);
                     botEl.RenderTransform = new TranslateTransform(-w * p, 0);
                     break;
-                case VideoTransition.Zoom:
+                case VideoTransition.ZoomIn:
                     // The scale grows from 0.3 to 1 over the fade.
                     double s = 0.3 + 0.7 * p;
                     topEl.RenderTransform = new ScaleTransform(s, s);

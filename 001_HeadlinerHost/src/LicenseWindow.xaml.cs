@@ -87,12 +87,12 @@ public partial class LicenseWindow : Window
 
         if (string.IsNullOrWhiteSpace(NameBox.Text))
         {
-            ShowNotice(new LicenseNotice(NoticeKind.Failed, "Please type your name", "Type your name exactly as it appears in your email, then try again."));
+            ShowNotice(new LicenseNotice(NoticeKind.Other, "Please type your name", "Type your name exactly as it appears in your email, then try again."));
             return;
         }
         if (string.IsNullOrWhiteSpace(key))
         {
-            ShowNotice(new LicenseNotice(NoticeKind.Failed, "Please paste your key", "Copy the whole key from your email and paste it into the box."));
+            ShowNotice(new LicenseNotice(NoticeKind.Other, "Please paste your key", "Copy the whole key from your email and paste it into the box."));
             return;
         }
 
@@ -117,7 +117,7 @@ public partial class LicenseWindow : Window
         }
         catch (Exception ex)
         {
-            ShowNotice(new LicenseNotice(NoticeKind.Error, "Something went wrong", ex.Message));
+            ShowNotice(new LicenseNotice(NoticeKind.Other, "Something went wrong", ex.Message));
         }
         finally
         {
@@ -181,7 +181,7 @@ public partial class LicenseWindow : Window
         }
         catch (Exception ex)
         {
-            ShowNotice(new LicenseNotice(NoticeKind.Error, "Something went wrong", ex.Message));
+            ShowNotice(new LicenseNotice(NoticeKind.Other, "Something went wrong", ex.Message));
         }
     }
 

@@ -335,10 +335,10 @@ public partial class MainWindow : Window
         // Demo mode is worked out again from the licence after the dialog closes, because the
         // dialog may have added or removed one. A failed save is ignored, so the flag still
         // applies for this session.
-        _svc.Settings.DemoMode = !License.IsLicensed;
+        _svc.Settings.DemoMode = !_svc.Licence.IsLicensed;
         try { _svc.Settings.Save(); } catch { }
         if (_audience != null) _audience.DemoMode = _svc.Settings.DemoMode;
-        Say(License.IsLicensed ? "Licensed. Thank you!" : "Demo mode.");
+        Say(_svc.Licence.IsLicensed ? "Licensed. Thank you!" : "Demo mode.");
     }
 
     private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
@@ -389,7 +389,7 @@ public partial class MainWindow : Window
         if (song == null) { Say("Select a song in the search list first."); return; }
         // The swap reloads the whole library. That is refused while anything plays, so the song
         // under the stage is not replaced mid-show.
-        if (_svc.Stage.State != StageState.Stopped)
+        if (_svc.Stage.State != StageState.Idle)
         {
             Say("A song is playing. Make this change after it stops.");
             return;

@@ -147,9 +147,8 @@ public partial class MainWindow : Window
 
         // "Scroller visibility" 0=always,1=Clean Slate only,2=never.
         int visibility = s.ValueOrDefault("Scroller visibility", 0);
-        bool cleanNow = _svc.Stage.State != StageState.Nothing;
-        // 0 always shows the ticker, 2 never does, and 1 shows it only while the stage state is
-        // Nothing.
+        bool cleanNow = _svc.Stage.State != StageState.Idle;
+        // 0 always shows the ticker, 2 never does, and 1 shows it only while the stage is Idle.
         bool showScroller = visibility == 0 || (visibility == 1 && !cleanNow);
 
         string nowTpl = s.ReadValue("Now appearing template", "<2>Now Appearing:<0>");
@@ -175,8 +174,8 @@ public partial class MainWindow : Window
             segs.Add(new ScrollSeg("        "));
         }
 
-        // The current guest is left out so someone on stage is not also listed as upcoming.
-        var upcomingAll = _svc.Engine.AudienceRotation().Where(x => x.SingerId != _svc.Engine.CurrentGuest);
+        // Everyone on stage is left out so no one is also listed as upcoming.
+        var upcomingAll = _svc.Engine.AudienceRotation().Where(x => _svc.Engine.Current?.SingerIds.Contains(x.SingerId) != true);
         var upcoming = upcomingAll.ToList();
         if (upcomingCount > 0) upcoming = upcoming.Take(upcomingCount).ToList();
         if (upcoming.Count > 0)
@@ -189,20 +188,20 @@ public partial class MainWindow : Window
                 // A segment looks like "  1. Ann* " with no icon; when there is an icon it appears
                 // on both sides of the name. "*" marks a first-time performer, and the footnote
                 // below explains it.
-                segs.Add(new ScrollSeg("  " + (i + 1) + ". " + (!string.IsNullOrEmpty(ic) ? ic + " " : "") + up.Name + (up.Marker == NewSingerMarker.FirstTime ? "*" : "") + (!string.IsNullOrEmpty(ic) ? " " + ic : "") + " "));
+                segs.Add(new ScrollSeg("  " + (i + 1) + ". " + (!string.IsNullOrEmpty(ic) ? ic + " " : "") + up.Name + (up.Marker == NewSingerMarker.FirstTimeEver ? "*" : "") + (!string.IsNullOrEmpty(ic) ? " " + ic : "") + " "));
                 var nextSong = up.NextSong;
                 // With upcomingDetail at 2, only positions 1 and 2 get title and artist; 0 gives
                 // every listed performer song details.
                 if (showUpcomingSong && nextSong != null && (upcomingDetail == 0 || i < upcomingDetail)) segs.AddRange(ScrollerText.Parse(titleTpl, nextSong.Song.Title, nextSong.Song.Artist));
             }
             // The footnote is added only when someone listed carries the first-time star.
-            if (upcoming.Any(x => x.Marker == NewSingerMarker.FirstTime)) segs.Add(new ScrollSeg("     * First time performer"));
+            if (upcoming.Any(x => x.Marker == NewSingerMarker.FirstTimeEver)) segs.Add(new ScrollSeg("     * First time performer"));
         }
 
         foreach (var x in _svc.Engine.Singers.Where(x => x.Active))
         {
-            // Singers without a known celebration kind are skipped.
-            var kind = CelebrationKinds.Find(_svc.Settings.Celebrations[x.SingerId]);
+            // Singers with no celebration, or one of no known kind, are skipped.
+            var kind = CelebrationKinds.Find(_svc.Settings.Celebrations.GetValueOrDefault(x.SingerId));
             if (kind == null) continue;
             // The gap is added only when something comes before it, so the ticker never starts
             // with blank space.
@@ -396,7 +395,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Whichever performer's row is highlighted, in either list: SingerList when the Performers view is showing, PinList when a playlist is selected.</summary>
-    private RotationSinger? SelectedSinger => (SingerList.SelectedItem ?? PinList.SelectedItem) is SingerItem it ? it.S : null;
+    private RotationSinger? SelectedSinger => (SingerList.SelectedItem ?? PinList.SelectedItem) is SingerItem it ? it.Singer : null;
 
     /// <summary>Move the selected singer up one seat in the rotation.</summary>
     /// <param name="sender">WPF event sender.</param>
@@ -502,7 +501,7 @@ public partial class MainWindow : Window
             && BrandBox.Show(this, "Delete " + s.Name + " from tonight's rotation?\n\n(Options > Disable Performer Deletion Confirmations turns this question off.)",
                    "Delete Performer", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         _svc.Engine.RemoveSinger(s.SingerId);
-        RefreshSingers(); RefreshQueue();
+        RefreshSingers(null); RefreshQueue();
     }
     #endregion
 

@@ -3,9 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Headliner.Audio;
-using Headliner.Core.Backup;
 using Headliner.Core.Catalog;
-using Headliner.Core.Library;
 using Headliner.Core.Playback;
 using Headliner.Core.Rotation;
 using Headliner.Core.Singers;
@@ -203,9 +201,9 @@ public partial class MainWindow : Window
         var q = _svc.Engine.Enqueue(singer.SingerId, _svc.MakeSongRef(song, entry));
         if (_svc.Settings.HistoryAtRequest)   // Options: log the entry in history at request time
         {
-            // HistoryAtRequest logs the song as performed at request time, using the key shift and
-            // tempo the queued entry received.
-            try { _svc.History.RecordCompleted(new long[] { singer.SingerId }, _svc.Engine.NightId, _svc.Engine.Venue, DateTime.UtcNow, q.Song, q.KeyShift, q.TempoPercent); }
+            // HistoryAtRequest logs the song at request time as a zero-second placeholder, using the
+            // key shift and tempo the queued entry received.
+            try { _svc.History.RecordCompleted(new long[] { singer.SingerId }, _svc.Engine.NightId, _svc.Engine.Venue, DateTime.UtcNow, q.Song, q.KeyShift, q.TempoPercent, 0); }
             catch { }   // logging only; the request itself succeeded
         }
         var tAdd = sw.ElapsedMilliseconds;

@@ -156,8 +156,6 @@ public partial class MainWindow : Window
 
     // -- transport bar: seek, elapsed/total, VU meters ---------------------------
 
-    private bool _seeking;
-
     private void UpdateSeekAndMeter()
     {
         // Minutes are not wrapped into hours, so 75 s shows "1:15" and 65 minutes shows "65:00".
@@ -251,11 +249,11 @@ public partial class MainWindow : Window
         }
         Say(prefix + (result is not null && result.Saved ? "Saved to the singer's history." : "")
             + rules);
-        // A faded finish fades the video as long as the sound did. A Down finish takes 1500 ms and
-        // any other finish 300 ms.
+        // A faded finish fades the video as long as the sound did. A song that played to its end
+        // takes 1500 ms and any other finish 300 ms.
         if (_svc.Stage.LastWasVideo)
             _audience?.FadeOutVideo(_svc.Stage.LastFinishFaded ? _svc.VideoSong.FadeOutMs
-               : _svc.Stage.LastFinishKind == FinishKind.Down ? 1500 : 300);
+               : _svc.Stage.LastFinishKind == FinishKind.Completed ? 1500 : 300);
         RefreshAll();
         UpdateAudienceIdle();
     }
@@ -534,9 +532,6 @@ public partial class MainWindow : Window
     #endregion
 
     #region After-song choice and the host loop
-    // the ids the after-song chooser is holding back while it waits (a choice was required)
-    private List<long>? _awaitIds;
-
     // The three after-song options, in the order a performer reads them. Each ends the choice.
     private void ChoiceRotate_Click(object sender, RoutedEventArgs e) => Resolve(AfterSongRule.Rotate);
     private void ChoiceStay_Click(object sender, RoutedEventArgs e) => Resolve(AfterSongRule.Stay);

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Headliner.Core.Playback;
 using Headliner.Core.Rotation;
-using Headliner.Core.Songs;
 
 namespace Headliner.Host;
 

@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         {
             try { _audience?.Close(); } catch { }
         };
-        _svc.Settings.DemoMode = !License.IsLicensed;
+        _svc.Settings.DemoMode = !_svc.Licence.IsLicensed;
         InitTools();
         // The handlers are added with handledEventsToo set to true, because the slider's thumb
         // marks mouse events handled and they would not reach a plain handler.
@@ -584,7 +584,7 @@ public partial class MainWindow : Window
         string pk(string page, string label) => s.TryGetValue(page + "|" + label, out string? v) ? v : "";
         string pm(string label) => hf.TryGetValue(label, out string? f) ? f : "";
         int pn(string label, int def) => int.TryParse(pk("P2", label), out int n) ? n : def;
-        string po(string page, string label) => pk(page, label);
+        int po(string page, string label) => int.TryParse(pk(page, label), out int n) ? n : 0;
     }
 
     // ------------------------------------------------------------------ fonts

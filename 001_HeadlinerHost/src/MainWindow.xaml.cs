@@ -12,9 +12,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Headliner.Audio;
-using Headliner.Core.Library;
 using Headliner.Core.Rotation;
-using Headliner.Core.Search;
 using Headliner.Core.Singers;
 
 namespace Headliner.Host;
@@ -248,7 +246,7 @@ public partial class MainWindow
 
     public async Task AfterHistoryImport()
     {
-        try { await ReassociateHistory(show: true); } catch { }
+        try { await ReassociateHistory(auto: true); } catch { }
     }
 
     // On a fresh install with CompuHost found, never offered before and no singers yet,
@@ -371,7 +369,7 @@ public partial class MainWindow
             || item.DataContext is not SingerItem)
         { HideDrop(); return; }
         // Dropping a queued song back on its own singer shows no target and does nothing.
-        if (drag.Q != null && drag.FromSinger == ((SingerItem)item.DataContext).S.SingerId)
+        if (drag.Q != null && drag.FromSinger == ((SingerItem)item.DataContext).Singer.SingerId)
         { HideDrop(); return; }                            // back onto the same singer: a no-op
         e.Effects = DropEffect(drag, e);
         ShowDrop(item);
@@ -385,7 +383,7 @@ public partial class MainWindow
             || sender is not ListBox lb
             || lb.ContainerFromElement(e.OriginalSource as DependencyObject) is not ListBoxItem item
             || item.DataContext is not SingerItem si) return;
-        DropOnSinger(drag, si.S, DropEffect(drag, e) == DragDropEffects.Move);
+        DropOnSinger(drag, si.Singer, DropEffect(drag, e) == DragDropEffects.Move);
     }
 
     // A replayed (sung) song is copy only, and Ctrl always copies; a queued song

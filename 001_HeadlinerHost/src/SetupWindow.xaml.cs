@@ -104,8 +104,8 @@ public partial class SetupWindow : Window
                 label ??= "#" + (++n);
                 int k = seen.TryGetValue(label, out var p) ? p + 1 : 0;
                 seen[label] = k;
-                // The key is page, label and a duplicate count, e.g. "P5|Picture 1", or
-                // "P5|Picture 1|1" for a second control with the same label. Saved values follow
+                // The key is page, label and a duplicate count, e.g. "P4|Scroller speed", or
+                // "P4|Scroller speed|1" for a second control with the same label. Saved values follow
                 // the label text, so renaming a label orphans its stored value.
                 _controls[page + "|" + label + (k > 0 ? "|" + k : "")] = c;
             }
@@ -211,7 +211,7 @@ public partial class SetupWindow : Window
     // --- Speed is whole presses, so keep it there ---
     void SpeedDown_Click(object sender, RoutedEventArgs e) => SpeedSlider.Value = Math.Max(SpeedSlider.Minimum, Math.Round(SpeedSlider.Value) - 1);
 
-    /// <summary>"Next up" is how many singers to announce, 0 through 99.</summary>
+    /// <summary>"Number of upcoming performers" is how many singers to announce, 0 through 99.</summary>
     void Upcoming_Step(int d)
     {
         // Text that does not parse counts as 0, so "abc" with + gives 1.

@@ -1,0 +1,11 @@
+using Headliner.Core.Catalog;
+
+namespace Headliner.Host;
+
+/// <summary>One row of the search results: a song, its flag, and the copy the row stands for.
+/// OneCopy is false when duplicates are collapsed and the row stands for every copy.</summary>
+public sealed record ResultItem(CatalogSong Song, SongFlag Flag, CatalogEntry Entry, bool OneCopy)
+{
+    public string Artist => Song.Artist;
+    public string Title => Song.Title;
+}
