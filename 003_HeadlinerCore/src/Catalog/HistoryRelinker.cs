@@ -68,4 +68,24 @@ public sealed class HistoryRelinker
             return s;
         return byText;
     }
+
+    /// <summary>The copy a history row should point at: the found song's copy with the row's
+    /// number or file, else its best copy. Null when no song matches.</summary>
+    public SongRef? Resolve(HistoryEntry h)
+    {
+        if (Find(h) is not { } s) return null;
+        var v = s.Versions.FirstOrDefault(v =>
+                    (v.SongNumber.Length > 0 && string.Equals(v.SongNumber, h.CatalogRef, StringComparison.OrdinalIgnoreCase))
+                    || (!string.IsNullOrEmpty(h.FilePath) && string.Equals(v.Path, h.FilePath, StringComparison.OrdinalIgnoreCase)))
+                ?? s.Best;
+        return new SongRef(s.Artist, s.Title, v.SongNumber.Length > 0 ? v.SongNumber : null, v.Path);
+    }
+
+    /// <summary>The copy a history row points at now.</summary>
+    public SongRef FromEntry(HistoryEntry h) => new(h.Artist, h.Title, h.CatalogRef, h.FilePath, h.IsGuest);
+
+    /// <summary>Same number and same file, ignoring case; a missing value equals an empty one.</summary>
+    public static bool SameTarget(SongRef a, SongRef b)
+        => string.Equals(a.CatalogRef ?? "", b.CatalogRef ?? "", StringComparison.OrdinalIgnoreCase)
+        && string.Equals(a.FilePath ?? "", b.FilePath ?? "", StringComparison.OrdinalIgnoreCase);
 }

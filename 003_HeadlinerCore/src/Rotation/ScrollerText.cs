@@ -1,7 +1,7 @@
 namespace Headliner.Core.Rotation;
 
 /// <summary>A run of scroller text in one color.</summary>
-public readonly record struct ScrollSeg(string Text, int Color,
+public readonly record struct ScrollSeg(string Text, int Color = 0,
     bool Bold = false, bool Italic = false, bool Underline = false);
 
 /// <summary>Parses the scroller template into colored segments. T% and A% become
