@@ -34,7 +34,7 @@ public sealed class ToolsTests
     }
 
     [Fact]
-    public void RecordedTake_AsWav_IsMovedToItsName()
+    public async Task RecordedTake_AsWav_IsMovedToItsName()
     {
         using var t = new TempDir();
         var wav = Path.Combine(t.Path, "~take.wav");
@@ -43,7 +43,7 @@ public sealed class ToolsTests
 
         PerformanceRecorder.Finish(wav, Path.Combine(t.Path, "Ann - Lola"), "WAV", false, (f, e) => done.SetResult((f, e)));
 
-        var (file, err) = done.Task.Wait(5000) ? done.Task.Result : default;
+        var (file, err) = await done.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal((Path.Combine(t.Path, "Ann - Lola.wav"), null), (file, err));
         Assert.True(File.Exists(file));
         Assert.False(File.Exists(wav));
