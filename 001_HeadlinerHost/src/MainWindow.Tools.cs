@@ -199,7 +199,8 @@ public partial class MainWindow
         // the rotation as it is.
         var song = new SongRef(slot.Artist, slot.Title, slot.CatalogRef.Length > 0 ? slot.CatalogRef : null, slot.FilePath);
         StartPerformance(() => _svc.Engine.GoAdHoc(Array.Empty<long>(), song));
-        if (_svc.Stage.State != StageState.Idle) _instaKey = key;
+        // Lit only when this song started, not when another was already playing.
+        if (ReferenceEquals(_svc.Engine.Current?.Song, song) && _svc.Stage.State != StageState.Idle) _instaKey = key;
         RefreshInsta();
     }
 
