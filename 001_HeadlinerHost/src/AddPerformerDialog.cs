@@ -116,7 +116,7 @@ public sealed class AddPerformerDialog : Window
         var chips = new ChipBar(allowNone: true);
         var kinds = CelebrationKinds.All.ToList();
         foreach (var k in kinds) chips.AddChip(k.Icon, compact: true);
-        int held = kinds.FindIndex(k => k.Icon == celebration);
+        int held = kinds.FindIndex(k => k == CelebrationKinds.Find(celebration));
         if (held >= 0) chips.SelectedIndex = held + 1;
         Row("Celebrating", chips);
         var say = new CheckBox { Content = "Announce it on the screen", IsChecked = announce, Foreground = Brushes.White, IsEnabled = held >= 0 };

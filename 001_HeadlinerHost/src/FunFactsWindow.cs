@@ -9,7 +9,7 @@ namespace Headliner.Host;
 /// </summary>
 public sealed class FunFactsWindow : Window
 {
-    private const int Top = 10;
+    private const int Places = 10;
 
     public FunFactsWindow()
     {
@@ -43,12 +43,12 @@ public sealed class FunFactsWindow : Window
             var svc = (Owner as MainWindow)?.Services;
             if (svc == null) return;
             var who = svc.Singers.BrowseAll().Where(s => s.TotalSongs > 0)
-                .OrderByDescending(s => s.TotalSongs).ThenBy(s => s.Singer.Name).Take(Top).ToList();
+                .OrderByDescending(s => s.TotalSongs).ThenBy(s => s.Singer.Name).Take(Places).ToList();
             var what = svc.History.All()
                 .GroupBy(h => Headliner.Core.Catalog.HistoryRelinker.Key(h.Artist, h.Title))
                 // A row counts each time it was sung, and at least once (a request, or an import).
                 .Select(g => (Song: g.First(), Times: g.Sum(h => Math.Max(1, h.TimesSung))))
-                .OrderByDescending(x => x.Times).ThenBy(x => x.Song.Title).Take(Top).ToList();
+                .OrderByDescending(x => x.Times).ThenBy(x => x.Song.Title).Take(Places).ToList();
             Fill(singers, who.Select(s => $"{s.Singer.Name}: {s.TotalSongs:N0} songs, {s.TotalNights:N0} nights"));
             Fill(songs, what.Select(x => $"\"{x.Song.Title}\" by {x.Song.Artist}: {x.Times:N0} times"));
         };

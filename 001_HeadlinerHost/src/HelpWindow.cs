@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 namespace Headliner.Host;
 
-/// <summary>Help topics: each opens the manual at its section, plus the FAQ.</summary>
+/// <summary>Help topics: each opens the manual at its section, plus the FAQ, owned by this window's owner so they stay open when it closes.</summary>
 public sealed class HelpWindow : Window
 {
     /// <summary>Topic titles and the manual's section anchors (Docs\manual.html).</summary>
@@ -37,8 +37,8 @@ public sealed class HelpWindow : Window
             b.Click += (_, _) => open();
             stack.Children.Add(b);
         }
-        foreach (var (title, anchor) in Topics) Topic(title, () => HelpDocs.Open(this, "manual.html", anchor));
-        Topic("Questions and answers (FAQ)", () => HelpDocs.Open(this, "faq.html"));
+        foreach (var (title, anchor) in Topics) Topic(title, () => HelpDocs.Open(Owner ?? this, "manual.html", anchor));
+        Topic("Questions and answers (FAQ)", () => HelpDocs.Open(Owner ?? this, "faq.html"));
         var close = FactsUi.Pill("Close", "#1D3FE0", "#FFFFFF", 100);
         close.IsCancel = true;
         close.HorizontalAlignment = HorizontalAlignment.Center;
