@@ -409,7 +409,7 @@ public partial class MainWindow : Window
         Say("Swapping title and artist...");
         await LoadLibraryAsync();
         Say(nowSwapped
-            ? $"Swapped: now \"{origTitle}\" by {origArtist}. Swap it again to undo."
+            ? $"Swapped: now \"{origArtist}\" by {origTitle}. Swap it again to undo."
             : $"Swap undone for \"{origArtist}\" - \"{origTitle}\".");
     }
 

@@ -198,9 +198,10 @@ public partial class MainWindow : Window
             if (upcoming.Any(x => x.Marker == NewSingerMarker.FirstTimeEver)) segs.Add(new ScrollSeg("     * First time performer"));
         }
 
-        foreach (var x in _svc.Engine.Singers.Where(x => x.Active))
+        foreach (var x in _svc.Engine.Singers.Where(x => x.Active && _svc.Settings.CelebrationAnnounce.Contains(x.SingerId)))
         {
-            // Singers with no celebration, or one of no known kind, are skipped.
+            // Only celebrations the host chose to announce show. Singers with no celebration, or
+            // one of no known kind, are skipped.
             var kind = CelebrationKinds.Find(_svc.Settings.Celebrations.GetValueOrDefault(x.SingerId));
             if (kind == null) continue;
             // The gap is added only when something comes before it, so the ticker never starts

@@ -145,7 +145,9 @@ public partial class MainWindow : Window
     private void FloatSearch()
     {
         // The default size is 61% x 49% of this window, but never smaller than 640 x 360.
-        var w = new FloatingSearchWindow { Owner = this };
+        // The panel's rows and buttons take their font sizes and styles from this window's
+        // resources, so the floating window shares them.
+        var w = new FloatingSearchWindow { Owner = this, Resources = Resources };
         w.Width = Math.Max(640, ActualWidth * 0.61);
         w.Height = Math.Max(360, ActualHeight * 0.49);
         var b = _svc.Settings.SearchWinBounds.Split(',');

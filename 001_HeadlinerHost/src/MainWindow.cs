@@ -377,7 +377,7 @@ public partial class MainWindow : Window
 
     private void About_Click(object sender, RoutedEventArgs e)
     {
-        BrandBox.Show("Headliner Karaoke 2.0 (build 235)\nby BRAVADEX Software Designs\n\n" + Splash.RegistrationLine +
+        BrandBox.Show("Headliner Karaoke 2.0 (build 235)\nby BRAVADEX Software Designs\n\n" + (_svc.Licence.IsLicensed ? "Registered to " + _svc.Licence.Status().Name : Splash.RegistrationLine) +
             "\n\nYour singers are saved automatically.",
             "About Headliner Karaoke", MessageBoxButton.OK, MessageBoxImage.None);
     }

@@ -13,7 +13,7 @@ sealed class FakeAudio : IAudioPlayer
     public List<string> Calls { get; } = [];
     public string Extension = "";
     public int Channel;
-    public void Load(byte[] audio, string extension) { Calls.Add("Load"); Extension = extension; Position = TimeSpan.Zero; HasEnded = false; }
+    public void Load(byte[] audio, string extension) { if (extension != ".mp3") throw new NotSupportedException("Audio type " + extension + " is not supported yet"); Calls.Add("Load"); Extension = extension; Position = TimeSpan.Zero; HasEnded = false; }
     public void Play() => Calls.Add("Play");
     public void Pause() => Calls.Add("Pause");
     public void Resume() => Calls.Add("Resume");
@@ -140,6 +140,12 @@ public sealed class StageTests : IDisposable
         _t.File("clip.mp4");
         Assert.Contains("cannot play video", Start("clip.mp4").Error);
         Assert.Empty(_audio.Calls);
+
+        // audio the player cannot decode also ends the performance, so the next song can start
+        _t.File("Tune.wav");
+        _t.File("Tune.cdg");
+        Assert.Contains("not supported", Start("Tune.cdg").Error);
+        Assert.Null(_engine.Current);
     }
 
     [Fact]

@@ -123,7 +123,7 @@ public sealed class StagePlayer
             State = StageState.Playing;
             return new BeginResult(true, null);
         }
-        catch (Exception ex) when (ex is SongPackageException or IOException or InvalidDataException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is SongPackageException or IOException or InvalidDataException or UnauthorizedAccessException or NotSupportedException)
         {
             // A song that cannot be loaded is ended with the engine so the stage
             // does not stay stuck with a performance that never started.
