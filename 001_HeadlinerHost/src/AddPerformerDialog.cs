@@ -76,21 +76,16 @@ public sealed class AddPerformerDialog : Window
             },
         };
         _pop.Opened += (_, _) => _list.MinWidth = _name.ActualWidth;
-        bool picking = false;
         void Pick()
         {
             if (_list.SelectedItem is not string n) return;
-            picking = true;
             _name.Text = n;
-            picking = false;
             _name.CaretIndex = n.Length;
             _pop.IsOpen = false;
             _name.Focus();
         }
         _name.TextChanged += (_, _) =>
         {
-            // Filling in a picked suggestion does not ask again.
-            if (picking) return;
             var t = _name.Text.Trim();
             _names = t.Length == 0 ? new List<string>() : _suggest(t);
             _list.ItemsSource = _names;

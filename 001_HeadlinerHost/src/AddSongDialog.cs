@@ -52,15 +52,7 @@ public sealed class AddSongDialog : Window
                 Title = "Choose the karaoke file",
                 Filter = "Karaoke files|*.zip;*.cdg;*.mp3;*.mp4;*.m4v;*.mov;*.mkv;*.avi;*.wmv;*.mpg;*.mpeg;*.webm|All files|*.*",
             };
-            if (dlg.ShowDialog(this) != true) return;
-            _path.Text = dlg.FileName;
-            // A file named "Artist - Title" fills the empty boxes.
-            var parts = System.IO.Path.GetFileNameWithoutExtension(dlg.FileName).Split(" - ");
-            if (parts.Length >= 2)
-            {
-                if (Artist.Length == 0) _artist.Text = parts[^2].Trim();
-                if (SongTitle.Length == 0) _title.Text = parts[^1].Trim();
-            }
+            if (dlg.ShowDialog(this) == true) _path.Text = dlg.FileName;
         };
 
         var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 18, 0, 0) };

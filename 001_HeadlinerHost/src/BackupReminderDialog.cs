@@ -33,8 +33,8 @@ public sealed class BackupReminderDialog : Window
         var later = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
         later.Children.Add(new TextBlock { Text = "If later, remind me in", Foreground = FactsUi.Hex("#C7D0F5"), FontSize = 14, VerticalAlignment = VerticalAlignment.Center });
         var pick = new ComboBox { Margin = new Thickness(8, 0, 8, 0), MinWidth = 60 };
-        foreach (var d in new[] { 1, 3, 7, 14, 30 }.Union(new[] { remindDays }).Where(d => d > 0).OrderBy(d => d)) pick.Items.Add(d);
-        pick.SelectedItem = remindDays > 0 ? remindDays : 7;
+        foreach (var d in new[] { 1, 3, 7, 14, 30 }) pick.Items.Add(d);
+        pick.SelectedItem = remindDays;
         later.Children.Add(pick);
         later.Children.Add(new TextBlock { Text = "days", Foreground = FactsUi.Hex("#C7D0F5"), FontSize = 14, VerticalAlignment = VerticalAlignment.Center });
         stack.Children.Add(later);

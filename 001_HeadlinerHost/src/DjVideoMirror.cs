@@ -21,11 +21,7 @@ public sealed class DjVideoMirror : Grid
     }
 
     /// <summary>Shows the deck's current frame in its picture (deck A or deck B).</summary>
-    internal void Follow(bool deckA, VlcDeck deck)
-    {
-        var el = deckA ? ElA : ElB;
-        if (!ReferenceEquals(el.Source, deck.Frame)) el.Source = deck.Frame;
-    }
+    internal void Follow(bool deckA, VlcDeck deck) => (deckA ? ElA : ElB).Source = deck.Frame;
 
     /// <summary>Lets go of the decks' frames while the mirror is hidden.</summary>
     public void Release()

@@ -18,7 +18,7 @@ public sealed class DownloadProgressWindow : Window
             Text = "Downloading...", FontSize = 20, FontWeight = FontWeights.Bold,
             Foreground = FactsUi.Hex("#FFD21F"), TextAlignment = TextAlignment.Center,
         });
-        _bar = new ProgressBar { Height = 18, Maximum = 100, IsIndeterminate = true, Margin = new Thickness(0, 14, 0, 6) };
+        _bar = new ProgressBar { Height = 18, IsIndeterminate = true, Margin = new Thickness(0, 14, 0, 6) };
         _text = new TextBlock { Text = "Starting", FontSize = 14, Foreground = FactsUi.Hex("#C7D0F5"), TextAlignment = TextAlignment.Center };
         stack.Children.Add(_bar);
         stack.Children.Add(_text);

@@ -35,12 +35,10 @@ public sealed class EditSongRequestWindow : Window
         _tempo = AddSlider(stack, 50, 150, v => $"Tempo: {v}%");
 
         var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 18, 0, 0) };
-        var reset = FactsUi.Pill("Reset", "#1B2A8C", "#FFFFFF", 90);
         var save = FactsUi.Pill("Save", "#1FBF5B", "#04210F", 110);
         var cancel = FactsUi.Pill("Cancel", "#1D3FE0", "#FFFFFF", 100);
         save.IsDefault = true;
         cancel.IsCancel = true;
-        reset.Click += (_, _) => { _key.Value = 0; _tempo.Value = 100; };
         save.Click += (_, _) =>
         {
             if (_q != null)
@@ -52,7 +50,7 @@ public sealed class EditSongRequestWindow : Window
             DialogResult = true;
         };
         cancel.Click += (_, _) => DialogResult = false;
-        row.Children.Add(reset); row.Children.Add(save); row.Children.Add(cancel);
+        row.Children.Add(save); row.Children.Add(cancel);
         stack.Children.Add(row);
         holder.Child = stack;
     }

@@ -7,8 +7,8 @@ namespace Headliner.Host;
 /// <summary>The import's advanced choices: where to look, which files, how names are read, duplicates.</summary>
 public sealed class ImportAdvancedWindow : Window
 {
-    /// <summary>A copy of the options with the choices made; the caller's own stay as they were until it takes this.</summary>
-    public ImportOptions Options { get; private set; }
+    /// <summary>The options passed in; OK writes the choices made into them.</summary>
+    public ImportOptions Options { get; }
 
     public ImportAdvancedWindow(ImportOptions opt, Window owner)
     {
@@ -52,16 +52,12 @@ public sealed class ImportAdvancedWindow : Window
         cancel.IsCancel = true;
         ok.Click += (_, _) =>
         {
-            Options = new ImportOptions
-            {
-                SourceFolder = opt.SourceFolder, PlanPath = opt.PlanPath, Append = opt.Append, PreviousRoot = opt.PreviousRoot,
-                IncludeSubfolders = subs.IsChecked == true,
-                Zip = zip.IsChecked == true, Cdg = cdg.IsChecked == true, Video = video.IsChecked == true,
-                SmartDetect = smart.IsChecked == true,
-                // An emptied pattern keeps the one there was.
-                Pattern = pattern.Text.Trim().Length > 0 ? pattern.Text.Trim() : opt.Pattern,
-                Duplicates = skip.IsChecked == true ? DuplicateMode.Skip : DuplicateMode.KeepAll,
-            };
+            opt.IncludeSubfolders = subs.IsChecked == true;
+            opt.Zip = zip.IsChecked == true; opt.Cdg = cdg.IsChecked == true; opt.Video = video.IsChecked == true;
+            opt.SmartDetect = smart.IsChecked == true;
+            // An emptied pattern keeps the one there was.
+            if (pattern.Text.Trim().Length > 0) opt.Pattern = pattern.Text.Trim();
+            opt.Duplicates = skip.IsChecked == true ? DuplicateMode.Skip : DuplicateMode.KeepAll;
             DialogResult = true;
         };
         cancel.Click += (_, _) => DialogResult = false;

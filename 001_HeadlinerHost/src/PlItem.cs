@@ -45,19 +45,20 @@ public sealed class PlItem : INotifyPropertyChanged
     /// <summary>Shows Enabled, Missing and Length again after they changed.</summary>
     public void RefreshFade()
     {
-        var t = _deck + Name;
+        // The name comes first, so sorting by title sorts by name.
+        var t = Name;
         if (Length is { } len) t += $"  ({Fmt(len)})";
         if (Missing) t += "  [not found]";
         else if (!Enabled) t += "  [off]";
-        Title = t;
+        Title = t + _deck;
     }
 
     /// <summary>Shows the deck that holds this file (null for none), or that it plays next.</summary>
     public void Update(string? deck, bool playing, TimeSpan pos, TimeSpan dur, bool nextUp)
     {
         _deck = deck is not null
-            ? (playing ? "▶ " : "❚❚ ") + deck + "  " + Fmt(pos) + " / " + Fmt(dur) + "   "
-            : nextUp ? "NEXT   " : "";
+            ? "   " + (playing ? "▶ " : "❚❚ ") + deck + "  " + Fmt(pos) + " / " + Fmt(dur)
+            : nextUp ? "   NEXT" : "";
         RefreshFade();
     }
 

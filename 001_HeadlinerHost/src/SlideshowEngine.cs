@@ -16,7 +16,7 @@ public sealed class SlideshowEngine
     private List<string> _files = [];
     private int _next;
 
-    public bool Running { get; private set; }
+    public bool Running => Def != null;
     public SlideshowDef? Def { get; private set; }
     /// <summary>The picture showing now.</summary>
     public BitmapSource? Current { get; private set; }
@@ -41,8 +41,8 @@ public sealed class SlideshowEngine
         });
         if (files is null) return "The slideshow folder could not be opened: " + def.Folder;
         if (files.Count == 0) return "There are no pictures in " + def.Folder;
-        _files = files; _next = 0; Def = def; Running = true;
-        _timer.Interval = TimeSpan.FromSeconds(Math.Max(2, def.Seconds));
+        _files = files; _next = 0; Def = def;
+        _timer.Interval = TimeSpan.FromSeconds(def.Seconds);
         Step();
         _timer.Start();
         return null;
@@ -51,7 +51,7 @@ public sealed class SlideshowEngine
     public void Stop()
     {
         _timer.Stop();
-        Running = false; Def = null; Current = null;
+        Def = null; Current = null;
         Changed?.Invoke();
     }
 

@@ -22,15 +22,13 @@ public sealed class TextInfoWindow : Window
             Background = FactsUi.Hex("#050B2E"), Foreground = FactsUi.Hex("#C7D0F5"), BorderThickness = new Thickness(0), Padding = new Thickness(8),
         });
 
-        var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 18, 0, 0) };
-        var copy = FactsUi.Pill("Copy", "#1B2A8C", "#FFFFFF", 100);
         var close = FactsUi.Pill("Close", "#1D3FE0", "#FFFFFF", 100);
         close.IsCancel = true;
         close.IsDefault = true;
-        copy.Click += (_, _) => { try { Clipboard.SetText(text); } catch { } };
+        close.HorizontalAlignment = HorizontalAlignment.Center;
+        close.Margin = new Thickness(0, 18, 0, 0);
         close.Click += (_, _) => Close();
-        row.Children.Add(copy); row.Children.Add(close);
-        stack.Children.Add(row);
+        stack.Children.Add(close);
         holder.Child = stack;
     }
 }

@@ -82,8 +82,7 @@ public sealed class WhisperDictation : IDisposable
     /// <summary>Stops recording and returns the words heard ("" when nothing was heard).</summary>
     public async Task<string> StopAsync()
     {
-        if (_mic is null) return "";
-        _mic.StopRecording();
+        _mic!.StopRecording();
         await _stopped!.Task;
         _mic.Dispose(); _mic = null;
         float[] audio;

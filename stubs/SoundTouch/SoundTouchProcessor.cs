@@ -119,7 +119,6 @@ public sealed class SoundTouchProcessor
     {
         private float[] _data = new float[16384];
         private int _start, _count;
-        public int Count => _count;
         public int Frames(int ch) => _count / ch;
         public float this[int i] => _data[_start + i];
 

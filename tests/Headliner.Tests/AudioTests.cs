@@ -5,7 +5,7 @@ using NAudio.Wave.SampleProviders;
 namespace Headliner.Tests;
 
 /// <summary>The audio library's jobs that run without Windows: key change, EQ, start fade-in,
-/// output device matching and recording normalization. Made on synthetic 44.1 kHz stereo signals.</summary>
+/// output device matching, and recording normalization and saving. Made on synthetic 44.1 kHz signals.</summary>
 public class AudioTests
 {
     private const int Rate = 44100;
@@ -114,5 +114,21 @@ public class AudioTests
         float max = 0;
         using (var r = new WaveFileReader(wav)) { float[]? f; while ((f = r.ReadNextSampleFrame()) is not null) max = Math.Max(max, Math.Abs(f[0])); }
         Assert.InRange(max * 32768, expected * 0.98, expected * 1.02);
+    }
+
+    [Fact]
+    public async Task RecordedTake_AsWav_IsMovedToItsName()
+    {
+        using var dir = new TempDir();
+        var wav = Path.Combine(dir.Path, "~take.wav");
+        using (var w = new WaveFileWriter(wav, new WaveFormat(Rate, 16, 2))) w.Write(new byte[4000], 0, 4000);
+        var done = new TaskCompletionSource<(string?, string?)>();
+
+        PerformanceRecorder.Finish(wav, Path.Combine(dir.Path, "Ann - Lola"), "WAV", false, (f, e) => done.SetResult((f, e)));
+
+        var (file, err) = await done.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal((Path.Combine(dir.Path, "Ann - Lola.wav"), null), (file, err));
+        Assert.True(File.Exists(file));
+        Assert.False(File.Exists(wav));
     }
 }

@@ -1,5 +1,6 @@
 using Headliner.Core.Catalog;
 using Headliner.Core.Singers;
+using Headliner.Storage.Sqlite;
 
 namespace Headliner.Tests;
 
@@ -88,7 +89,7 @@ public class CatalogTests
     }
 
     [Fact]
-    public void LoadSearchFlagsAndRelink()
+    public void LoadAndSearch()
     {
         using var t = new TempDir();
         var plan = t.File("plan.csv", System.Text.Encoding.UTF8.GetBytes(
@@ -99,16 +100,6 @@ public class CatalogTests
 
         Assert.Equal("Bohemian Rhapsody", cat.Search("bohem rhap")[0].Song.Title);
         Assert.Equal("Waterloo, Live", Assert.Single(cat.FindBySongNumber("pi002-03")).Title);
-
-        var flagsFile = System.IO.Path.Combine(t.Path, "flags", "songflags.json");
-        var flags = new SongFlags();
-        Assert.True(flags.Toggle("Queen", "Bohemian Rhapsody", SongFlag.Offensive));
-        flags.Save(flagsFile);
-        Assert.Equal(SongFlag.Offensive, SongFlags.Load(flagsFile).Get(" QUEEN ", "bohemian rhapsody"));
-
-        var rel = new HistoryRelinker(cat);
-        var h = new HistoryEntry(1, 1, "n", "", DateTime.UtcNow, "queen", "bohemian rhapsody!", null, null, 0, 100, 0, false, null);
-        Assert.Equal("SC001-01", rel.Find(h)!.Best.SongNumber);
     }
 
     [Fact]
@@ -153,16 +144,22 @@ public class CatalogTests
     }
 
     [Fact]
-    public void SongFlags_CombineAndClear()
+    public void SongFlags_SaveLoadCombineAndClear()
     {
+        using var t = new TempDir();
+        var file = System.IO.Path.Combine(t.Path, "flags", "songflags.json");
         var f = new SongFlags();
+        Assert.True(f.Toggle("Queen", "Bohemian Rhapsody", SongFlag.Offensive));
+        f.Save(file);
+        Assert.Equal(SongFlag.Offensive, SongFlags.Load(file).Get(" QUEEN ", "bohemian rhapsody"));
+        Assert.Equal(0, SongFlags.Load(file + "-none").Count);
+
         f.Toggle("A", "T", SongFlag.Damaged);
         f.Toggle("A", "T", SongFlag.Omit);
         Assert.True(f.HasAny("a", "t", SongFlag.Omit | SongFlag.Offensive));
         Assert.False(f.Toggle("A", "T", SongFlag.Damaged));
         Assert.False(f.Toggle("A", "T", SongFlag.Omit));
-        Assert.Equal(0, f.Count);
-        Assert.Equal(0, SongFlags.Load("/nonexistent/flags.json").Count);
+        Assert.Equal(1, f.Count);
     }
 
     [Fact]
@@ -175,5 +172,36 @@ public class CatalogTests
         Assert.Equal("Waterloo", rel.Find(H("Abba", "Waterloo", "SC001-01"))!.Title);
         Assert.Null(rel.Find(H("Nobody", "Nothing", "SC002-01")));
         Assert.Null(HistoryRelinker.SwapArtist("Beatles, The"));
+    }
+
+    [Fact]
+    public void Reassociate_RelinksOnlyRowsOffTheirCopy_AndASecondCheckFindsNothing()
+    {
+        using var t = new TempDir();
+        using var db = t.Db();
+        var history = new SqliteHistoryRepository(db);
+        long ann = new SqliteSingerRepository(db).GetOrCreate("Ann").Singer.Id;
+        void Sang(string artist, string title, string? number, string file)
+            => history.RecordCompleted([ann], "n", null, DateTime.UtcNow, new SongRef(artist, title, number, file), 0, 100, 200);
+        Sang("Queen", "Bohemian Rhapsody", "pi002-03", "b.cdg");   // its own copy, though not the best
+        Sang("Kinks", "Lola", null, "lola.cdg");                   // a copy with no number, known by its file
+        Sang("Abba", "Waterloo", "SC999-01", "gone.cdg");          // its copy has left the list
+        Sang("Nobody", "Nothing", null, "x.cdg");                  // not in the list at all
+        var rel = new HistoryRelinker(new SongCatalog([
+            E("SC001", "01", "Queen", "Bohemian Rhapsody", path: "a.cdg"), E("PI002", "03", "Queen", "Bohemian Rhapsody", path: "b.cdg"),
+            E("", "", "Kinks", "Lola", path: "l.cdg"), E("", "", "Kinks", "Lola", path: "lola.cdg"),
+            E("SC002", "05", "Abba", "Waterloo", path: "w.cdg")]));
+
+        // The check MainWindow runs before re-linking.
+        List<(long Id, SongRef To)> Check() => [.. history.All()
+            .Select(h => (h, To: rel.Resolve(h)))
+            .Where(x => x.To != null && !HistoryRelinker.SameTarget(rel.FromEntry(x.h), x.To))
+            .Select(x => (x.h.Id, x.To!))];
+
+        var (id, to) = Assert.Single(Check());
+        Assert.Equal(("Waterloo", "SC002-05", "w.cdg"), (to.Title, to.CatalogRef, to.FilePath));
+        Assert.Null(rel.Resolve(history.All().Single(h => h.Artist == "Nobody")));
+        history.Relink(id, to.CatalogRef!, to.FilePath);
+        Assert.Empty(Check());
     }
 }

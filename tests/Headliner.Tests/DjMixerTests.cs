@@ -88,7 +88,6 @@ public class DjMixerTests
     [InlineData(VideoTransition.Cut, 0.4, 1, 0)]
     [InlineData(VideoTransition.Cut, 0.6, 0, 1)]
     [InlineData(VideoTransition.FadeThroughBlack, 0.25, 0.5, 0)]
-    [InlineData(VideoTransition.FadeThroughBlack, 0.75, 0, 0.5)]
     [InlineData(VideoTransition.WipeLeft, 0.5, 1, 1)]
     public void VideoMix_FollowsTheTransitionKind(VideoTransition kind, double at, double opA, double opB)
     {

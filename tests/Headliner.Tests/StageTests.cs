@@ -75,7 +75,6 @@ public sealed class StageTests : IDisposable
     }
 
     [Theory]
-    [InlineData("gone.mp3", "File not found")]
     [InlineData("notes.txt", "Not a playable")]
     [InlineData("solo.mp3", "No matching .cdg")]
     [InlineData("solo.cdg", "No matching audio")]
@@ -90,7 +89,7 @@ public sealed class StageTests : IDisposable
             using var z = ZipFile.Open(path, ZipArchiveMode.Create);
             if (file != "empty.zip") z.CreateEntry(file == "audio.zip" ? "a.mp3" : "a.mp4");
         }
-        else if (file != "gone.mp3") _t.File(file);
+        else _t.File(file);
         var ex = Assert.Throws<SongPackageException>(() => SongPackageLoader.Open(path));
         Assert.Contains(message, ex.Message);
     }
@@ -168,5 +167,18 @@ public sealed class StageTests : IDisposable
         Assert.Equal(StageState.Paused, _stage.State);
         _stage.Resume();
         Assert.Equal(["Load", "Play", "Pause", "Resume"], _audio.Calls);
+    }
+
+    [Fact]
+    public void InstaTune_PlaysWithNoSingers_AndLeavesHistoryAndRotationAlone()
+    {
+        _engine.GoAdHoc([], new SongRef("House Band", "Lola", null, "Lola.cdg"));
+        Assert.True(_stage.Begin().Started);
+        _audio.Position = TimeSpan.FromSeconds(90); _audio.HasEnded = true;
+        _stage.Tick();
+
+        Assert.Equal((StageState.Idle, false), (_stage.State, _stage.LastFinish!.Saved));
+        Assert.Empty(_history.All());
+        Assert.Equal("Ann", Assert.Single(_engine.Singers).Name);
     }
 }

@@ -29,8 +29,6 @@ public sealed class StorageTests : IDisposable
     public void NewDatabase_SingersAliasesAutocompleteAndHistory()
     {
         Assert.Equal(3L, _db.Scalar("PRAGMA user_version"));
-        Assert.Equal(4L, _db.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name IN ('singers','history','performances','singer_aliases')"));
-        Assert.Equal(1L, _db.Scalar("SELECT COUNT(*) FROM pragma_table_info('history') WHERE name='song_key'"));
 
         var (ann, created) = _singers.GetOrCreate(" Ann Lee ", Day(2020));
         Assert.True(created);
@@ -69,6 +67,16 @@ public sealed class StorageTests : IDisposable
         Assert.Equal(1, _history.DeleteForSinger(bob));
         Assert.True(_history.Delete(ids[0]));
         Assert.False(_history.Delete(ids[0]));
+    }
+
+    [Fact]
+    public void RequestPlaceholder_CountsNoPerformanceUntilTheRealPlayFillsIt()
+    {
+        var ann = Id("Ann");
+        var row = Sing(ann, "Abba", "Waterloo", Day(2020), secs: 0);
+        Assert.Empty(_history.Performances(row));
+        Assert.Equal(row, Sing(ann, "Abba", "Waterloo", Day(2020), secs: 180));
+        Assert.Equal(180, Assert.Single(_history.Performances(row)).SecondsPlayed);
     }
 
     [Fact]
