@@ -368,7 +368,8 @@ public sealed class BackstagePassWindow : Window
                         if (string.IsNullOrEmpty(v.Path) || !v.Path.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) continue;
                         try
                         {
-                            var fi = new FileInfo(v.Path);
+                            var path = _svc.ResolvePath(v.Path);
+                            var fi = new FileInfo(path);
                             // A library file that cannot be found counts as "could not compare",
                             // not as a difference. The song is then reported as in the list but
                             // not opened.
@@ -379,7 +380,7 @@ public sealed class BackstagePassWindow : Window
                             // The drive file is hashed at most once per song, however many library
                             // versions share its length.
                             usbHash ??= BackstagePass.Sha256(f.Path, ct);
-                            if (BackstagePass.Sha256(v.Path, ct) == usbHash) { exact = true; note = "Already have it (identical)"; break; }
+                            if (BackstagePass.Sha256(path, ct) == usbHash) { exact = true; note = "Already have it (identical)"; break; }
                         }
                         catch (OperationCanceledException) { throw; }
                         catch { online = true; }

@@ -82,7 +82,8 @@ public sealed class HostServices : IDisposable
         int Rank(CatalogEntry v)
         {
             int i = Array.FindIndex(prefs, p => p.Equals(v.BrandCode, StringComparison.OrdinalIgnoreCase)
-                                             || p.Equals(v.Brand, StringComparison.OrdinalIgnoreCase));
+                                             || p.Equals(v.Brand, StringComparison.OrdinalIgnoreCase)
+                                             || (v.BrandCode.Length > 0 && KaraokeBrands.CodeOfName(p) == v.BrandCode));
             return i < 0 ? prefs.Length : i;
         }
         return song.Versions.OrderBy(Rank).ToList();
@@ -103,7 +104,7 @@ public sealed class HostServices : IDisposable
     /// A stored song path as a file on this machine: song lists keep paths relative to the song
     /// folder, with either slash, or absolute.
     /// </summary>
-    private string ResolvePath(string stored)
+    public string ResolvePath(string stored)
     {
         var p = stored.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
         if (p.StartsWith("." + Path.DirectorySeparatorChar)) p = p[2..];

@@ -48,6 +48,22 @@ public sealed class HostSettings
         return s;
     }
 
+    /// <summary>
+    /// Saves a path inside InstallFolder relative to it, so it keeps working if the program is
+    /// moved, and reads it back absolute. Other paths are saved as they are.
+    /// </summary>
+    private sealed class InstallRelative : JsonConverter<string?>
+    {
+        public override string? Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions options)
+            => reader.GetString() is { Length: > 0 } p ? Path.GetFullPath(p, InstallFolder) : reader.GetString();
+
+        public override void Write(Utf8JsonWriter writer, string? value, JsonSerializerOptions options)
+        {
+            var rel = string.IsNullOrEmpty(value) ? "" : Path.GetRelativePath(InstallFolder, value);
+            writer.WriteStringValue(rel.Length == 0 || rel.StartsWith("..") || Path.IsPathRooted(rel) ? value : rel);
+        }
+    }
+
     public void Save()
     {
         Directory.CreateDirectory(DataFolder);
@@ -71,7 +87,9 @@ public sealed class HostSettings
     public Dictionary<string, string> Setup { get; set; } = new();
 
     // ---- library, playback and outputs
+    [JsonConverter(typeof(InstallRelative))]
     public string? PlanPath { get; set; }
+    [JsonConverter(typeof(InstallRelative))]
     public string? LibraryRoot { get; set; }
     public ImportOptions? ImportPrefs { get; set; }
     /// <summary>Sound output names; null or "" is the Windows default.</summary>

@@ -40,13 +40,13 @@ public partial class IndexCatalogWindow : Window
                     RootBox.Text = HostSettings.DefaultKaraokeFolder;
                     StatusText.Text = "Your saved song folder is not available, so the standard Karaoke folder is shown.";
                 }
-                // Settings can hold no saved prefs, so fall back to defaults. The radios and
-                // checkbox are then made to match, and that assignment raises Checked before
-                // IsLoaded is true.
+                // Settings can hold no saved prefs, so fall back to defaults. The checkbox and
+                // radios are then made to match. A radio's Checked saves both (IsLoaded is already
+                // true here), so the checkbox is set first.
                 _opt = shell.Settings.ImportPrefs ?? new ImportOptions();
+                SkipDupes.IsChecked = _opt.Duplicates == DuplicateMode.Skip;
                 AppendRadio.IsChecked = _opt.Append;
                 FreshRadio.IsChecked = !_opt.Append;
-                SkipDupes.IsChecked = _opt.Duplicates == DuplicateMode.Skip;
             }
             HintText.Text = "Folders inside " + HostSettings.InstallFolder +
                             " are saved relative to it, so they keep working if the program is moved or installed somewhere else.";

@@ -113,7 +113,9 @@ public partial class MainWindow : Window
         int elapsed = _svc.Stage.State == StageState.Idle ? 0 : (int)_svc.Stage.PlayPosition.TotalSeconds;
 
         var all = _svc.Engine.Singers.Select((s, i) => new SingerItem(s, i + 1, IconOf(s.SingerId),
-            _svc.Settings.MidDeferHighlight && cur != null && cur.SingerIds.Contains(s.SingerId), elapsed)).ToList();
+            _svc.Settings.MidDeferHighlight && cur != null && cur.SingerIds.Contains(s.SingerId), elapsed))
+            .Select(r => r with { Wait = TimeSpan.FromSeconds(_svc.Engine.EstimatedSecondsToStage(r.Position - 1, r.ElapsedSeconds)).ToString(@"hh\:mm\:ss") })
+            .ToList();
         // With rows locked, the first two rows of the average order move to PinList and SingerList
         // gets the rest; unlocked, SingerList holds everything and PinList is hidden.
         var pinned = _lockRows ? all.Take(2).ToList() : new List<SingerItem>();

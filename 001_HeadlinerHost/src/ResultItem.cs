@@ -8,4 +8,6 @@ public sealed record ResultItem(CatalogSong Song, SongFlag Flag, CatalogEntry En
 {
     public string Artist => Song.Artist;
     public string Title => Song.Title;
+    /// <summary>True when the info mark has something to open: facts, or locked facts to unlock.</summary>
+    public bool HasFacts => SongFactsStore.Has(Artist, Title) || SongFactsStore.HasLocked(Artist, Title);
 }

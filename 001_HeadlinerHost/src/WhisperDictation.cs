@@ -6,23 +6,24 @@ namespace Headliner.Host;
 
 /// <summary>
 /// Voice search: records the microphone while the mic button is held, then turns the words
-/// into text with a local Whisper speech model. The model file lives in the data folder and is
-/// downloaded once.
+/// into text with a local Whisper speech model. The model file lives in the local application
+/// data folder, apart from the data folder that backups take, and is downloaded once.
 /// </summary>
 public sealed class WhisperDictation : IDisposable
 {
-    private static string ModelFile => Path.Combine(HostSettings.DataFolder, "ggml-base.bin");
+    private static string ModelFile => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Headliner Karaoke", "ggml-base.bin");
 
     /// <summary>True once the speech model file is on disk.</summary>
     public static bool HasModel => File.Exists(ModelFile);
 
     /// <summary>
-    /// Downloads the speech model into the data folder. It is written to a .part file first, so
+    /// Downloads the speech model into its folder. It is written to a .part file first, so
     /// a cancelled or failed download never leaves a half model behind.
     /// </summary>
     public static async Task DownloadModelAsync(Action<long, long> progress, CancellationToken ct)
     {
-        Directory.CreateDirectory(HostSettings.DataFolder);
+        Directory.CreateDirectory(Path.GetDirectoryName(ModelFile)!);
         var part = ModelFile + ".part";
         await using (var src = await WhisperGgmlDownloader.Default.GetGgmlModelAsync(GgmlType.Base, QuantizationType.NoQuantization, ct))
         await using (var dst = File.Create(part))
