@@ -5,7 +5,7 @@ namespace Headliner.Host;
 
 /// <summary>
 /// Shows the DJ decks' video on the performer screen: one picture for each deck, fed from the
-/// deck's frame, with the DJ window's transition applied to the two (DjWindow.MirrorTo).
+/// deck's frame and video opacity, with the DJ window's transition applied to the two (DjWindow.MirrorTo).
 /// </summary>
 public sealed class DjVideoMirror : Grid
 {
@@ -20,8 +20,8 @@ public sealed class DjVideoMirror : Grid
         Children.Add(ElB);
     }
 
-    /// <summary>Shows the deck's current frame in its picture (deck A or deck B).</summary>
-    internal void Follow(bool deckA, VlcDeck deck) => (deckA ? ElA : ElB).Source = deck.Frame;
+    /// <summary>Shows the deck's current frame, at the deck's video opacity, in its picture (deck A or deck B).</summary>
+    internal void Follow(bool deckA, VlcDeck deck) { var el = deckA ? ElA : ElB; el.Source = deck.Frame; el.Opacity = deck.VideoOpacity; }
 
     /// <summary>Lets go of the decks' frames while the mirror is hidden.</summary>
     public void Release()

@@ -500,9 +500,9 @@ namespace Headliner.Host
             Settings_Changed(null, new RoutedEventArgs());
             _timer.Tick += Tick; _timer.Start();
             _shows = SlideshowStore.Load();
-            // The surface is added after ElA and ElB, so it draws over both deck pictures.
+            // The surface sits above ElA and ElB (ZIndex 1 and 2, set by ApplyTransition), so it draws over both deck pictures.
             _surface = new SlideshowSurface(SlideshowEngine.Shared) { Visibility = Visibility.Collapsed };   // hidden until a slideshow should show
-            Stage.Children.Add(_surface);
+            Stage.Children.Add(_surface); Panel.SetZIndex(_surface, 3);
             // The slideshow combo is filled once the window has loaded.
             Loaded += (_, _) => FillSlideCombo();
             // Talk Over, entirely inside the window: KeyDown/KeyUp only ever arrive here while
