@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using Headliner;
+using Headliner.Core.Licensing;
 
 namespace Headliner.Host;
 
@@ -61,6 +62,9 @@ public partial class App : System.Windows.Application
         };
 
         Splash.Trace("---- start ----");
+        // The splash card's licence line comes from the same licence HostServices reads.
+        var licence = new LicenseState(LicenseProduct.HeadlinerKaraoke, HostServices.LicenceFolder(LicenseProduct.HeadlinerKaraoke));
+        if (licence.IsLicensed) Splash.RegistrationLine = "Registered to " + licence.Status().Name;
         Splash.Begin();
         Splash.Step("Starting up", 0.04,
             "Tuning the microphones...", "Plugging in the disco ball...", "Finding the good chair...");

@@ -48,12 +48,14 @@ public sealed class HostServices : IDisposable
         SongFlags = SongFlags.Load(SongFlagsFile);
         // Each product keeps its key and receipt in its own folder; SongFactsStore looks in the
         // Backstage Facts one.
-        Licence = new LicenseState(LicenseProduct.HeadlinerKaraoke,
-            Path.Combine(HostSettings.DataFolder, "License", LicenseProduct.HeadlinerKaraoke.Slug));
-        Facts = new LicenseState(LicenseProduct.BackstageFacts,
-            Path.Combine(HostSettings.DataFolder, "License", LicenseProduct.BackstageFacts.Slug));
+        Licence = new LicenseState(LicenseProduct.HeadlinerKaraoke, LicenceFolder(LicenseProduct.HeadlinerKaraoke));
+        Facts = new LicenseState(LicenseProduct.BackstageFacts, LicenceFolder(LicenseProduct.BackstageFacts));
         People = new PeopleStore(Path.Combine(HostSettings.DataFolder, "people.json"));
     }
+
+    /// <summary>The folder that keeps a product's key and receipt.</summary>
+    public static string LicenceFolder(LicenseProduct product)
+        => Path.Combine(HostSettings.DataFolder, "License", product.Slug);
 
     /// <summary>
     /// Read the song list at PlanPath off the UI thread, fold in the hand edits, and put it in

@@ -19,7 +19,7 @@ namespace Headliner.Host;
 internal static class Splash
 {
     private const double TrackW = 460;
-    /// <summary>Registration footer on the splash card; set once the host knows the licence.</summary>
+    /// <summary>Registration footer on the splash card; App sets it from the licence before Begin.</summary>
     public static string RegistrationLine { get; set; } = "Not registered yet (demo copy)";
     private static readonly ManualResetEventSlim _ready = new();
     private static Window? _w;
