@@ -442,7 +442,7 @@ namespace Headliner.Host
         }
         double _wmScale = 1;
         Color _barColor = Colors.Black;
-        readonly double[] _lineSize = { 64, 30, 26, 30, 22 };    // each heading line's font size; scaled at render time
+        readonly double[] _lineSize = { 64, 30, 26, 30, 22, 36 };    // each heading line's font size, then the singer name's; scaled at render time
         readonly HashSet<string> _hidden = new();
         Dictionary<string, double[]> _offsets = new();    // key → [dx, dy] as fractions of the window size, applied as a transform after scaling
         int _entry, _exit, _entryMs = 600, _exitMs = 600, _animGen, _idleGen;
@@ -544,18 +544,21 @@ namespace Headliner.Host
             Watermark.VerticalAlignment = corner is 2 or 3 ? VerticalAlignment.Top : VerticalAlignment.Bottom;
         }
 
-        /// <summary>Heading strings + "family|size" fonts; empty string or missing index keeps the default.</summary>
+        /// <summary>Heading strings + "family|size" fonts, the sixth for the singer name; empty string or missing index keeps the default.</summary>
         public void SetHeadings(string[] lines, string[] fonts)
         {
-            var boxes = new[] { IdleTitle, IdleSub, IdleLine3, IdleLine4, IdleLine5 };
-            var defSize = new[] { 64.0, 30, 26, 30, 22 };
-            for (int i = 0; i < 5; i++)
+            var boxes = new[] { IdleTitle, IdleSub, IdleLine3, IdleLine4, IdleLine5, IdleNext };
+            var defSize = new[] { 64.0, 30, 26, 30, 22, 36 };
+            for (int i = 0; i < boxes.Length; i++)
             {
                 var t = i < lines.Length ? lines[i] : null;
                 // Line 0 always shows, falling back to the product title. Other blank lines
-                // collapse.
-                boxes[i].Text = IsRealHeading(t) ? t!.Trim() : (i == 0 ? "Headliner Karaoke" : "");   // placeholder headings count as none
-                boxes[i].Visibility = boxes[i].Text.Length > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                // collapse. The singer name (the last box) keeps the text ShowIdle gives it.
+                if (i < 5)
+                {
+                    boxes[i].Text = IsRealHeading(t) ? t!.Trim() : (i == 0 ? "Headliner Karaoke" : "");   // placeholder headings count as none
+                    boxes[i].Visibility = boxes[i].Text.Length > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                }
                 var f = i < fonts.Length ? fonts[i] : null;
                 if (!string.IsNullOrEmpty(f))
                 {
@@ -762,7 +765,7 @@ namespace Headliner.Host
             IdleLine3.FontSize = _lineSize[2] * s;
             IdleLine4.FontSize = _lineSize[3] * s;
             IdleLine5.FontSize = _lineSize[4] * s;
-            IdleNext.FontSize = 36 * s;
+            IdleNext.FontSize = _lineSize[5] * s;
             BannerText.FontSize = 26 * s;
             // The hint text never shrinks below 10 DIPs.
             Hint.FontSize = Math.Max(10, 12 * s);

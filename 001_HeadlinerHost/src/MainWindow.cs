@@ -548,7 +548,7 @@ public partial class MainWindow : Window
         var hf = _svc.Settings.HeadingFonts;
         _audience?.SetHeadings(
             new[] { pk("P3", "Display heading line 1"), pk("P3", "Display heading line 2"), pk("P3", "Display heading line 3"), pk("P3", "Display line 4"), pk("P3", "Display line 5") },
-            new[] { pm("Display heading line 1"), pm("Display heading line 2"), pm("Display heading line 3"), pm("Display line 4"), pm("Display line 5") });
+            new[] { pm("Display heading line 1"), pm("Display heading line 2"), pm("Display heading line 3"), pm("Display line 4"), pm("Display line 5"), pm("Singer name") });
         _audience?.SetLayout(_svc.Settings.LineOffsets, _svc.Settings.HiddenLines);
         _audience?.SetWatermarkScale(_svc.Settings.WatermarkScale);
         // Playback settings that map onto the audience player's transitions.
