@@ -544,7 +544,7 @@ namespace Headliner.Host
             Watermark.VerticalAlignment = corner is 2 or 3 ? VerticalAlignment.Top : VerticalAlignment.Bottom;
         }
 
-        /// <summary>Heading strings + "family|size" fonts, the sixth for the singer name; empty string or missing index keeps the default.</summary>
+        /// <summary>Heading strings + "family|size" fonts, the sixth for the singer name; an empty string or missing index puts the starting font back.</summary>
         public void SetHeadings(string[] lines, string[] fonts)
         {
             var boxes = new[] { IdleTitle, IdleSub, IdleLine3, IdleLine4, IdleLine5, IdleNext };
@@ -560,15 +560,13 @@ namespace Headliner.Host
                     boxes[i].Visibility = boxes[i].Text.Length > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                 }
                 var f = i < fonts.Length ? fonts[i] : null;
-                if (!string.IsNullOrEmpty(f))
-                {
-                    var (family, size, bold, italic) = FontPickerWindow.Parse(f, "Segoe UI", defSize[i], i == 0);
-                    try { boxes[i].FontFamily = new System.Windows.Media.FontFamily(family); } catch { }
-                    boxes[i].FontWeight = bold ? FontWeights.Bold : FontWeights.Normal;
-                    boxes[i].FontStyle = italic ? FontStyles.Italic : FontStyles.Normal;
-                    // The unscaled size is stored; ApplyScale multiplies it by the window scale.
-                    _lineSize[i] = size;
-                }
+                // An empty font puts back the starting look: the window's face, the XAML size and weight.
+                var (family, size, bold, italic) = FontPickerWindow.Parse(f, FontFamily.Source, defSize[i], i is 0 or 5);
+                try { boxes[i].FontFamily = new System.Windows.Media.FontFamily(family); } catch { }
+                boxes[i].FontWeight = bold ? FontWeights.Bold : FontWeights.Normal;
+                boxes[i].FontStyle = italic ? FontStyles.Italic : FontStyles.Normal;
+                // The unscaled size is stored; ApplyScale multiplies it by the window scale.
+                _lineSize[i] = size;
             }
             _lastLines = lines; _lastFonts = fonts;
             // Without the -1 sentinel, an unchanged window size would skip applying the new font
