@@ -79,6 +79,8 @@ public class CatalogTests
         Assert.Equal(("", "Part 1", "Live"), (eko.Disc, eko.First, eko.Second));
         Assert.False(NameReader.Smart("Just A Title")!.Confident);
         Assert.Equal(("Whitney Houston", "The Greatest Love"), NameReader.Resolve(new NameParts("", "", "Houston, Whitney", "Greatest Love, The", true), true));
+        // A name that does not split stays a title in a folder whose titles come first.
+        Assert.Equal(("", "Just A Title"), NameReader.Resolve(NameReader.Smart("Just A Title")!, false));
         Assert.Equal(("Abba", "Waterloo"), NameReader.Resolve(new NameParts("", "", "Waterloo", "Abba", true), false));
         // Folder votes: a "Last, First" second part means titles come first in that folder.
         var votes = NameReader.DecideOrder([("x", new NameParts("", "", "Song", "Rogers, Kenny", true))]);

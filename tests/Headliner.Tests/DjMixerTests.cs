@@ -17,10 +17,13 @@ public class DjMixerTests
         public double VideoOpacity { get; set; }
     }
 
-    static (DjMixer M, Deck A, Deck B) Mixer(VideoTransition kind = VideoTransition.Dissolve, bool equalPower = true)
+    /// <summary>Draws the given number, kept below the limit asked for.</summary>
+    sealed class Pick(int n) : Random { public override int Next(int maxValue) => Math.Min(n, maxValue - 1); }
+
+    static (DjMixer M, Deck A, Deck B) Mixer(VideoTransition kind = VideoTransition.Dissolve, bool equalPower = true, Random? rng = null)
     {
         var a = new Deck { IsPlaying = true }; var b = new Deck();
-        return (new DjMixer(a, b, new DjSettings { Transition = kind, CrossfadeSeconds = 2, EqualPowerAudio = equalPower }), a, b);
+        return (new DjMixer(a, b, new DjSettings { Transition = kind, CrossfadeSeconds = 2, EqualPowerAudio = equalPower }, rng), a, b);
     }
 
     [Fact]
@@ -100,9 +103,13 @@ public class DjMixerTests
     [Fact]
     public void RandomTransition_DrawsARealKindAndVideoEdgesFade()
     {
-        var (m, _, _) = Mixer(VideoTransition.Random);
-        m.SetSlider(0.5);
-        Assert.InRange((int)m.CurrentVideoMix().Kind, 1, 6);
+        // The draw covers every kind from Cut to ZoomIn, and never Random itself.
+        foreach (var (n, kind) in new[] { (0, VideoTransition.Cut), (99, VideoTransition.ZoomIn) })
+        {
+            var (m, _, _) = Mixer(VideoTransition.Random, rng: new Pick(n));
+            m.SetSlider(0.5);
+            Assert.Equal(kind, m.CurrentVideoMix().Kind);
+        }
 
         var (v, va, _) = Mixer(VideoTransition.Cut);
         va.IsVideo = true;

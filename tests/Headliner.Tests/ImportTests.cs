@@ -142,6 +142,8 @@ public class ImportTests
         Assert.Equal("Waterloo", table.Str(table.Rows[1], table.Field("his:title")));
         Assert.Equal(15, table.Int(table.Rows[1], table.Field("HIS:KEYCHANGE")));
         Assert.Null(table.Date(table.Rows[3], table.Field("HIS:DATE")));
+        // A length-prefixed string is Windows text as well: 0x93 and 0x94 are curly quotes.
+        Assert.Equal("\u201CHi\u201D", table.Str([4, 0x93, (byte)'H', (byte)'i', 0x94], new TpsField { Type = 20 }));
     }
 
     [Fact]

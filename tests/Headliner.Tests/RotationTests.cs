@@ -217,6 +217,9 @@ public sealed class RotationTests : IDisposable
         Assert.Equal((AfterSongRule.Auto, 2, 30, 200), (back.Rule, back.BreakPointNewSingers, back.MinimumPlaySeconds, back.EffectiveAverageSeconds));
         var b = back.Require(bob);
         Assert.Equal((false, true, e.Require(bob).Queue[0].Id), (b.Active, b.LockQueue, b.Queue[0].Id));
+        // The marker sang before the export, so their next song counts a round.
+        Sing(back, ann);
+        Assert.Equal(2, back.Round);
         Assert.Throws<ArgumentException>(() => back.ImportState(json.Replace("\"Auto\"", "\"Sometimes\"")));
     }
 

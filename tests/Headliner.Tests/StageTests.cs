@@ -145,6 +145,31 @@ public sealed class StageTests : IDisposable
         _t.File("Tune.cdg");
         Assert.Contains("not supported", Start("Tune.cdg").Error);
         Assert.Null(_engine.Current);
+
+        // A video player that throws leaves the next MP3+G song on its own audio and graphics.
+        var stage = new StagePlayer(_engine, _audio, p => Path.Combine(_t.Path, p), new BrokenVideo());
+        _engine.Go([_ann], _engine.Enqueue(_ann, new SongRef("Kinks", "Lola", null, "clip.mp4")).Id);
+        Assert.Throws<InvalidOperationException>(() => stage.Begin());
+        _engine.Finish(FinishKind.Cancelled, 0);
+        _engine.Go([_ann], _engine.Enqueue(_ann, new SongRef("Kinks", "Lola", null, "Lola.cdg")).Id);
+        Assert.True(stage.Begin().Started);
+        Assert.Equal(TimeSpan.Zero, stage.PlayPosition);
+        Assert.NotNull(stage.Tick());
+    }
+
+    sealed class BrokenVideo : IVideoSongPlayer
+    {
+        public void Load(string path) { }
+        public void Play() => throw new InvalidOperationException("The video engine is gone.");
+        public void Pause() { }
+        public void Resume() { }
+        public void Stop(bool fade) { }
+        public TimeSpan Position => TimeSpan.FromMinutes(9);
+        public TimeSpan Duration => TimeSpan.Zero;
+        public bool HasEnded => false;
+        public string? Error => null;
+        public int KeyShift { get; set; }
+        public int TempoPercent { get; set; }
     }
 
     [Fact]

@@ -177,7 +177,7 @@ public static class CatalogImporter
         catch { }
     }
 
-    static string Norm(string p) => p.Replace('\\', '/').TrimStart('.', '/');
+    static string Norm(string p) => p.Replace('\\', '/').TrimStart('/');
 
     /// <summary>Rewrite the whole list through a temporary file that then replaces it (a crash
     /// never leaves a half-written list), gzip-compressed when the target ends in ".gz".</summary>

@@ -180,9 +180,9 @@ public static class NameReader
     /// <summary>Read the two remaining parts given which way round this folder runs them.</summary>
     public static (string Artist, string Title) Resolve(NameParts p, bool artistFirst)
     {
-        // A name with only one part is read as a title with no artist.
+        // A name with only one part, in either place, is read as a title with no artist.
         if (p.Second.Length == 0) return ("", FixTitle(p.First));
-        var (a, t) = artistFirst ? (p.First, p.Second) : (p.Second, p.First);
+        var (a, t) = artistFirst || p.First.Length == 0 ? (p.First, p.Second) : (p.Second, p.First);
         return (FixArtist(a), FixTitle(t));
     }
 

@@ -94,7 +94,7 @@ public sealed class DjMixer
     {
         _kind = Settings.Transition;
         if (_kind == VideoTransition.Random)
-            _kind = (VideoTransition)_rng.Next(1, 7);
+            _kind = (VideoTransition)_rng.Next((int)VideoTransition.Random);
     }
 
     /// <summary>Advance automation: drains/raises <see cref="Slider"/> and detects the end of a fade.

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Headliner.Core.Singers;
 
@@ -234,8 +235,9 @@ public static class CompuHostImporter
     public static string CleanName(string? s) => CleanText(s);
 
     /// <summary>
-    /// Control characters are dropped, runs of whitespace become one space, and leading and
-    /// trailing spaces vanish. For example, "  Jo \t Ann  " becomes "Jo Ann", and null gives "".
+    /// Control characters are dropped, runs of whitespace (tabs and line breaks too) become one
+    /// space, and leading and trailing spaces vanish. For example, "  Jo \t Ann  " and "Jo\tAnn"
+    /// become "Jo Ann", and null gives "".
     /// </summary>
     public static string CleanText(string? s)
     {
@@ -244,8 +246,8 @@ public static class CompuHostImporter
         bool pendingSpace = false;
         foreach (var ch in s)
         {
-            if (char.IsControl(ch)) continue;
             if (char.IsWhiteSpace(ch)) { pendingSpace = sb.Length > 0; continue; }
+            if (char.IsControl(ch)) continue;
             if (pendingSpace) { sb.Append(' '); pendingSpace = false; }
             sb.Append(ch);
         }
@@ -313,7 +315,7 @@ public static class CompuHostImporter
                     if (!ids.TryGetValue(r.Singer, out var sid)) { skipped++; continue; }
                     // The source key is "ch-" plus the night's date, for example "ch-2019-03-08".
                     // Every performance from the same night shares that key.
-                    history.RecordImported(sid, "ch-" + r.Date.ToString("yyyy-MM-dd"), null, AtNoon(r.Date), new SongRef(r.Artist, r.Title, null, null, false), r.KeyShift, r.TempoPercent);
+                    history.RecordImported(sid, "ch-" + r.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), null, AtNoon(r.Date), new SongRef(r.Artist, r.Title, null, null, false), r.KeyShift, r.TempoPercent);
                     done++;
                 }
             });

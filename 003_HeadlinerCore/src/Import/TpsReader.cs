@@ -55,7 +55,7 @@ public sealed class TpsTable
                 // The length byte is capped to what is left in the row. A length of 200 with only
                 // 10 bytes left reads 10.
                 int len = Math.Min(row[f.Offset], row.Length - f.Offset - 1);
-                return Encoding.Latin1.GetString(row, f.Offset + 1, len);
+                return Win1252.GetString(row, f.Offset + 1, len);
             }
             if (!InRange(row, f, 1)) return "";
             // Fixed-width fields keep their padding. Callers trim it with CleanText.

@@ -79,7 +79,7 @@ public static class SongPackageLoader
     /// <summary>An audio file picked on its own. The .cdg is looked for next to it by name.</summary>
     static SongPackage FromPair(string path)
     {
-        string dir = Path.GetDirectoryName(path) ?? ".";
+        string dir = Path.GetDirectoryName(path) is { Length: > 0 } d ? d : ".";
         string stem = Path.GetFileNameWithoutExtension(path);
 
         // Whichever half the user picked is used as is, and only the other half is searched for.

@@ -76,8 +76,10 @@ public sealed class StagePlayer
             throw new InvalidOperationException("A song is already playing.");
         }
 
-        // Cleared so a failed Begin never leaves the previous song's result behind.
+        // Cleared so a failed Begin never leaves the previous song's result, or a video flag from a
+        // video that failed to start, behind.
         LastFinish = null;
+        _isVideo = false;
         try
         {
             var filePath = performance.Song.FilePath ?? throw new SongPackageException("This song has no file path.");

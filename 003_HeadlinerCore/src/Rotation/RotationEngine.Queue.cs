@@ -278,14 +278,14 @@ public sealed partial class RotationEngine
 
     // ---------- State file ----------
 
-    private sealed record StateDto(List<SingerDto> Singers, int Round, long? BreakId, List<int> Counted, int Avg, int MinPlay, string Rule, bool CancelKeepsTurn, int BreakPoint = 0, bool Dynamic = true);
+    private sealed record StateDto(List<SingerDto> Singers, int Round, long? BreakId, List<int> Counted, int Avg, int MinPlay, string Rule, bool CancelKeepsTurn, int BreakPoint = 0, bool Dynamic = true, bool RoundSeen = false);
     private sealed record SingerDto(long Id, string Name, bool Sung, int Songs, bool NeverBefore, DateTime Added, List<SongDto> Queue, bool Active = true, bool LockQueue = false);
     private sealed record SongDto(string Artist, string Title, string? CatalogRef, string? FilePath, bool IsGuest, int Key, int Tempo, Guid Id, bool Sung = false);
 
     public string ExportState() => JsonSerializer.Serialize(new StateDto(
         _rotation.Select(s => new SingerDto(s.SingerId, s.Name, s.SungTonight, s.SongsTonight, s.NeverSungBefore, s.AddedUtc,
             s.Queue.Select(q => new SongDto(q.Song.Artist, q.Song.Title, q.Song.CatalogRef, q.Song.FilePath, q.Song.IsGuest, q.KeyShift, q.TempoPercent, q.Id, q.Sung)).ToList(), s.Active, s.LockQueue)).ToList(),
-        Round, RoundBreakSingerId, _countedSeconds.ToList(), AverageSongSeconds, MinimumPlaySeconds, Rule.ToString(), CancelKeepsTurn, BreakPointNewSingers, DynamicAverage));
+        Round, RoundBreakSingerId, _countedSeconds.ToList(), AverageSongSeconds, MinimumPlaySeconds, Rule.ToString(), CancelKeepsTurn, BreakPointNewSingers, DynamicAverage, _roundSingerSeen));
 
     public void ImportState(string json)
     {
@@ -308,6 +308,6 @@ public sealed partial class RotationEngine
         // Rule is stored by name; an unknown name makes Enum.Parse throw after the rotation has
         // already been replaced.
         Rule = Enum.Parse<AfterSongRule>(dto.Rule); CancelKeepsTurn = dto.CancelKeepsTurn; BreakPointNewSingers = dto.BreakPoint;
-        DynamicAverage = dto.Dynamic;
+        DynamicAverage = dto.Dynamic; _roundSingerSeen = dto.RoundSeen;
     }
 }

@@ -177,7 +177,7 @@ public sealed class InMemoryHistoryRepository : IHistoryRepository
                 // TimesSung is recounted over the merged set rather than lost.
                 foreach (var d in dups.Skip(1)) { MovePerf(d.Id, keep.Id); _s.History.Remove(d); }
                 int i = _s.History.FindIndex(h => h.Id == keep.Id);
-                _s.History[i] = keep with
+                _s.History[i] = _s.History[i] with
                 {
                     NightId = nightId, Venue = venue, PerformedUtc = performedUtc.ToUniversalTime(),
                     CatalogRef = song.CatalogRef ?? keep.CatalogRef, FilePath = song.FilePath ?? keep.FilePath,
