@@ -48,9 +48,10 @@ public sealed class BitPlayer : IDisposable
         // An immediate stop of the same key, so a repeat press restarts the clip instead of
         // layering it.
         Stop(key, fade: false);
+        AudioFileReader? reader = null;
         try
         {
-            var reader = new AudioFileReader(path) { Volume = _volume };
+            reader = new AudioFileReader(path) { Volume = _volume };
             // No fade-in: a bit starts at full level immediately. Kept as a FadeInOutSampleProvider
             // solely because Stop() uses its fade-out.
             var fade = new FadeInOutSampleProvider(reader);
@@ -66,6 +67,8 @@ public sealed class BitPlayer : IDisposable
         }
         catch (Exception ex)
         {
+            // The file is let go when the output could not be opened.
+            reader?.Dispose();
             error = ex.Message;
             return false;
         }

@@ -26,7 +26,7 @@ public sealed class InputMonitor : IDisposable
             {
                 int p = 0;
                 // The largest 16-bit magnitude across both channels, with no gain applied.
-                for (int i = 0; i + 1 < e.BytesRecorded; i += 2) { int v = Math.Abs((short)(e.Buffer[i] | (e.Buffer[i + 1] << 8))); if (v > p) p = v; }
+                for (int i = 0; i + 1 < e.BytesRecorded; i += 2) { int v = Math.Abs((int)(short)(e.Buffer[i] | (e.Buffer[i + 1] << 8))); if (v > p) p = v; }
                 float lvl = p / 32768f; if (lvl > _peak) _peak = lvl;
             };
             _in.StartRecording();

@@ -106,11 +106,12 @@ public sealed class NaudioPlayer : IAudioPlayer, IDisposable
         OutputMissing = missing;
         // The output only exists after Open, so a volume set earlier is applied here.
         try { _out.Volume = _volume; } catch { } // volume_set may have arrived before this Load; Output doesn't exist until now
-        _out.PlaybackStopped += (_, e) =>
+        _out.PlaybackStopped += (s, e) =>
         {
             if (e.Exception != null) LastError = e.Exception.ToString();
-            // Only a stop the host didn't request counts as the song ending.
-            if (!_stoppedByHost) _ended = true;
+            // Only a stop the host didn't request counts as the song ending, and only from the
+            // current output: a late stop of an output released by a newer Load is not this song's.
+            if (!_stoppedByHost && ReferenceEquals(s, _out)) _ended = true;
         };
     }
 

@@ -122,8 +122,9 @@ public sealed class PerformanceRecorder : IDisposable
     /// <summary>Start a fresh WAV for one song; the previous file (if any) is closed but kept.</summary>
     public bool BeginFile(string wavPath)
     {
-        // Disposing the old writer finalizes its header, so the earlier file stays playable.
-        try { lock (_lk) { _w?.Dispose(); _w = new WaveFileWriter(wavPath, _fmt); _wav = wavPath; } return true; }
+        // Disposing the old writer finalizes its header, so the earlier file stays playable; it is
+        // let go before the new one is made, so a failed start cannot later discard it.
+        try { lock (_lk) { _w?.Dispose(); _w = null; _wav = null; _w = new WaveFileWriter(wavPath, _fmt); _wav = wavPath; } return true; }
         catch (Exception ex) { LastError = ex.Message; return false; }
     }
 

@@ -22,7 +22,7 @@ public sealed class SongStream : ISampleProvider, IDisposable
     private readonly long _endFrames;                 // source frames to stop at — the outro trim (0 = play to the end)
     private readonly float[] _in = new float[8192];
     private readonly float[] _tmp = new float[8192];
-    private readonly object _lk = new();            // mix thread vs Seek
+    private readonly object _lk = new();            // mix thread vs Seek, pitch and tempo
     private bool _sourceDone;
     private bool _flushed;
     /// <summary>
@@ -66,14 +66,14 @@ public sealed class SongStream : ISampleProvider, IDisposable
     public int PitchSemitones
     {
         get => _pitch;
-        set { _pitch = Math.Clamp(value, -12, 12); _st.PitchSemiTones = _pitch; }
+        set { lock (_lk) { _pitch = Math.Clamp(value, -12, 12); _st.PitchSemiTones = _pitch; } }
     }
 
     /// <summary>Playback speed %, 50–150 (100 = normal).</summary>
     public int TempoPercent
     {
         get => _tempo;
-        set { _tempo = Math.Clamp(value, 50, 150); _st.Tempo = _tempo / 100.0; }
+        set { lock (_lk) { _tempo = Math.Clamp(value, 50, 150); _st.Tempo = _tempo / 100.0; } }
     }
 
     /// <summary>Mono-broadcast channel: 0 mix (untouched), 1 left, 2 right. Applied in Shape after ReadLocked,

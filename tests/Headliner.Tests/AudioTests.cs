@@ -121,6 +121,14 @@ public class AudioTests
     {
         using var dir = new TempDir();
         var wav = Path.Combine(dir.Path, "~take.wav");
+        // A take that cannot start leaves the previous one on disk.
+        using (var rec = new PerformanceRecorder())
+        {
+            Assert.True(rec.BeginFile(wav));
+            Assert.False(rec.BeginFile(Path.Combine(dir.Path, "gone", "~take.wav")));
+            rec.Close();
+        }
+        Assert.True(File.Exists(wav));
         using (var w = new WaveFileWriter(wav, new WaveFormat(Rate, 16, 2))) w.Write(new byte[4000], 0, 4000);
         var done = new TaskCompletionSource<(string?, string?)>();
 
