@@ -22,41 +22,51 @@ public sealed class HeadlinerDb : IDisposable
 
         Connection = new SqliteConnection($"Data Source={path}");
         Connection.Open();
-        Exec("PRAGMA foreign_keys = ON;");
-        // These statements create only the version 1 layout. A new file still has user_version 0,
-        // so Migrate then runs every step on it.
-        Exec("""
-        CREATE TABLE IF NOT EXISTS singers (
-          id INTEGER PRIMARY KEY AUTOINCREMENT,
-          name TEXT NOT NULL,
-          short_label TEXT,
-          notes TEXT,
-          tags TEXT,
-          created_utc TEXT NOT NULL,
-          last_showed_up_utc TEXT
-        );
-        CREATE UNIQUE INDEX IF NOT EXISTS ix_singers_name ON singers(name COLLATE NOCASE);
-        CREATE TABLE IF NOT EXISTS history (
-          id INTEGER PRIMARY KEY AUTOINCREMENT,
-          singer_id INTEGER NOT NULL REFERENCES singers(id) ON DELETE CASCADE,
-          night_id TEXT NOT NULL,
-          venue TEXT,
-          performed_utc TEXT NOT NULL,
-          artist TEXT NOT NULL,
-          title TEXT NOT NULL,
-          catalog_ref TEXT,
-          file_path TEXT,
-          key_shift INTEGER NOT NULL DEFAULT 0,
-          tempo_percent INTEGER NOT NULL DEFAULT 100,
-          seconds_played INTEGER NOT NULL DEFAULT 0,
-          is_guest INTEGER NOT NULL DEFAULT 0,
-          duet_group TEXT
-        );
-        CREATE INDEX IF NOT EXISTS ix_history_singer ON history(singer_id, performed_utc DESC);
-        """);
-        // This must run after the base tables exist, because the migration steps alter and read
-        // history.
-        Migrate();
+        try
+        {
+            Exec("PRAGMA foreign_keys = ON;");
+            // These statements create only the version 1 layout. A new file still has user_version 0,
+            // so Migrate then runs every step on it.
+            Exec("""
+            CREATE TABLE IF NOT EXISTS singers (
+              id INTEGER PRIMARY KEY AUTOINCREMENT,
+              name TEXT NOT NULL,
+              short_label TEXT,
+              notes TEXT,
+              tags TEXT,
+              created_utc TEXT NOT NULL,
+              last_showed_up_utc TEXT
+            );
+            CREATE UNIQUE INDEX IF NOT EXISTS ix_singers_name ON singers(name COLLATE NOCASE);
+            CREATE TABLE IF NOT EXISTS history (
+              id INTEGER PRIMARY KEY AUTOINCREMENT,
+              singer_id INTEGER NOT NULL REFERENCES singers(id) ON DELETE CASCADE,
+              night_id TEXT NOT NULL,
+              venue TEXT,
+              performed_utc TEXT NOT NULL,
+              artist TEXT NOT NULL,
+              title TEXT NOT NULL,
+              catalog_ref TEXT,
+              file_path TEXT,
+              key_shift INTEGER NOT NULL DEFAULT 0,
+              tempo_percent INTEGER NOT NULL DEFAULT 100,
+              seconds_played INTEGER NOT NULL DEFAULT 0,
+              is_guest INTEGER NOT NULL DEFAULT 0,
+              duet_group TEXT
+            );
+            CREATE INDEX IF NOT EXISTS ix_history_singer ON history(singer_id, performed_utc DESC);
+            """);
+            // This must run after the base tables exist, because the migration steps alter and read
+            // history.
+            Migrate();
+        }
+        catch
+        {
+            // A failed schema step must not leave the file open behind a half-built object.
+            Connection.Dispose();
+            SqliteConnection.ClearPool(Connection);
+            throw;
+        }
     }
 
     static void BackupIfUpgrading(string path)
