@@ -234,14 +234,15 @@ namespace Headliner.Host
         void OnDisplaysChanged(object? sender, EventArgs e)
         {
             // Place runs on the dispatcher, after the event returns. The window is rebuilt only
-            // when it is loaded and floating isn't forced.
-            Dispatcher.BeginInvoke(new Action(() => { if (!_forceFloating && IsLoaded) Place(false, _savedBounds); }));
+            // when it is loaded and floating isn't forced; a floating window keeps where it is now.
+            Dispatcher.BeginInvoke(new Action(() => { if (!_forceFloating && IsLoaded) Place(false, FloatingNow is Rect r ? new[] { r.X, r.Y, r.Width, r.Height } : _savedBounds); }));
         }
         protected override void OnClosed(EventArgs e)
         {
-            // The event is static, so without unsubscribing it would keep a closed window
-            // reachable.
+            // The event is static, and a running timer is held by the dispatcher, so without these
+            // two lines they would keep a closed window reachable.
             SystemEvents.DisplaySettingsChanged -= OnDisplaysChanged;
+            _demoTimer.Stop();
             base.OnClosed(e);
         }
         /// <summary>Closing only hides the window (ForceClose really closes it); the floating size is kept for next time.</summary>
@@ -463,7 +464,7 @@ namespace Headliner.Host
             CancelOutro(); ResetIdle();
             if (!ReferenceEquals(Picture.Source, src)) Picture.Source = src;
             Picture.Visibility = System.Windows.Visibility.Visible; IdlePanel.Visibility = System.Windows.Visibility.Collapsed; Hint.Visibility = System.Windows.Visibility.Collapsed;
-            BarFill.Fill = Brushes.Black; BarFill.Visibility = System.Windows.Visibility.Visible;       // video frames carry no chroma — matte goes black
+            BarFill.Fill = Brushes.Black; _barColor = Colors.Black; BarFill.Visibility = System.Windows.Visibility.Visible;       // video frames carry no chroma — matte goes black
             if (fade) Transition(_entry, _entryMs, true, null);
         }
 

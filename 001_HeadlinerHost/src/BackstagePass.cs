@@ -99,7 +99,7 @@ public static class BackstagePass
 
         // SAT032-930 - Title   /   SAT-012 - Title   /   SAM_987 Artist - Title
         name = System.Text.RegularExpressions.Regex.Replace(
-            name, @"^[A-Za-z]{1,4}\d{2,}[A-Za-z]?[-\s]*\d{0,3}\s*[-–]\s*", "");
+            name, @"^[A-Za-z]{1,4}-?\d{2,}[A-Za-z]?[-\s]*\d{0,3}\s*[-–]\s*", "");
 
         // Only a spaced " - " splits, so hyphenated words stay whole; "A - B - C" gives artist "A"
         // and title "B - C".

@@ -427,8 +427,9 @@ public sealed class BackstagePassWindow : Window
                 }, DispatcherPriority.Background);
             }
         });
-        // This runs after RunLow has finished, but the flags are set through BeginInvoke at
-        // Background priority. Any flags still queued at that point are not yet counted.
+        // The flags are set through BeginInvoke at Background priority, so an empty step queued
+        // behind them at the same priority lets every flag and progress line land before counting.
+        await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
         int dups = found.Count(f => f.ExactDuplicate);
         int fresh = found.Count - dups;
         _status.Text = $"{found.Count:N0} songs found: {fresh:N0} new{(dups > 0 ? $", {dups:N0} you already have" : "")}." +

@@ -301,6 +301,8 @@ public sealed class CompuHostImportWindow : Window
         }
         catch (Exception ex)
         {
+            // The import itself finished; only matching the songs to the song list failed.
+            if (_imported) { _details.Text += "\nThe songs could not be matched to your song list: " + ex.Message; return; }
             try
             {
                 var log = Path.Combine(HostSettings.DataFolder, "compuhost-import-error.txt");

@@ -58,6 +58,7 @@ namespace Headliner.Host
                 if (!string.IsNullOrEmpty(saved)) SetBrowse(saved); else ShowDrives();
             };
         }
+        private int _browseRead;   // counts the reads, so only the newest one is shown
         /// <summary>
         /// Reads the folder on a worker thread and only swaps the list in if the read finishes. On
         /// a timeout or an error, the previous listing and _browseDir stay as they were.
@@ -65,11 +66,15 @@ namespace Headliner.Host
         private async void SetBrowse(string dir)
         {
             BrowsePath.Text = "Reading " + dir + "...";
+            int read = ++_browseRead;
             // ReadDir runs off the UI thread, so a slow disk or share cannot freeze the decks'
             // timer.
             var task = System.Threading.Tasks.Task.Run(() => ReadDir(dir));
             // A network share can stop answering; never leave this dead forever.
-            if (await System.Threading.Tasks.Task.WhenAny(task, System.Threading.Tasks.Task.Delay(8000)) != task)
+            var first = await System.Threading.Tasks.Task.WhenAny(task, System.Threading.Tasks.Task.Delay(8000));
+            // A folder or the drive list asked for since then wins over this older read.
+            if (read != _browseRead) return;
+            if (first != task)
             { BrowsePath.Text = "That folder is not answering: " + dir; return; }
             // The task has already completed by now; awaiting it here rethrows any exception from
             // the read, which the catch below turns into a message.
@@ -110,7 +115,7 @@ namespace Headliner.Host
         private void ShowDrives()
         {
             // _browseDir = null is what makes UP do nothing while the drive list is showing.
-            _browseDir = null; _browse.Clear();
+            _browseDir = null; _browse.Clear(); _browseRead++;
             foreach (var d in DriveInfo.GetDrives())
             {
                 string label = "";
@@ -192,15 +197,16 @@ namespace Headliner.Host
                     try
                     {
                         // The 5000 limit keeps a drop of a whole drive from filling the queue and
-                        // taking minutes.
+                        // taking minutes. A subfolder that cannot be read is passed over.
                         if (Directory.Exists(p))
-                            media.AddRange(Directory.EnumerateFiles(p, "*", SearchOption.AllDirectories)
+                            media.AddRange(Directory.EnumerateFiles(p, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 })
                                 .Where(f => Exts.Contains(Path.GetExtension(f).ToLowerInvariant()))
                                 .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
                                 .Take(5000));
                         else if (Path.GetExtension(p).ToLowerInvariant() is ".m3u" or ".m3u8")
+                            // Relative entries are read from the playlist's own folder.
                             foreach (var l in File.ReadAllLines(p))
-                            { if (l.Length > 0 && !l.StartsWith('#')) media.Add(l); }
+                            { if (l.Length > 0 && !l.StartsWith('#')) media.Add(Path.GetFullPath(l, Path.GetDirectoryName(Path.GetFullPath(p))!)); }
                         else if (Exts.Contains(Path.GetExtension(p).ToLowerInvariant()))
                             media.Add(p);
                         else skip++;
@@ -916,8 +922,8 @@ namespace Headliner.Host
             {
                 if (Path.GetExtension(f).ToLowerInvariant() is ".m3u" or ".m3u8")
                 {
-                    // A playlist file: its lines are the songs, in order.
-                    try { foreach (var l in File.ReadAllLines(f)) if (l.Length > 0 && !l.StartsWith('#')) AddToList(l); }
+                    // A playlist file: its lines are the songs, in order; relative ones from its folder.
+                    try { foreach (var l in File.ReadAllLines(f)) if (l.Length > 0 && !l.StartsWith('#')) AddToList(Path.GetFullPath(l, Path.GetDirectoryName(f)!)); }
                     catch (Exception ex) { StatusText.Text = "Could not read the playlist: " + ex.Message; }
                     // A playlist is never itself added as a song.
                     continue;

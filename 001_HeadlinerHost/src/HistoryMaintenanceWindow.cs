@@ -316,7 +316,7 @@ public partial class HistoryMaintenanceWindow : Window
     {
         if (_s == null) return;
         // The default cut-off is one year before today.
-        var box = new TextBox { Text = DateTime.Today.AddYears(-1).ToString("yyyy-MM-dd"),
+        var box = new TextBox { Text = DateTime.Today.AddYears(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                                 Padding = new Thickness(6), FontSize = 16, Margin = new Thickness(0, 8, 0, 14) };
         var dlg = new Window { Owner = this, Title = "Purge by Date", Width = 440,
                                SizeToContent = SizeToContent.Height,
@@ -344,7 +344,7 @@ public partial class HistoryMaintenanceWindow : Window
         // PurgeOlderThan receives the local-kind date. The final message reports the store's own
         // count, which can differ from this preview.
         int n = _all.Count(r => r.E.PerformedUtc < cut.ToUniversalTime());
-        if (BrandBox.Show(this, $"{n} record{(n==1?"":"s")} older than {cut:yyyy-MM-dd} will be deleted.\n\n"
+        if (BrandBox.Show(this, $"{n} record{(n==1?"":"s")} older than {cut.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)} will be deleted.\n\n"
                 + "This cannot be undone. Continue?", "Purge by Date",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         int deleted = _s.History.PurgeOlderThan(cut);

@@ -236,8 +236,13 @@ public partial class MainWindow : Window
 
     private void HideAudience_Click(object sender, RoutedEventArgs e)
     {
-        // This reuses the toggle path, which saves the floating bounds before hiding.
-        if (_audience != null && _audience.IsVisible) { Audience_Click(sender, e); return; }
+        // This reuses the toggle path, which saves the floating bounds before hiding; a shrunk or
+        // stranded screen, which that path would rescue instead, is hidden as it is.
+        if (_audience != null && _audience.IsVisible)
+        {
+            if (_audience.NeedsRescue()) { _audience.Hide(); UpdateAudienceIdle(); } else Audience_Click(sender, e);
+            return;
+        }
         Say("The performer screen is not showing.");
     }
 

@@ -190,7 +190,7 @@ public partial class MainWindow : Window
             // call.
             _lastSaved = state;
         }
-        catch { }
+        catch (Exception ex) { Say("The singer list could not be saved: " + ex.Message); }
     }
 
     /// <summary>A menu button opens the context menu named by its Tag, below the button.</summary>

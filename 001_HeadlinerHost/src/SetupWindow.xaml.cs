@@ -72,7 +72,7 @@ public partial class SetupWindow : Window
                     : cb.Items[sel] is string s && s.EndsWith(" (not connected)")
                         ? s[..^" (not connected)".Length] : (string)cb.Items[sel]!;
                 store(v);
-                try { m.Settings.Save(); } catch { }
+                try { m.Settings.Save(); } catch (Exception ex) { m.Notify("The output choice could not be saved: " + ex.Message); }
                 m.ApplyOutputs();
             };
         }
@@ -181,7 +181,7 @@ public partial class SetupWindow : Window
     {
         if (Owner is not MainWindow w) return false;
         w.Settings.Setup = _controls.ToDictionary(kv => kv.Key, kv => Read(kv.Value));
-        try { w.Settings.SaveSetup(); } catch { }
+        try { w.Settings.SaveSetup(); } catch (Exception ex) { w.Notify("Your setup could not be saved: " + ex.Message); }
         w.ApplySetup();
         return true;
     }

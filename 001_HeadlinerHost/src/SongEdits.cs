@@ -38,12 +38,16 @@ public sealed class SongEdits
                 return JsonSerializer.Deserialize<SongEdits>(File.ReadAllText(FilePath))
                     ?? new SongEdits();
         }
-        catch { /* an unreadable edits file shouldn't cost the library */ }
+        catch { /* an unreadable edits file shouldn't cost the library */ return new SongEdits { _unread = true }; }
         return new SongEdits();
     }
 
+    // Set when the file was there but could not be read; saving over it would erase every edit it holds.
+    private bool _unread;
+
     public void Save()
     {
+        if (_unread) return;
         try
         {
             // The data folder may not exist before the first save.

@@ -210,7 +210,7 @@ internal static class Splash
                 new(Color.FromArgb(0, 255, 255, 255), 0),
                 new(Color.FromArgb(120, 255, 255, 255), 0.5),
                 new(Color.FromArgb(0, 255, 255, 255), 1)
-            }, 0), IsHitTestVisible = false
+            }, 0), IsHitTestVisible = false, HorizontalAlignment = HorizontalAlignment.Left
         };
         // The shine starts one width to the left of the track and sweeps to its right edge; the
         // track's ClipToBounds hides it outside.

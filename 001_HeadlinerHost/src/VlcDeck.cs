@@ -119,6 +119,8 @@ internal sealed class VlcDeck : IDjDeck
     volatile int _pending;
     volatile bool _isVideo;
     bool _ready, _playing, _retried;
+    int _load;                       // counts loads and releases on the UI thread
+    volatile int _playingLoad;       // the load whose media the player was last started on
     DateTime _loadStart;   // a stalled open should report itself instead of hanging
     /// <summary>
     /// Each LibVLC call is chained onto this task, so calls run in the order they were issued and
@@ -175,7 +177,9 @@ internal sealed class VlcDeck : IDjDeck
         _mp.SetAudioCallbacks(_aPlay, _aPause, _aResume, _aFlush, _aDrain);
         // LibVLC raises these events on its own threads, so each handler is moved onto the UI
         // thread before it touches deck state.
-        _mp.Playing += (_, _) => _ui.BeginInvoke(OnPlaying);
+        // A Playing event carries the load it came from, so one that lands after a stop or a newer
+        // load is dropped.
+        _mp.Playing += (_, _) => { int load = _playingLoad; _ui.BeginInvoke(() => { if (load == _load) OnPlaying(); }); };
         _mp.EndReached += (_, _) => _ui.BeginInvoke(() => _playing = false);
         _mp.EncounteredError += (_, _) => _ui.BeginInvoke(() =>
         {
@@ -229,7 +233,9 @@ internal sealed class VlcDeck : IDjDeck
 
     void OnRender(object? s, EventArgs e)
     {
-        if (_pending == 0) return;
+        // A released deck has no video until the next media sets one up, so late frames of the
+        // old one are not drawn.
+        if (_pending == 0 || !_isVideo) return;
         Blit();
     }
 
@@ -288,6 +294,10 @@ internal sealed class VlcDeck : IDjDeck
         try { _out?.Stop(); _out?.Dispose(); } catch { }
         _out = null;
         _outFor = "\u0001";
+        // The deck is done with: the render hook goes, and the player and frame buffer are freed
+        // behind any LibVLC calls still queued.
+        CompositionTarget.Rendering -= OnRender;
+        Enqueue(() => { _mp.Dispose(); lock (_bufLock) { if (_buf != IntPtr.Zero) Marshal.FreeHGlobal(_buf); _buf = IntPtr.Zero; } });
     }
 
     void OnPlaying()
@@ -340,8 +350,10 @@ internal sealed class VlcDeck : IDjDeck
         // This only reopens the output when the device changed.
         EnsureOutput();
         ApplyVol();
+        int load = _load;
         Enqueue(() =>
         {
+            _playingLoad = load;
             using var media = new LibVLCSharp.Shared.Media(Lib, path, FromType.FromPath);
             // Start the audio early by the output latency.
             media.AddOption($":audio-desync={-OutLatencyMs}");
@@ -387,7 +399,8 @@ internal sealed class VlcDeck : IDjDeck
         if (!_ready && !Loading) return;
         _playing = true;
         if (!_ready) return;               // OnPlaying() picks this up when the media lands
-        Enqueue(() => _mp.SetPause(false));   // decks unpause here
+        // A player that reached the end cannot be unpaused; it is stopped and started again.
+        Enqueue(() => { if (_mp.State == VLCState.Ended) { _mp.Stop(); _mp.Play(); } else _mp.SetPause(false); });   // decks unpause here
         ApplyVol();
     }
 
@@ -412,6 +425,7 @@ internal sealed class VlcDeck : IDjDeck
         // These flags clear at once on the UI thread, while the native stop runs later through the
         // queue. Because of that, Loading reads false right after a release.
         _ready = false; _playing = false;
+        _load++;
         Path = null;
         _isVideo = false;
         Enqueue(() => { _mp.Stop(); try { _pcm.ClearBuffer(); } catch { } });

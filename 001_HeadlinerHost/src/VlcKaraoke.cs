@@ -281,6 +281,8 @@ public sealed class VlcKaraoke : Headliner.Core.Playback.IVideoSongPlayer, IDisp
         // its 0% stream volume and the song would play as silence.
         try { _out.Volume = _volume; } catch { }
         OutputMissing = missing;
+        // The last song's media is let go behind the queued calls that may still play it.
+        var old = _media; if (old != null) Enqueue(old.Dispose);
         _media = new Media(VlcDeck.Lib, path);
         // Delays libVLC's video render by the same latency as the audio path.
         _media.AddOption($":audio-desync={-LatencyMs}");
@@ -408,11 +410,16 @@ public sealed class VlcKaraoke : Headliner.Core.Playback.IVideoSongPlayer, IDisp
         {
             ReleaseNow();
             if (_hooked) CompositionTarget.Rendering -= OnRender;
-            _media?.Dispose();
-            _mp?.Dispose();
+            // Queued behind the player calls still pending, so none of them runs on a released
+            // player.
+            Enqueue(() =>
+            {
+                _media?.Dispose();
+                _mp?.Dispose();
+                // Freed last, after the player is disposed, so libVLC can no longer be writing into it.
+                if (_buf != IntPtr.Zero) { Marshal.FreeHGlobal(_buf); _buf = IntPtr.Zero; }
+            });
         }
         catch { }
-        // Freed last, after the player is disposed, so libVLC can no longer be writing into it.
-        if (_buf != IntPtr.Zero) { Marshal.FreeHGlobal(_buf); _buf = IntPtr.Zero; }
     }
 }
