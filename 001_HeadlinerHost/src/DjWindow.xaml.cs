@@ -60,8 +60,9 @@ namespace Headliner.Host
         }
         private int _browseRead;   // counts the reads, so only the newest one is shown
         /// <summary>
-        /// Reads the folder on a worker thread and only swaps the list in if the read finishes. On
-        /// a timeout or an error, the previous listing and _browseDir stay as they were.
+        /// Reads the folder on a worker thread and only swaps the list in if the read finishes and
+        /// no other folder or the drive list was asked for meanwhile. On a timeout or an error, the
+        /// previous listing and _browseDir stay as they were.
         /// </summary>
         private async void SetBrowse(string dir)
         {
