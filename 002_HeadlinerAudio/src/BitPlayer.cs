@@ -17,7 +17,7 @@ public sealed class BitPlayer : IDisposable
     private readonly Dictionary<int, Item> _items = new();
     private float _volume = 0.8f;
 
-    /// <summary>Bit playback volume, 0..1. No per-key listing in v1, so overlapping bits share
+    /// <summary>Bit playback volume, 0..1. No per-key listing, so overlapping bits share
     /// this one level - deliberately no per-key state that could desync from actual playback.</summary>
     public float Volume
     {

@@ -44,11 +44,11 @@ public sealed class GraphicEq : NAudio.Wave.ISampleProvider
         _src = source;
         _ch = Math.Max(1, source.WaveFormat.Channels);
         // One filter per channel per band, since each filter carries its own sample history.
-        _f = new NAudio.Dsp.BiQuadFilter[_ch, 10];
+        _filters = new NAudio.Dsp.BiQuadFilter[_ch, 10];
     }
 
     private readonly NAudio.Wave.ISampleProvider _src;
-    private readonly NAudio.Dsp.BiQuadFilter[,] _f;
+    private readonly NAudio.Dsp.BiQuadFilter[,] _filters;
     private readonly int _ch;
     private bool _active;
     private readonly float[] _cur = new float[10];
@@ -68,11 +68,11 @@ public sealed class GraphicEq : NAudio.Wave.ISampleProvider
             float db = EqState.Gains[b];
             // A band is rebuilt only when its gain changed, so untouched bands keep their filter
             // state.
-            if (_f[0, b] is null || db != _cur[b])
+            if (_filters[0, b] is null || db != _cur[b])
             {
                 _cur[b] = db;
                 for (int c = 0; c < _ch; c++)
-                    _f[c, b] = NAudio.Dsp.BiQuadFilter.PeakingEQ(_src.WaveFormat.SampleRate, EqState.Freqs[b], 1.41f, db);
+                    _filters[c, b] = NAudio.Dsp.BiQuadFilter.PeakingEQ(_src.WaveFormat.SampleRate, EqState.Freqs[b], 1.41f, db);
             }
             if (db != 0f) bypass = false;
         }
@@ -93,7 +93,7 @@ public sealed class GraphicEq : NAudio.Wave.ISampleProvider
             int ch = i % _ch;
             float s = buffer[offset + i];
             for (int b = 0; b < 10; b++)
-                if (_cur[b] != 0f) s = _f[ch, b].Transform(s);
+                if (_cur[b] != 0f) s = _filters[ch, b].Transform(s);
             // Clamped because boosted bands can push samples past full scale.
             buffer[offset + i] = Math.Clamp(s, -1f, 1f);
         }

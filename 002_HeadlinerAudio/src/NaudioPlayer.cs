@@ -105,7 +105,7 @@ public sealed class NaudioPlayer : IAudioPlayer, IDisposable
         _out = AudioDevices.Open(OutputDevice, _fade.ToWaveProvider(), 100, out bool missing);
         OutputMissing = missing;
         // The output only exists after Open, so a volume set earlier is applied here.
-        try { _out.Volume = _volume; } catch { } // volume_set may have arrived before this Load; Output doesn't exist until now
+        try { _out.Volume = _volume; } catch { }
         _out.PlaybackStopped += (s, e) =>
         {
             if (e.Exception != null) LastError = e.Exception.ToString();
@@ -182,13 +182,13 @@ public sealed class NaudioPlayer : IAudioPlayer, IDisposable
     /// <summary>Releases the device/stream for the next cue.</summary>
     private void Release()
     {
-        var o = _out;
+        var output = _out;
         _out = null;
         // Preserve a Dispose failure as LastError so the host's cue path reports it instead of
         // a silent player.
-        if (o is not null)
+        if (output is not null)
         {
-            try { o.Dispose(); }
+            try { output.Dispose(); }
             catch (Exception ex) { LastError ??= ex.ToString(); }
         }
         _stream?.Dispose();

@@ -14,7 +14,7 @@ public sealed class PerformanceRecorder : IDisposable
     public string? LastError { get; private set; }
 
     private WaveInEvent? _in;
-    private WaveFileWriter? _w;
+    private WaveFileWriter? _writer;
     private string? _wav;
     private WaveFormat _fmt = new(44100, 16, 2);
     /// <summary>
@@ -24,7 +24,7 @@ public sealed class PerformanceRecorder : IDisposable
     private volatile bool _clipped;
 
     public bool IsOpen => _in is not null;
-    public bool Recording { get { lock (_lk) return _w is not null; } }
+    public bool Recording { get { lock (_lk) return _writer is not null; } }
     /// <summary>True if the mic signal hit the top of its range since the last ResetPeak, i.e. it was too loud and clipped.</summary>
     public bool Clipped => _clipped;
     public void ResetPeak() => _clipped = false;
@@ -114,7 +114,7 @@ public sealed class PerformanceRecorder : IDisposable
             // 0.985 × 32768 ≈ 32276, so any sample within about 490 of full scale counts as
             // clipped.
             if (l >= 0.985f || r >= 0.985f) _clipped = true;   // hit (within ~0.15 dB of) full scale — that's clipping
-            lock (_lk) _w?.Write(e.Buffer, 0, e.BytesRecorded);   // the gain-adjusted buffer goes to the open file
+            lock (_lk) _writer?.Write(e.Buffer, 0, e.BytesRecorded);   // the gain-adjusted buffer goes to the open file
         }
         catch (Exception ex) { LastError = ex.Message; }
     }
@@ -124,7 +124,7 @@ public sealed class PerformanceRecorder : IDisposable
     {
         // Disposing the old writer finalizes its header, so the earlier file stays playable; it is
         // let go before the new one is made, so a failed start cannot later discard it.
-        try { lock (_lk) { _w?.Dispose(); _w = null; _wav = null; _w = new WaveFileWriter(wavPath, _fmt); _wav = wavPath; } return true; }
+        try { lock (_lk) { _writer?.Dispose(); _writer = null; _wav = null; _writer = new WaveFileWriter(wavPath, _fmt); _wav = wavPath; } return true; }
         catch (Exception ex) { LastError = ex.Message; return false; }
     }
 
@@ -134,8 +134,8 @@ public sealed class PerformanceRecorder : IDisposable
         lock (_lk)
         {
             var p = _wav;
-            try { _w?.Dispose(); } catch { }
-            _w = null; _wav = null;
+            try { _writer?.Dispose(); } catch { }
+            _writer = null; _wav = null;
             return p;
         }
     }

@@ -126,9 +126,9 @@ public sealed class SongStream : ISampleProvider, IDisposable
             // feed.
             if (ch == 1) b[i + 1] = b[i];
             else if (ch == 2) b[i] = b[i + 1];
-            float a = Math.Abs(b[i]), c = Math.Abs(b[i + 1]);
-            if (a > l) l = a;
-            if (c > r) r = c;
+            float left = Math.Abs(b[i]), right = Math.Abs(b[i + 1]);
+            if (left > l) l = left;
+            if (right > r) r = right;
         }
         // Meters hold their peak and fall by 15% per read.
         _lvL = Math.Max(l, _lvL * 0.85f);
