@@ -83,13 +83,13 @@ public sealed class HeadlinerDb : IDisposable
             using (var probe = new SqliteConnection($"Data Source={path};Mode=ReadOnly"))
             {
                 probe.Open();
-                using var v = probe.CreateCommand(); v.CommandText = "PRAGMA user_version";
-                version = Convert.ToInt32(v.ExecuteScalar());
+                using var cmd = probe.CreateCommand(); cmd.CommandText = "PRAGMA user_version";
+                version = Convert.ToInt32(cmd.ExecuteScalar());
             }
             SqliteConnection.ClearAllPools();   // release the read-only handle so the copy isn't locked
 
             // The backup is named after the version the file is about to be upgraded to.
-            if (version < 3)
+            if (version < SchemaVersion)
             {
                 // The suffix names the target version. For example, user_version 0 or 1 gives
                 // ".before-v2.bak" and 2 gives ".before-v3.bak".

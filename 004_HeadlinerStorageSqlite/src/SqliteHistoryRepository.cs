@@ -25,7 +25,7 @@ public sealed class SqliteHistoryRepository : IHistoryRepository
         IEnumerable<long> singerIds, string nightId, string? venue, DateTime performedUtc,
         SongRef song, int keyShift, int tempoPercent, int secondsPlayed)
     {
-        var distinct = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(singerIds));
+        var distinct = singerIds.Distinct().ToList();
         // All singers in this call share one duet group id. A solo performance, or a list that
         // repeats one singer, gets NULL.
         string? duetGroup = distinct.Count > 1 ? Guid.NewGuid().ToString("N") : null;
@@ -37,15 +37,15 @@ public sealed class SqliteHistoryRepository : IHistoryRepository
         foreach (var singerId in distinct)
         {
             var mergeTargets = new List<(long Id, int Secs)>();
-            using (var sc = _db.Connection.CreateCommand())
+            using (var find = _db.Connection.CreateCommand())
             {
                 // Newest first, so index 0 is the row that survives the merge. The id breaks ties
                 // between equal timestamps.
-                sc.CommandText = "SELECT id, seconds_played FROM history WHERE singer_id=$s AND song_key=$k " +
+                find.CommandText = "SELECT id, seconds_played FROM history WHERE singer_id=$s AND song_key=$k " +
                                  "ORDER BY performed_utc DESC, id DESC";
-                sc.Parameters.AddWithValue("$s", singerId);
-                sc.Parameters.AddWithValue("$k", key);
-                using var rd = sc.ExecuteReader();
+                find.Parameters.AddWithValue("$s", singerId);
+                find.Parameters.AddWithValue("$k", key);
+                using var rd = find.ExecuteReader();
                 while (rd.Read()) mergeTargets.Add((rd.GetInt64(0), rd.GetInt32(1)));
             }
             if (mergeTargets.Count > 0)
@@ -60,7 +60,7 @@ public sealed class SqliteHistoryRepository : IHistoryRepository
                     continue;
                 }
                 // Older rows with the same key are folded into the newest one.
-                foreach (var extra in System.Linq.Enumerable.Skip(mergeTargets, 1))
+                foreach (var extra in mergeTargets.Skip(1))
                 {
                     // Performances move before the row is deleted, so the count keeps them. The
                     // target is recounted after each move.
@@ -200,8 +200,7 @@ public sealed class SqliteHistoryRepository : IHistoryRepository
             {
                 id = rd.GetInt64(0);
                 // RoundtripKind keeps the stored 'Z' so the value parses as UTC.
-                var w = DateTime.Parse(rd.GetString(1), null, System.Globalization.DateTimeStyles.RoundtripKind);
-                keepWhen = w.ToUniversalTime();
+                keepWhen = DateTime.Parse(rd.GetString(1), null, System.Globalization.DateTimeStyles.RoundtripKind).ToUniversalTime();
             }
         }
 

@@ -47,8 +47,7 @@ public sealed class SqliteSingerRepository : ISingerRepository
         using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = "SELECT singer_id FROM singer_aliases WHERE alias = $n COLLATE NOCASE";
         cmd.Parameters.AddWithValue("$n", name.Trim());
-        var o = cmd.ExecuteScalar();
-        return o is long id ? Get(id) : null;
+        return cmd.ExecuteScalar() is long id ? Get(id) : null;
     }
 
     public void AddAlias(long singerId, string alias)
