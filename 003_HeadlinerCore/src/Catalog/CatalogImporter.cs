@@ -8,28 +8,28 @@ public static class CatalogImporter
     private static readonly string[] VideoExt = [".mp4", ".m4v", ".mov", ".mkv", ".avi", ".wmv", ".mpg", ".mpeg", ".webm"];
     private static readonly string[] AudioExt = [".mp3", ".wav", ".ogg", ".flac", ".m4a", ".wma", ".aac"];
 
-    public static ImportResult Run(ImportOptions o, IProgress<string>? progress = null, CancellationToken ct = default)
+    public static ImportResult Run(ImportOptions options, IProgress<string>? progress = null, CancellationToken ct = default)
     {
         var res = new ImportResult();
-        if (!Directory.Exists(o.SourceFolder))
-            throw new DirectoryNotFoundException("The song folder was not found: " + o.SourceFolder);
-        if (string.IsNullOrWhiteSpace(o.PlanPath))
+        if (!Directory.Exists(options.SourceFolder))
+            throw new DirectoryNotFoundException("The song folder was not found: " + options.SourceFolder);
+        if (string.IsNullOrWhiteSpace(options.PlanPath))
             throw new InvalidOperationException("Choose where to keep the library list first.");
 
         List<CatalogEntry> entries = [];
-        if (o.Append && File.Exists(o.PlanPath))
-            entries = [.. CatalogCsv.Load(o.PlanPath)];
+        if (options.Append && File.Exists(options.PlanPath))
+            entries = [.. CatalogCsv.Load(options.PlanPath)];
 
         res.FilesBefore = entries.Count;
         res.SongsBefore = new SongCatalog(entries).SongCount;
 
-        var newRoot = Path.GetFullPath(o.SourceFolder);
+        var newRoot = Path.GetFullPath(options.SourceFolder);
 
         // If this list was built against a different folder, repoint its entries first. Paths
         // may be recorded as Windows ("Karaoke\x.cdg") or POSIX relative ("Karaoke/x.cdg"),
         // and may already be absolute from a previously moved folder; normalise them all.
-        string prev = string.IsNullOrWhiteSpace(o.PreviousRoot) ? newRoot : o.PreviousRoot;
-        string ToWindows(string p)
+        string prev = string.IsNullOrWhiteSpace(options.PreviousRoot) ? newRoot : options.PreviousRoot;
+        string ToAbsolute(string p)
         {
             var w = p.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
             if (w.StartsWith("." + Path.DirectorySeparatorChar)) w = w[2..];
@@ -40,7 +40,7 @@ public static class CatalogImporter
         if (!string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(prev)), Path.TrimEndingDirectorySeparator(newRoot), StringComparison.OrdinalIgnoreCase))
             entries = [.. entries.Select(e =>
             {
-                var p = ToWindows(e.Path);
+                var p = ToAbsolute(e.Path);
                 // An entry already absolute and unchanged by the rewrite keeps its original record
                 // rather than a copy.
                 return Path.IsPathRooted(p) && p == e.Path ? e : e with { Path = p };
@@ -49,22 +49,22 @@ public static class CatalogImporter
         // be resolved falls back to its raw text so it still counts as present.
         var existingPaths = entries.Select(e =>
         {
-            try { return Path.GetFullPath(ToWindows(e.Path)); }
+            try { return Path.GetFullPath(ToAbsolute(e.Path)); }
             catch { return e.Path; }
         }).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var existingKeys = entries.Select(e => TextNorm.SongKey(e.Artist, e.Title)).ToHashSet(StringComparer.Ordinal);
 
         progress?.Report("Looking for karaoke files...");
         List<(string File, string Fmt)> found = [];
-        var fsOpts = new EnumerationOptions { RecurseSubdirectories = o.IncludeSubfolders, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.System };
-        var present = Directory.EnumerateFiles(o.SourceFolder, "*", fsOpts).ToList();
+        var fsOpts = new EnumerationOptions { RecurseSubdirectories = options.IncludeSubfolders, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.System };
+        var present = Directory.EnumerateFiles(options.SourceFolder, "*", fsOpts).ToList();
         foreach (var f in present)
         {
             ct.ThrowIfCancellationRequested();
             var ext = Path.GetExtension(f).ToLowerInvariant();
-            if (ext == ".zip" && o.Zip) found.Add((f, "zip"));
-            else if (ext == ".cdg" && o.Cdg && AudioExt.Any(a => File.Exists(f[..^4] + a))) found.Add((f, "cdg"));
-            else if (VideoExt.Contains(ext) && o.Video) found.Add((f, ext.TrimStart('.')));
+            if (ext == ".zip" && options.Zip) found.Add((f, "zip"));
+            else if (ext == ".cdg" && options.Cdg && AudioExt.Any(a => File.Exists(f[..^4] + a))) found.Add((f, "cdg"));
+            else if (VideoExt.Contains(ext) && options.Video) found.Add((f, ext.TrimStart('.')));
         }
         res.Scanned = found.Count;
 
@@ -74,21 +74,21 @@ public static class CatalogImporter
         {
             ct.ThrowIfCancellationRequested();
             var stem = Path.GetFileNameWithoutExtension(file);
-            parsed.Add((file, fmt, o.SmartDetect ? NameReader.Smart(stem) : NameReader.Template(stem, o.Pattern)));
+            parsed.Add((file, fmt, options.SmartDetect ? NameReader.Smart(stem) : NameReader.Template(stem, options.Pattern)));
         }
 
         // Read the whole collection once: which folders follow "Artist - Title" and which
         // "Title - Artist", judged from the names alone, backing off where both appear.
-        var order = o.SmartDetect
+        var order = options.SmartDetect
             ? NameReader.DecideOrder(parsed.Where(x => x.P is not null).Select(x => (Path.GetDirectoryName(x.File) ?? "", x.P!)))
             : null;
 
         List<CatalogEntry> added = [];
-        int fp = 0;
+        int sorted = 0;
         foreach (var (file, fmt, p) in parsed)
         {
             ct.ThrowIfCancellationRequested();
-            if (++fp % 500 == 0) progress?.Report($"Sorting {fp:N0} of {parsed.Count:N0}...");
+            if (++sorted % 500 == 0) progress?.Report($"Sorting {sorted:N0} of {parsed.Count:N0}...");
             // Relative paths are stored with forward slashes and no leading "./", whatever the
             // platform separator.
             var rel = Norm(Path.GetRelativePath(newRoot, file));
@@ -103,10 +103,9 @@ public static class CatalogImporter
             }
 
             (string Artist, string Title) pick;
-            if (!o.SmartDetect)
+            if (!options.SmartDetect)
             {
-                var f0 = p.First; var s0 = p.Second;
-                pick = (f0, s0);
+                pick = (p.First, p.Second);
             }
             else pick = NameReader.Resolve(p, order!.For(Path.GetDirectoryName(file) ?? ""));
 
@@ -127,7 +126,7 @@ public static class CatalogImporter
             }
 
             var key = TextNorm.SongKey(artist, title);
-            if (o.Duplicates == DuplicateMode.Skip && existingKeys.Contains(key)) { res.DuplicatesSkipped++; continue; }
+            if (options.Duplicates == DuplicateMode.Skip && existingKeys.Contains(key)) { res.DuplicatesSkipped++; continue; }
 
             // New paths and keys join the sets, so two files of the same song in this scan are
             // also caught when duplicates are skipped.
@@ -148,16 +147,16 @@ public static class CatalogImporter
 
         ct.ThrowIfCancellationRequested();
         progress?.Report("Saving the library list...");
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(o.PlanPath))!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(options.PlanPath))!);
         // Keep the last copy as a backup before the refreshed one is written.
-        if (!o.Append && File.Exists(o.PlanPath))
+        if (!options.Append && File.Exists(options.PlanPath))
         {
             // The timestamp format sorts by name in time order, which the pruning below relies on.
-            res.BackupPath = o.PlanPath + ".before-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
-            File.Copy(o.PlanPath, res.BackupPath, overwrite: true);
-            PruneBackups(o.PlanPath, keep: 5);
+            res.BackupPath = options.PlanPath + ".before-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+            File.Copy(options.PlanPath, res.BackupPath, overwrite: true);
+            PruneBackups(options.PlanPath, keep: 5);
         }
-        Write(o.PlanPath, all);
+        Write(options.PlanPath, all);
         return res;
     }
 
@@ -196,7 +195,7 @@ public static class CatalogImporter
             // the same shape as the header.
             w.WriteLine("status,confidence,brand,disc,track,artist,title,markers,format,kmh,original,proposed,reasons");
             foreach (var e in entries)
-                w.WriteLine(string.Join(',', new[] { "OK", e.Confidence.ToString(), e.Brand, e.DiscId, e.Track, e.Artist, e.Title, e.Markers, e.Format, "", e.Path, "", "" }.Select(Q)));
+                w.WriteLine(string.Join(',', new[] { "OK", e.Confidence.ToString(), e.Brand, e.DiscId, e.Track, e.Artist, e.Title, e.Markers, e.Format, "", e.Path, "", "" }.Select(Quote)));
         }
         File.Move(tmp, path, overwrite: true);
     }
@@ -204,5 +203,5 @@ public static class CatalogImporter
     /// <summary>
     /// Fields holding a comma, quote or line break are quoted, with inner quotes doubled.
     /// </summary>
-    static string Q(string s) => s.IndexOfAny([',', '"', '\n', '\r']) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
+    static string Quote(string s) => s.IndexOfAny([',', '"', '\n', '\r']) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
 }

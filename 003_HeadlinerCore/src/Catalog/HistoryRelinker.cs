@@ -47,14 +47,14 @@ public sealed class HistoryRelinker
         var comma = artist.IndexOf(',');
         // Rejects no comma, a leading comma, or a second comma.
         if (comma <= 0 || artist.IndexOf(',', comma + 1) >= 0) return null;
-        var a = artist.Substring(0, comma).Trim();
-        var b = artist.Substring(comma + 1).Trim();
-        if (a.Length == 0 || b.Length == 0) return null;
+        var beforeComma = artist.Substring(0, comma).Trim();
+        var afterComma = artist.Substring(comma + 1).Trim();
+        if (beforeComma.Length == 0 || afterComma.Length == 0) return null;
         // "BEATLES, THE" stays as written rather than becoming "THE BEATLES".
-        if (b.Equals("the", StringComparison.OrdinalIgnoreCase) || b.Equals("a", StringComparison.OrdinalIgnoreCase)
-            || b.Equals("an", StringComparison.OrdinalIgnoreCase))
+        if (afterComma.Equals("the", StringComparison.OrdinalIgnoreCase) || afterComma.Equals("a", StringComparison.OrdinalIgnoreCase)
+            || afterComma.Equals("an", StringComparison.OrdinalIgnoreCase))
             return null;
-        return b + " " + a;
+        return afterComma + " " + beforeComma;
     }
 
     /// <summary>Ref first, checked against its own song's text; text as the fallback.</summary>

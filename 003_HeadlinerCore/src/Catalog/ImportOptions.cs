@@ -26,7 +26,7 @@ public sealed class ImportOptions
     public bool Cdg { get; set; } = true;
     /// <summary>Include video files.</summary>
     public bool Video { get; set; } = true;
-    /// <summary>Find files that hold several songs one after another.</summary>
+    /// <summary>Read artist and title from each name and its folder's order instead of by Pattern.</summary>
     public bool SmartDetect { get; set; } = true;
     /// <summary>
     /// How a file name is written: letters stand for whatever goes there, everything else is

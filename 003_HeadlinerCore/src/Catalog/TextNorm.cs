@@ -6,7 +6,7 @@ namespace Headliner.Core.Catalog;
 
 /// <summary>
 /// Text utilities for catalog search and import matching. Accents are stripped and apostrophes
-/// dropped so "dont" ≈ "don't", "heres" ≈ "here's", "cant" ≈ "can't" (PARITY §8.5 — the typo and
+/// dropped so "dont" ≈ "don't", "heres" ≈ "here's", "cant" ≈ "can't" (the typo and
 /// accent tolerance). Apostrophes, typographic apostrophes and backticks are skipped inside a
 /// token, so either spelling compiles to the same key.
 /// </summary>

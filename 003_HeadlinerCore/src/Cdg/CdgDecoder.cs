@@ -97,14 +97,14 @@ public sealed class CdgDecoder
     {
         int c0 = d[0] & 0x0F, c1 = d[1] & 0x0F;
         // Row and column are tile indices; e.g. row 3, column 10 is pixel (60, 36).
-        int row = (d[2] & 0x1F) * 12, col = (d[3] & 0x3F) * 6;
-        if (row + 12 > Height || col + 6 > Width) return;      // malformed tile → skip, don't corrupt
-        for (int r = 0; r < 12; r++)
+        int row = (d[2] & 0x1F) * TileH, col = (d[3] & 0x3F) * TileW;
+        if (row + TileH > Height || col + TileW > Width) return;      // malformed tile → skip, don't corrupt
+        for (int r = 0; r < TileH; r++)
         {
             // Each row's low 6 bits give six pixels, most significant bit leftmost; set bits take
             // c1, clear take c0.
             int bits = d[4 + r] & 0x3F;
-            for (int c = 0; c < 6; c++)
+            for (int c = 0; c < TileW; c++)
             {
                 int ci = ((bits >> (5 - c)) & 1) == 1 ? c1 : c0;
                 int idx = (row + r) * Width + col + c;

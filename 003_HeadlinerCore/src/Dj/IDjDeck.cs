@@ -1,6 +1,6 @@
 namespace Headliner.Core.Dj;
 
-// The engine-agnostic contract behind the two-deck DJ/audition mixer (PARITY §3.4). Each deck
+// The engine-agnostic contract behind the two-deck DJ/audition mixer. Each deck
 // exposes its media state, its playback position and length, play/stop, its own volume and the
 // opacity of its video, so the host can mix and fade the two decks against each other.
 public interface IDjDeck
@@ -17,14 +17,14 @@ public interface IDjDeck
     TimeSpan Duration { get; }
     void Play();
     void Stop();
-    // Scalar 0..100: this deck's own volume.
+    // Scalar 0..1: this deck's own volume.
     double Volume { get; set; }
     // Scalar 0..1 alpha for this deck's video. Decks that don't support a video tint/mask
     // (a still-image deck) can no-op this setter.
     double VideoOpacity { get; set; }
 }
 
-/// <summary>How the singer video visibly replaces the previous one — see Settings.DjVideoTransition.</summary>
+/// <summary>How the singer video visibly replaces the previous one — see DjSettings.Transition.</summary>
 public enum VideoTransition
 {
     /// <summary>The new video replaces the old one at once.</summary>

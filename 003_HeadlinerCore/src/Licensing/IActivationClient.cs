@@ -3,7 +3,7 @@ namespace Headliner.Core.Licensing;
 public enum NoticeKind { Offline, SeatInUse, ComputerLimit, Cancelled, Expired, BadKey, Other }
 
 /// <summary>
-/// Talks to the optional license website (PARITY §14). action: "activate" | "validate" | "deactivate".
+/// Talks to the optional license website. action: "activate" | "validate" | "deactivate".
 /// Returns the server's "response" JSON object.
 /// </summary>
 public interface IActivationClient

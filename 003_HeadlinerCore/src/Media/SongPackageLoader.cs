@@ -46,7 +46,7 @@ public static class SongPackageLoader
         // When a zip has both, pair by name so BGM.mp3 does not get glued to the wrong song.
         if (audio.Count > 0 && cdg.Count > 0)
         {
-            ZipArchiveEntry? a = null, g = null;
+            ZipArchiveEntry? cdgEntry = null, audioEntry = null;
             foreach (var c in cdg)
             {
                 // Names are compared without extension and ignoring case, so "Song.CDG" pairs with
@@ -54,15 +54,14 @@ public static class SongPackageLoader
                 var match = audio.FirstOrDefault(x =>
                     string.Equals(Path.GetFileNameWithoutExtension(x.Name), Path.GetFileNameWithoutExtension(c.Name),
                         StringComparison.OrdinalIgnoreCase));
-                // In this method g holds the audio entry and a holds the .cdg entry.
-                if (match != null) { g = match; a = c; break; }
+                if (match != null) { audioEntry = match; cdgEntry = c; break; }
             }
             // With no name match, the first audio and first .cdg are paired in archive order.
-            g ??= audio[0];
-            a ??= cdg[0];
+            audioEntry ??= audio[0];
+            cdgEntry ??= cdg[0];
 
             return new SongPackage { Kind = PackageKind.CdgAudio, SourcePath = path,
-                                     AudioName = g.Name, Audio = Read(g), Cdg = Read(a) };
+                                     AudioName = audioEntry.Name, Audio = Read(audioEntry), Cdg = Read(cdgEntry) };
         }
 
         // Only reached when audio and .cdg are not both present, so a zip with a matched pair plus

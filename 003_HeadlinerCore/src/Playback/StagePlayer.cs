@@ -235,7 +235,7 @@ public sealed class StagePlayer
         bool changedNow = _track.PacketsDecoded != _lastPacket;
         _lastPacket = _track.PacketsDecoded;
         // The frame is taken before the end check, so the last picture is still returned.
-        var frame = new StageFrame(_track.Decoder.ToRgba(), 300, 216, changedNow);
+        var frame = new StageFrame(_track.Decoder.ToRgba(), CdgDecoder.Width, CdgDecoder.Height, changedNow);
         // Finish resets the state, so later ticks return null.
         if (_audio.HasEnded)
         {

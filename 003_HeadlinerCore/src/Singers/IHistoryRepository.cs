@@ -2,7 +2,7 @@ using Headliner.Core.Catalog;
 
 namespace Headliner.Core.Singers;
 
-/// <summary>Per-singer history (PARITY §5.6 R4.1, HistoryStore.cs).</summary>
+/// <summary>Per-singer history.</summary>
 public interface IHistoryRepository
 {
     /// <summary>Writes one history row per singer — the same performance credited everywhere.</summary>
@@ -17,7 +17,7 @@ public interface IHistoryRepository
 
     bool Delete(long historyId);
 
-    /// <summary>Every history row (R4.2).</summary>
+    /// <summary>Every history row.</summary>
     IReadOnlyList<HistoryEntry> All();
 
     bool Relink(long historyId, string catalogRef, string? filePath);

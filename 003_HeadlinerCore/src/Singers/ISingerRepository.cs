@@ -1,6 +1,6 @@
 namespace Headliner.Core.Singers;
 
-/// <summary>CRUD + search for singers (PARITY §5.6 R4.1, SingerStore.cs).</summary>
+/// <summary>CRUD + search for singers.</summary>
 public interface ISingerRepository
 {
     /// <summary>Find by case-insensitive name or create. Returns (singer, created).</summary>
@@ -12,10 +12,10 @@ public interface ISingerRepository
 
     IReadOnlyList<Singer> Autocomplete(string text, int limit = 10);
 
-    /// <summary>Stamps have_been (machine-local; never read back per §13.2) and last_seen.</summary>
+    /// <summary>Stamps have_been (machine-local; never read back) and last_seen.</summary>
     void MarkShowedUp(long singerId, DateTime nowUtc);
 
-    /// <summary>Alias-preserving rename (fixes R3.1): the old name becomes an alias; a rename onto
+    /// <summary>Alias-preserving rename: the old name becomes an alias; a rename onto
     /// another singer's name is a merge.</summary>
     void Rename(long singerId, string newName);
 

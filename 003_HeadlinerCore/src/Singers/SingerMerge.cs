@@ -16,15 +16,15 @@ public static class SingerMerge
     /// <summary>Counts what a merge would do, without changing anything.</summary>
     public static MergeResult Preview(IHistoryRepository history, long targetId, long duplicateId)
     {
-        var (beginning, redirects, _) = Plan(history, targetId, duplicateId);
+        var (carriedOver, redirects, _) = Plan(history, targetId, duplicateId);
         // Moved counts only carried-over survivors. DroppedDuplicates counts deletions from both
         // performers.
-        return new MergeResult(beginning.Count, redirects.Count);
+        return new MergeResult(carriedOver.Count, redirects.Count);
     }
 
     /// <summary>
     /// Builds the set of changes, without changing anything — the entries carried over
-    /// (<c>beginning</c>), the entries to fold into a surviving copy of the same song
+    /// (<c>carriedOver</c>), the entries to fold into a surviving copy of the same song
     /// (<c>redirects</c>), and each redirected entry's surviving copy
     /// (<c>redirectOwner</c>).
     /// </summary>
@@ -32,7 +32,7 @@ public static class SingerMerge
     /// <see cref="Run"/> moves each redirected entry's performances onto its surviving
     /// copy and then deletes the redirected entry.
     /// </remarks>
-    private static (List<HistoryEntry> beginning, List<long> redirects, Dictionary<long, long> redirectOwner) Plan(
+    private static (List<HistoryEntry> carriedOver, List<long> redirects, Dictionary<long, long> redirectOwner) Plan(
         IHistoryRepository history, long targetId, long duplicateId)
     {
         // Reads all and filters in memory. A per-performer query
@@ -52,7 +52,7 @@ public static class SingerMerge
         }
 
         var redirects = new List<long>();
-        var beginning = new List<HistoryEntry>();
+        var carriedOver = new List<HistoryEntry>();
         // losing copy id -> id of the copy that must survive, so callers can follow
         // a chain of redirects to its last survivor.
         var redirectOwner = new Dictionary<long, long>();
@@ -76,7 +76,7 @@ public static class SingerMerge
                 {
                     redirects.Add(existing.Id);
                     redirectOwner[existing.Id] = latest.Id;
-                    beginning.Add(latest);
+                    carriedOver.Add(latest);
                 }
                 else
                 {
@@ -86,7 +86,7 @@ public static class SingerMerge
             }
             else
             {
-                beginning.Add(latest);
+                carriedOver.Add(latest);
             }
         }
 
@@ -94,21 +94,21 @@ public static class SingerMerge
         // into the target's newest copy.
         foreach (var grp in targetEntries.GroupBy(KeyOf))
         {
-            var onlyThis = grp.OrderByDescending(x => x.PerformedUtc).ToList();
-            foreach (var h in onlyThis.Skip(1))
+            var newestFirst = grp.OrderByDescending(x => x.PerformedUtc).ToList();
+            foreach (var h in newestFirst.Skip(1))
                 if (!redirects.Contains(h.Id))
                 {
                     redirects.Add(h.Id);
-                    redirectOwner[h.Id] = onlyThat(onlyThis);
+                    redirectOwner[h.Id] = NewestId(newestFirst);
                 }
         }
 
         // Distinct removes repeated ids, so each entry is deleted once and counted once. The owner
         // map is returned as built.
-        return (beginning, redirects.Distinct().ToList(), redirectOwner);
+        return (carriedOver, redirects.Distinct().ToList(), redirectOwner);
 
         // The newest copy of the group, which the older copies are redirected to.
-        static long onlyThat(List<HistoryEntry> copiesSortedNewestFirst) =>
+        static long NewestId(List<HistoryEntry> copiesSortedNewestFirst) =>
             copiesSortedNewestFirst[0].Id;
     }
 
@@ -116,7 +116,7 @@ public static class SingerMerge
     {
         if (targetId == duplicateId)
             throw new ArgumentException("Cannot merge a performer into themselves.");
-        var (beginning, redirects, redirectOwner) = Plan(history, targetId, duplicateId);
+        var (carriedOver, redirects, redirectOwner) = Plan(history, targetId, duplicateId);
         // Each redirected entry's performances are absorbed by its surviving copy,
         // then the redirected entry is deleted.
         var redirectSet = redirects.ToHashSet();
@@ -146,6 +146,6 @@ public static class SingerMerge
         // The performer merge runs only after every redirected entry is handled, so a throw
         // partway leaves the performers unmerged.
         singers.Merge(targetId, duplicateId);
-        return new MergeResult(beginning.Count, redirects.Count);
+        return new MergeResult(carriedOver.Count, redirects.Count);
     }
 }
