@@ -29,36 +29,36 @@ public partial class App : System.Windows.Application
 
         // Runs before any data is loaded, so everything after it sees the applied backup.
         DataBackup.ApplyPending();
-        DispatcherUnhandledException += (_, ex) =>
+        DispatcherUnhandledException += (_, args) =>
         {
             try
             {
                 File.AppendAllText(Path.Combine(HostSettings.DataFolder, "crash.log"),
-                    DateTime.Now + "\n" + ex.Exception + "\n\n");
+                    DateTime.Now + "\n" + args.Exception + "\n\n");
             }
             catch { }
-            BrandBox.Show("Something went wrong, but the program is still running:\n\n" + ex.Exception.Message,
+            BrandBox.Show("Something went wrong, but the program is still running:\n\n" + args.Exception.Message,
                 "Headliner Karaoke");
             // Marking the exception handled keeps the dispatcher and the app alive after the
             // message box.
-            ex.Handled = true;
+            args.Handled = true;
         };
         // This handler cannot stop the process from ending. It only traces and logs the exception.
-        AppDomain.CurrentDomain.UnhandledException += (_, ex) =>
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
         {
-            Headliner.Host.Splash.Trace("FATAL: " + ex.ExceptionObject);
+            Splash.Trace("FATAL: " + args.ExceptionObject);
             try
             {
                 File.AppendAllText(Path.Combine(HostSettings.DataFolder, "crash.log"),
-                    DateTime.Now + "\nFATAL (ends the program)\n" + ex.ExceptionObject + "\n\n");
+                    DateTime.Now + "\nFATAL (ends the program)\n" + args.ExceptionObject + "\n\n");
             }
             catch { }
         };
         // An exception on background work is traced and observed — never a process kill
-        TaskScheduler.UnobservedTaskException += (_, ex) =>
+        TaskScheduler.UnobservedTaskException += (_, args) =>
         {
-            Headliner.Host.Splash.Trace("task error: " + ex.Exception.GetBaseException().Message);
-            ex.SetObserved();
+            Splash.Trace("task error: " + args.Exception.GetBaseException().Message);
+            args.SetObserved();
         };
 
         Splash.Trace("---- start ----");
@@ -70,7 +70,7 @@ public partial class App : System.Windows.Application
             "Tuning the microphones...", "Plugging in the disco ball...", "Finding the good chair...");
 
         // Colors must exist before the first window — XAML resolves them at parse time
-        ThemeManager.LoadSaved();
+        ThemeManager.ApplyDefault();
 
         // windows treat the wheel as scrolling the page unless a list steals it —
         // every list scrolls one item per detent instead

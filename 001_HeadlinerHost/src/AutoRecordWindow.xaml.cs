@@ -20,7 +20,7 @@ public partial class AutoRecordWindow : Window
     public bool Enabled { get; private set; }
 
     private readonly InputMonitor _mon = new();
-    private readonly DispatcherTimer _t = new() { Interval = TimeSpan.FromMilliseconds(60) };
+    private readonly DispatcherTimer _meterTimer = new() { Interval = TimeSpan.FromMilliseconds(60) };
 
     /// <summary>Names offered in the drop-down, in the same order as the stored values.</summary>
     private static readonly string[] Names =
@@ -108,10 +108,10 @@ public partial class AutoRecordWindow : Window
         // This call makes sure the panels match the stored mode.
         Mode_Changed(null, null);
 
-        _t.Tick += (_, _) => UpdateMeter();
-        Loaded += (_, _) => { StartMonitor(); _t.Start(); };
+        _meterTimer.Tick += (_, _) => UpdateMeter();
+        Loaded += (_, _) => { StartMonitor(); _meterTimer.Start(); };
         // The timer stops before the monitor, so no tick reads a stopped monitor.
-        Closed += (_, _) => { _t.Stop(); _mon.Stop(); };
+        Closed += (_, _) => { _meterTimer.Stop(); _mon.Stop(); };
     }
 
     /// <summary>

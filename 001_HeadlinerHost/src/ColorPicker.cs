@@ -33,7 +33,7 @@ internal static class ColorPicker
         w.SetResourceReference(Control.BackgroundProperty, "SideBrush");
         w.SetResourceReference(Control.ForegroundProperty, "TextBrush");
 
-        var grid = new WrapPanel { Margin = new Thickness(18, 18, 18, 8) };
+        var swatches = new WrapPanel { Margin = new Thickness(18, 18, 18, 8) };
         foreach (var c in Palette)
         {
             var sw = new Button
@@ -43,10 +43,8 @@ internal static class ColorPicker
                 ToolTip = c, BorderThickness = new Thickness(
                     c.Equals(current, StringComparison.OrdinalIgnoreCase) ? 3 : 1),
             };
-            // A fresh local for each swatch, so each click handler holds its own colour.
-            var col = c;
-            sw.Click += (_, _) => { picked = col; w.DialogResult = true; };
-            grid.Children.Add(sw);
+            sw.Click += (_, _) => { picked = c; w.DialogResult = true; };
+            swatches.Children.Add(sw);
         }
 
         var hex = new TextBox { Text = current, Width = 110, Padding = new Thickness(6, 5, 6, 5),
@@ -60,16 +58,16 @@ internal static class ColorPicker
             try { new BrushConverter().ConvertFromString(hex.Text.Trim()); picked = hex.Text.Trim(); w.DialogResult = true; }
             catch { hex.Text = "#000000"; }
         };
-        var row2 = new StackPanel { Orientation = Orientation.Horizontal,
+        var hexRow = new StackPanel { Orientation = Orientation.Horizontal,
             Margin = new Thickness(22, 4, 18, 18) };
-        row2.Children.Add(new TextBlock { Text = "Or type a color (#RRGGBB):",
+        hexRow.Children.Add(new TextBlock { Text = "Or type a color (#RRGGBB):",
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) });
-        row2.Children.Add(hex);
-        row2.Children.Add(use);
+        hexRow.Children.Add(hex);
+        hexRow.Children.Add(use);
 
         var panel = new StackPanel();
-        panel.Children.Add(grid);
-        panel.Children.Add(row2);
+        panel.Children.Add(swatches);
+        panel.Children.Add(hexRow);
         w.Content = panel;
         // Only a swatch click or a valid typed colour sets DialogResult true; closing the window
         // returns null.

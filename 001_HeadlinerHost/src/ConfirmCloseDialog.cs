@@ -35,11 +35,11 @@ public sealed class ConfirmCloseDialog : Window
         var b = new Button
         {
             Content = text, Background = Hex(bg), Foreground = Hex(fg), FontSize = 16, FontWeight = FontWeights.SemiBold,
-            Cursor = System.Windows.Input.Cursors.Hand, MinWidth = 120, BorderThickness = new Thickness(border == null ? 0 : 2),
+            Cursor = Cursors.Hand, MinWidth = 120, BorderThickness = new Thickness(border == null ? 0 : 2),
             BorderBrush = border == null ? System.Windows.Media.Brushes.Transparent : Hex(border!), Padding = new Thickness(20, 8, 20, 8), Margin = new Thickness(6, 0, 6, 0),
         };
         // Parsed anew for each button; both buttons get the same template.
-        b.Style = (Style)System.Windows.Markup.XamlReader.Parse(PillStyle);
+        b.Style = (Style)XamlReader.Parse(PillStyle);
         return b;
     }
 

@@ -37,8 +37,8 @@ public partial class DjSettingsWindow : System.Windows.Window
     {
         // Checks stop at the first bad field, leaving its message in Err; nothing is saved until
         // every field passes.
-        if (!Ms(XfadeMs, "crossfade", out var fade) || !Ms(StartBeforeMs, "start-before-end", out var startBefore) ||
-            !Ms(ReturnMs, "return fade-in", out var returnFade))
+        if (!TryReadMs(XfadeMs, "crossfade", out var fade) || !TryReadMs(StartBeforeMs, "start-before-end", out var startBefore) ||
+            !TryReadMs(ReturnMs, "return fade-in", out var returnFade))
             return;
 
         if (!int.TryParse(TalkPct.Text.Trim(), out var talk) || talk < 0 || talk > 100)
@@ -60,7 +60,7 @@ public partial class DjSettingsWindow : System.Windows.Window
     /// Accepts whole milliseconds from 0 to 30000, that is up to 30 seconds, with spaces around the
     /// number allowed.
     /// </summary>
-    private bool Ms(TextBox box, string what, out int v)
+    private bool TryReadMs(TextBox box, string what, out int v)
     {
         if (int.TryParse(box.Text.Trim(), out v) && v >= 0 && v <= 30000) return true;
         Err.Text = "The " + what + " time must be a number from 0 to 30000 (milliseconds).";

@@ -430,7 +430,7 @@ namespace Headliner.Host
                     {
                         item.Missing = !there;
                         if (len.HasValue) item.Length = len;
-                        item.RefreshFade();
+                        item.RefreshTitle();
                     });
                 }
                 catch { }
@@ -983,7 +983,7 @@ namespace Headliner.Host
         {
             // The 3-second limit keeps a vanished network file from blocking the UI.
             if (!QuickIO.FileExists(f.Path, 3000))
-            { f.Missing = true; f.RefreshFade(); StatusText.Text = "That file is not available: " + Path.GetFileName(f.Path); return; }
+            { f.Missing = true; f.RefreshTitle(); StatusText.Text = "That file is not available: " + Path.GetFileName(f.Path); return; }
             // A loaded song moves to the bottom of the list and counts as played.
             int here = _list.IndexOf(f);
             // An automatic move, so it does not mark the named playlist edited. The queue is still
@@ -1220,7 +1220,7 @@ namespace Headliner.Host
             // A mixed selection is switched on. Only a selection where every song is already on
             // gets switched off.
             bool on = !sel.All(i => i.Enabled);
-            foreach (var i in sel) { i.Enabled = on; i.RefreshFade(); }
+            foreach (var i in sel) { i.Enabled = on; i.RefreshTitle(); }
             // Enabled is not a list change, so the queue has to be saved explicitly.
             SaveCurrent();
             StatusText.Text = on ? "Switched on: autoplay will play it." : "Switched off: it stays in the list but autoplay skips it.";
@@ -1300,7 +1300,7 @@ namespace Headliner.Host
                 if (at < _list.Count - 1) { _plLoading = true; _list.Move(at, _list.Count - 1); _plLoading = false; }
                 f.Played = true;
                 // A quick check, so a song on a network share that has vanished cannot stall the walk.
-                if (!QuickIO.FileExists(f.Path, 3000)) { f.Missing = true; f.RefreshFade(); StatusText.Text = "Skipped (not found): " + Path.GetFileName(f.Path); continue; }
+                if (!QuickIO.FileExists(f.Path, 3000)) { f.Missing = true; f.RefreshTitle(); StatusText.Text = "Skipped (not found): " + Path.GetFileName(f.Path); continue; }
                 if (deck == _a) _aItem = f; else _bItem = f;
                 Splash.Trace("DJ autoload: " + System.IO.Path.GetFileName(f.Path) + " -> deck " + (deck == _a ? "A" : "B"));
                 deck.Load(f.Path);

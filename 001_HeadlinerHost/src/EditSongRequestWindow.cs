@@ -9,7 +9,7 @@ public sealed class EditSongRequestWindow : Window
 {
     private readonly TextBlock _song;
     private readonly Slider _key, _tempo;
-    private QueuedSong? _q;
+    private QueuedSong? _request;
 
     /// <summary>True once Save has written the new key and tempo into the request.</summary>
     public bool Saved { get; private set; }
@@ -41,10 +41,10 @@ public sealed class EditSongRequestWindow : Window
         cancel.IsCancel = true;
         save.Click += (_, _) =>
         {
-            if (_q != null)
+            if (_request != null)
             {
-                _q.KeyShift = (int)_key.Value;
-                _q.TempoPercent = (int)_tempo.Value;
+                _request.KeyShift = (int)_key.Value;
+                _request.TempoPercent = (int)_tempo.Value;
                 Saved = true;
             }
             DialogResult = true;
@@ -69,7 +69,7 @@ public sealed class EditSongRequestWindow : Window
     /// <summary>Show this request's song, key and tempo.</summary>
     public void Load(QueuedSong q)
     {
-        _q = q;
+        _request = q;
         _song.Text = $"\"{q.Song.Title}\" by {q.Song.Artist}";
         _key.Value = q.KeyShift;
         _tempo.Value = q.TempoPercent;

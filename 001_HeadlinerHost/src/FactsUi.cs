@@ -71,7 +71,7 @@ internal static class FactsUi
         return new Button
         {
             Content = text, Background = Hex(bg), Foreground = Hex(fg), FontSize = 15,
-            FontWeight = FontWeights.SemiBold, Cursor = System.Windows.Input.Cursors.Hand,
+            FontWeight = FontWeights.SemiBold, Cursor = Cursors.Hand,
             MinWidth = minWidth, BorderThickness = new Thickness(0),
             Padding = new Thickness(18, 7, 18, 7), Margin = new Thickness(5, 0, 5, 0),
             Style = (Style)XamlReader.Parse(PillStyle),

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Headliner.Core.Cdg;
 using Headliner.Core.Playback;
 
 namespace Headliner.Host;
@@ -9,8 +10,8 @@ namespace Headliner.Host;
 /// bitmap.</summary>
 public sealed class FrameBitmap
 {
-    private readonly WriteableBitmap _bmp = new(300, 216, 96, 96, PixelFormats.Bgra32, null);
-    private readonly byte[] _buf = new byte[300 * 216 * 4];
+    private readonly WriteableBitmap _bmp = new(CdgDecoder.Width, CdgDecoder.Height, 96, 96, PixelFormats.Bgra32, null);
+    private readonly byte[] _buf = new byte[CdgDecoder.Width * CdgDecoder.Height * 4];
 
     public ImageSource Bitmap => _bmp;
 
@@ -24,6 +25,6 @@ public sealed class FrameBitmap
         {
             _buf[i] = rgba[i + 2]; _buf[i + 1] = rgba[i + 1]; _buf[i + 2] = rgba[i]; _buf[i + 3] = 255;
         }
-        _bmp.WritePixels(new Int32Rect(0, 0, 300, 216), _buf, 300 * 4, 0);
+        _bmp.WritePixels(new Int32Rect(0, 0, CdgDecoder.Width, CdgDecoder.Height), _buf, CdgDecoder.Width * 4, 0);
     }
 }

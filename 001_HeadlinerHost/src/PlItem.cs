@@ -43,7 +43,7 @@ public sealed class PlItem : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>Shows Enabled, Missing and Length again after they changed.</summary>
-    public void RefreshFade()
+    public void RefreshTitle()
     {
         // The name comes first, so sorting by title sorts by name.
         var t = Name;
@@ -59,7 +59,7 @@ public sealed class PlItem : INotifyPropertyChanged
         _deck = deck is not null
             ? "   " + (playing ? "▶ " : "❚❚ ") + deck + "  " + Fmt(pos) + " / " + Fmt(dur)
             : nextUp ? "   NEXT" : "";
-        RefreshFade();
+        RefreshTitle();
     }
 
     private static string Fmt(TimeSpan t) => $"{(int)t.TotalMinutes}:{t.Seconds:00}";

@@ -23,13 +23,13 @@ namespace Headliner.Host
         public PromoTrailerDesignerWindow()
         {
             InitializeComponent();
-            Show(PromoStore.Load());
+            ShowInEditor(PromoStore.Load());
         }
 
         void Close_Click(object sender, RoutedEventArgs e) => Close();
 
         /// <summary>PromoLines -> the editor: one paragraph per line; a blank entry is left blank.</summary>
-        void Show(List<PromoLine> lines)
+        void ShowInEditor(List<PromoLine> lines)
         {
             var doc = new FlowDocument { PagePadding = new Thickness(4) };
             foreach (var line in lines)
@@ -169,7 +169,7 @@ namespace Headliner.Host
             if (Read().Count > 0 && BrandBox.Show(this, "Clear all the promo messages in this window?",
                     "Promo-Trailers", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
                 return;
-            Show(new List<PromoLine>());
+            ShowInEditor(new List<PromoLine>());
         }
 
         void Load_Click(object sender, RoutedEventArgs e)
@@ -182,7 +182,7 @@ namespace Headliner.Host
             // If the lists folder can't be created, the dialog still opens at its default folder.
             try { System.IO.Directory.CreateDirectory(PromoStore.ListsFolder); dlg.InitialDirectory = PromoStore.ListsFolder; } catch { }
             if (dlg.ShowDialog(this) == true)
-                Show(PromoStore.Read(dlg.FileName));
+                ShowInEditor(PromoStore.Read(dlg.FileName));
         }
 
         void Save_Click(object sender, RoutedEventArgs e)

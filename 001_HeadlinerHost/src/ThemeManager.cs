@@ -15,12 +15,12 @@ public sealed record ThemeDef(
     string Line,     // borders
     string Text,     // normal text
     string Muted,    // de-emphasised text
-    string P,        // primary accent
-    string A2,       // second accent (gradient end, badges)
-    string A3,       // third accent
-    string A4,       // positive (on-air / success)
-    string A5,       // gold / highlight
-    string OnP,      // text dropped onto the primary accent
+    string Primary,  // primary accent
+    string Accent2,  // second accent (gradient end, badges)
+    string Accent3,  // third accent
+    string Good,     // positive (on-air / success)
+    string Gold,     // gold / highlight
+    string OnPrimary, // text dropped onto the primary accent
     string Warn,     // risky / destructive
     string? Sel = null,   // selection colour
     string? Input = null  // input background (specific per theme)
@@ -63,7 +63,7 @@ public static class ThemeManager
     private static SolidColorBrush Solid(Color c) => new(c);
 
     /// <summary>Applies the default theme (called once at startup, before any UI).</summary>
-    public static void LoadSaved() => Apply("headliner", save: false);
+    public static void ApplyDefault() => Apply("headliner", save: false);
 
     public static void Apply(string id, bool save = true)
     {
@@ -76,8 +76,8 @@ public static class ThemeManager
         var side = ColorOf(d.Side);
         var panel = ColorOf(d.Panel);
         var line = ColorOf(d.Line);
-        var primary = ColorOf(d.P);
-        var a2 = ColorOf(d.A2);
+        var primary = ColorOf(d.Primary);
+        var a2 = ColorOf(d.Accent2);
 
         r["BgBrush"] = Solid(bg);
         r["SideBrush"] = Solid(side);
@@ -87,10 +87,10 @@ public static class ThemeManager
         r["MutedBrush"] = Solid(ColorOf(d.Muted));
         r["PrimaryBrush"] = Solid(primary);
         r["Accent2Brush"] = Solid(a2);
-        r["Accent3Brush"] = Solid(ColorOf(d.A3));
-        r["GoodBrush"] = Solid(ColorOf(d.A4));
-        r["GoldBrush"] = Solid(ColorOf(d.A5));
-        r["OnPrimaryBrush"] = Solid(ColorOf(d.OnP));
+        r["Accent3Brush"] = Solid(ColorOf(d.Accent3));
+        r["GoodBrush"] = Solid(ColorOf(d.Good));
+        r["GoldBrush"] = Solid(ColorOf(d.Gold));
+        r["OnPrimaryBrush"] = Solid(ColorOf(d.OnPrimary));
         r["WarnBrush"] = Solid(ColorOf(d.Warn));
 
         // Derived shades so row/hover/sel/header/input aren't stuck on the
