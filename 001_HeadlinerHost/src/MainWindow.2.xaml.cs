@@ -79,15 +79,15 @@ public partial class MainWindow : Window
     /// These keys are built the same way HistoryRelinker matches songs. The sets taken before and
     /// after a load can then be compared for songs that are truly new.
     /// </summary>
-    private static System.Collections.Generic.HashSet<string> SongKeys(SongCatalog? c)
-        => c == null ? new System.Collections.Generic.HashSet<string>()
+    private static HashSet<string> SongKeys(SongCatalog? c)
+        => c == null ? new HashSet<string>()
                      : c.Songs.Select(x => HistoryRelinker.Key(x.Artist, x.Title)).ToHashSet();
 
     /// <summary>
     /// After the song list has been reloaded: tidy the singer history right away and say
     /// exactly how many songs were added.
     /// </summary>
-    private async System.Threading.Tasks.Task AfterSongListChanged(System.Collections.Generic.HashSet<string> before)
+    private async Task AfterSongListChanged(HashSet<string> before)
     {
         var cat = _svc.Catalog;
         if (cat == null) return;
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
     private async void Reassociate_Click(object sender, RoutedEventArgs e) => await ReassociateHistory(auto: false);
 
     /// <param name="auto">True when run right after a library load (only acts when something needs changing, and tells you what it did).</param>
-    private async System.Threading.Tasks.Task ReassociateHistory(bool auto)
+    private async Task ReassociateHistory(bool auto)
     {
         // The busy overlay can be shown, hidden and shown again at several points. The finally
         // block hides whatever is still open on every return or throw.
@@ -283,8 +283,7 @@ public partial class MainWindow : Window
 
     private void HelpTopics_Click(object sender, RoutedEventArgs e)
     {
-        var w = new HelpWindow { Owner = this };
-        w.Show();
+        new HelpWindow { Owner = this }.Show();
     }
 
     /// <summary>Bring back every "Don't show this again" choice the user has made on this computer.</summary>
@@ -352,14 +351,14 @@ public partial class MainWindow : Window
             var lines = (await Http.GetStringAsync("https://product-site.example/version.txt"))
                         .Trim().Split('\n');
             var latest = lines[0].Trim();
-            if (Version.TryParse(latest, out var l) && Version.TryParse(AppVersion, out var c))
+            if (Version.TryParse(latest, out var latestVersion) && Version.TryParse(AppVersion, out var currentVersion))
             {
                 Say("");
-                if (l > c)
-                    BrandBox.Show(this, $"A newer version is available: {l}\nYou have {c}.\n\nVisit product-site.example to get it.",
+                if (latestVersion > currentVersion)
+                    BrandBox.Show(this, $"A newer version is available: {latestVersion}\nYou have {currentVersion}.\n\nVisit product-site.example to get it.",
                         "Software Update");
                 else
-                    BrandBox.Show(this, $"You have the newest version ({c}).", "Software Update");
+                    BrandBox.Show(this, $"You have the newest version ({currentVersion}).", "Software Update");
             }
             else
             {
@@ -427,7 +426,7 @@ public partial class MainWindow : Window
         // The same path with the same artist+title key is not added twice. A repeat add still
         // saves and reloads.
         var dup = edits.AddedSongs.Any(x =>
-            string.Equals(x.Path, dlg.Path, System.StringComparison.OrdinalIgnoreCase) &&
+            string.Equals(x.Path, dlg.Path, StringComparison.OrdinalIgnoreCase) &&
             HistoryRelinker.Key(x.Artist, x.Title) == HistoryRelinker.Key(dlg.Artist, dlg.SongTitle));
         // The final field is passed as an empty string.
         if (!dup) edits.AddedSongs.Add(new SongEdits.Added(dlg.Artist, dlg.SongTitle, dlg.Path, ""));

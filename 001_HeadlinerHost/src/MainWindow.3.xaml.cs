@@ -10,7 +10,7 @@ namespace Headliner.Host;
 
 public partial class MainWindow : Window
 {
-    /// <summary>A saved performer playlist: the RotationSinger.Merge shape applied to the queued songs.</summary>
+    /// <summary>A saved performer playlist: the format tag, the performer's name and the queued songs.</summary>
     private sealed record PlaylistFile(string Format, string Name, List<PlaylistSong> Songs);
     private sealed record PlaylistSong(string Artist, string Title, string CatalogRef, string FilePath, bool IsGuest, int KeyShift, int TempoPercent);
 
@@ -78,9 +78,9 @@ public partial class MainWindow : Window
         }
         // Songs are appended in file order after whatever is already queued; nothing already in
         // the queue is replaced or removed.
-        foreach (var s2 in file.Songs)
-            _svc.Engine.Enqueue(s.SingerId, new SongRef(s2.Artist, s2.Title, s2.CatalogRef, s2.FilePath, s2.IsGuest),
-                s2.KeyShift, s2.TempoPercent);
+        foreach (var song in file.Songs)
+            _svc.Engine.Enqueue(s.SingerId, new SongRef(song.Artist, song.Title, song.CatalogRef, song.FilePath, song.IsGuest),
+                song.KeyShift, song.TempoPercent);
         // Switching back to the queue view makes the songs just added show up.
         _showHistory = false;
         RefreshSingers(s.SingerId); RefreshQueue();
@@ -147,9 +147,9 @@ public partial class MainWindow : Window
 
         // "Scroller visibility" 0=always,1=Clean Slate only,2=never.
         int visibility = s.ValueOrDefault("Scroller visibility", 0);
-        bool cleanNow = _svc.Stage.State != StageState.Idle;
+        bool songOnStage = _svc.Stage.State != StageState.Idle;
         // 0 always shows the ticker, 2 never does, and 1 shows it only while the stage is Idle.
-        bool showScroller = visibility == 0 || (visibility == 1 && !cleanNow);
+        bool showScroller = visibility == 0 || (visibility == 1 && !songOnStage);
 
         string nowTpl = s.ReadValue("Now appearing template", "<2>Now Appearing:<0>");
         string upcomingTpl = s.ReadValue("Upcoming performance template", "<2>Upcoming Performances:");
@@ -175,8 +175,7 @@ public partial class MainWindow : Window
         }
 
         // Everyone on stage is left out so no one is also listed as upcoming.
-        var upcomingAll = _svc.Engine.AudienceRotation().Where(x => _svc.Engine.Current?.SingerIds.Contains(x.SingerId) != true);
-        var upcoming = upcomingAll.ToList();
+        var upcoming = _svc.Engine.AudienceRotation().Where(x => _svc.Engine.Current?.SingerIds.Contains(x.SingerId) != true).ToList();
         if (upcomingCount > 0) upcoming = upcoming.Take(upcomingCount).ToList();
         if (upcoming.Count > 0)
         {
@@ -317,7 +316,7 @@ public partial class MainWindow : Window
 
     /// <summary>Push the latest picture to the embedded preview.</summary>
     /// <param name="f">A freshly composed stage frame.</param>
-    private void ShowPreview(Headliner.Core.Playback.StageFrame f)
+    private void ShowPreview(StageFrame f)
     {
         _preview.Update(f);
         // The bitmap is assigned once; later frames only update it through _preview.

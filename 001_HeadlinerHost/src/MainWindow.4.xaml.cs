@@ -26,9 +26,8 @@ public partial class MainWindow : Window
         // snaps onto the grid. With step 5, 127 goes up to 130 and down to 125, while 125 goes
         // down to 120.
         int next = dir > 0 ? (cur / step + 1) * step : cur % step == 0 ? cur - step : (cur / step) * step;
-        // The floor here is DemoCardAfterSeconds, not the 30 used by ApplyTiming, so the arrows
-        // and the settings window can clamp to different minimums.
-        _svc.Engine.AverageSongSeconds = Math.Clamp(next, DemoCardAfterSeconds, 3600);
+        // The floor is 30 s, as in ApplyTiming.
+        _svc.Engine.AverageSongSeconds = Math.Clamp(next, 30, 3600);
         // Any manual step switches the engine back to the fixed average, so the value just chosen
         // is the one that counts.
         _svc.Engine.DynamicAverage = false;
@@ -46,14 +45,13 @@ public partial class MainWindow : Window
         _avgTimer?.Stop();
         // The first tick waits 450 ms, so a short click applies only the single step above. A hold
         // then repeats every 90 ms.
-        _avgTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(450) };
+        _avgTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(450) };
         _avgTimer.Tick += (_, _) =>
         {
             _avgTimer.Interval = TimeSpan.FromMilliseconds(90);
             _avgRepeats++;
-            // After InstaPerSet repeats, the step grows from 5 seconds to DemoCardAfterSeconds, so
-            // a long hold moves faster.
-            AvgStep(_avgDir, _avgRepeats > InstaPerSet ? DemoCardAfterSeconds : 5);
+            // After 15 repeats, the step grows from 5 seconds to 30, so a long hold moves faster.
+            AvgStep(_avgDir, _avgRepeats > 15 ? 30 : 5);
         };
         _avgTimer.Start();
         e.Handled = true; // don't also grab keyboard focus
@@ -87,7 +85,7 @@ public partial class MainWindow : Window
     /// <summary>Apply a starting average (clamped to the 30s-60m range); optionally throw away what the host has learned so far.</summary>
     public void ApplyTiming(int seconds, bool resetLearned)
     {
-        // Clamps to 30 s - 60 min. The arrows use DemoCardAfterSeconds as their floor instead.
+        // Clamps to 30 s - 60 min, the same floor as the arrows.
         _svc.Engine.AverageSongSeconds = Math.Clamp(seconds, 30, 3_600);
         if (resetLearned) _svc.Engine.ResetLearnedAverage();
         SyncAvgControls();
@@ -101,9 +99,9 @@ public partial class MainWindow : Window
     private static ScrollViewer? FindScroller(DependencyObject d)
     {
         if (d is ScrollViewer v) return v;
-        for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(d); i++)
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++)
         {
-            var s = FindScroller(System.Windows.Media.VisualTreeHelper.GetChild(d, i));
+            var s = FindScroller(VisualTreeHelper.GetChild(d, i));
             if (s is not null) return s;
         }
         return null;
@@ -278,7 +276,7 @@ public partial class MainWindow : Window
     {
         // This guard ensures at most one load runs at a time. _dictBusy is only set and cleared on
         // the UI thread.
-        if (_dict is not null || _dictBusy) return;
+        if (_dictation is not null || _dictBusy) return;
         _dictBusy = true;
         var prompt = DictationPrompt();
         Say("Dictation is getting ready...");
@@ -295,8 +293,8 @@ public partial class MainWindow : Window
                     // level of 0.5 draws 20 bars, and there is always at least 1.
                     if (_held && SearchBox.Text.Length == 0) Say("Listening   " + new string('█', Math.Max(1, (int)(lv * 40))));
                 });
-                // _dict is published on the UI thread, the same thread that reads it in Mic_Down.
-                Dispatcher.InvokeAsync(() => { _dict = d; _dictBusy = false; DLog("ready"); Say("Dictation is ready: hold the mic button and say an artist or song."); });
+                // _dictation is published on the UI thread, the same thread that reads it in Mic_Down.
+                Dispatcher.InvokeAsync(() => { _dictation = d; _dictBusy = false; DLog("ready"); Say("Dictation is ready: hold the mic button and say an artist or song."); });
             }
             catch (Exception ex)
             {
@@ -313,11 +311,11 @@ public partial class MainWindow : Window
     private async void Mic_Down(object sender, MouseButtonEventArgs e)
     {
         e.Handled = true;
-        if (_dict is null)
+        if (_dictation is null)
         {
             if (_dictBusy)
             {
-                Say(_dlPercent.Length > 0 && !WhisperDictation.HasModel ? $"The speech model is still downloading ({_dlPercent}). Dictation works when it finishes." : "Dictation is still getting ready. Try again in a few seconds.");
+                Say(_modelDownloadProgress.Length > 0 && !WhisperDictation.HasModel ? $"The speech model is still downloading ({_modelDownloadProgress}). Dictation works when it finishes." : "Dictation is still getting ready. Try again in a few seconds.");
                 return;
             }
             if (!WhisperDictation.HasModel)
@@ -326,7 +324,7 @@ public partial class MainWindow : Window
                         "Headliner Karaoke - Dictation", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
                 // _dictBusy makes repeat presses during the download report progress instead of
                 // starting a second download.
-                _dictBusy = true; _dlPercent = "starting";
+                _dictBusy = true; _modelDownloadProgress = "starting";
                 var cts = new CancellationTokenSource();
                 var win = new DownloadProgressWindow(cts) { Owner = this };
                 win.Show();
@@ -336,8 +334,8 @@ public partial class MainWindow : Window
                     {
                         // With a known total this is a percentage; for example 30 of 150 MB gives
                         // "20%". Without a total it falls back to whole megabytes received.
-                        _dlPercent = total > 0 ? (got * 100 / total).ToString() + "%" : (got / 1_048_576).ToString() + " MB";
-                        Say("Downloading the dictation speech model... " + _dlPercent);
+                        _modelDownloadProgress = total > 0 ? (got * 100 / total).ToString() + "%" : (got / 1_048_576).ToString() + " MB";
+                        Say("Downloading the dictation speech model... " + _modelDownloadProgress);
                         if (win.IsLoaded) win.Set(got, total);
                     }), cts.Token);
                     DLog("model downloaded");
@@ -375,7 +373,7 @@ public partial class MainWindow : Window
             MicBtn.CaptureMouse();
             MicBtn.Background = new SolidColorBrush(Color.FromArgb(210, 200, 30, 40));
             Say("Listening... keep holding while you speak, let go when done.");
-            _dict.Start();
+            _dictation.Start();
             DLog("recording");
         }
         catch (Exception ex)
@@ -391,7 +389,7 @@ public partial class MainWindow : Window
         e.Handled = true;
         // A release that never started a recording, such as the download or load path above, is
         // ignored.
-        if (!_held || _dict is null) return;
+        if (!_held || _dictation is null) return;
         _held = false;
         MicBtn.ReleaseMouseCapture();
         MicBtn.ClearValue(Control.BackgroundProperty);
@@ -400,7 +398,7 @@ public partial class MainWindow : Window
         try
         {
             var t0 = DateTime.Now;
-            var text = await _dict.StopAsync();
+            var text = await _dictation.StopAsync();
             DLog($"heard \"{text}\" in {(DateTime.Now - t0).TotalSeconds:0.0}s");
             if (text.Length == 0) { Say("Did not catch anything. Hold the mic button, speak, then let go."); return; }
             Heard(text);

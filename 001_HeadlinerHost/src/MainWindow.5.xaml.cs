@@ -249,12 +249,12 @@ public partial class MainWindow : Window
             // Same singer as last time and the same song still selected: after adding a song to this list, keep it selected
             // (on the fresh copy of the row just added); otherwise pick what lands at the newest end of the list.
             var keepSinger = _histKeepSinger;
-            var keepApi = (QueueList.SelectedItem as QueueItem)?.Q.Song;
+            var keepSong = (QueueList.SelectedItem as QueueItem)?.Q.Song;
             var keepHistId = (QueueList.SelectedItem as QueueItem)?.HistId ?? 0;
             // Following an add needs the same singer as the previous history view, a selected
             // song, and history shown on the previous refresh; switching singers or coming from
             // the queue view selects the newest entry instead.
-            var followAdd = s != null && keepSinger == s.SingerId && keepApi != null && _histWasShown;
+            var followAdd = s != null && keepSinger == s.SingerId && keepSong != null && _histWasShown;
             var raw = s == null ? new List<HistoryEntry>() : _svc.History.ForSinger(s.SingerId).ToList();
             var sorted = _histSort switch
             {
@@ -283,8 +283,8 @@ public partial class MainWindow : Window
                     if (hit < 0)
                         for (var i = QueueList.Items.Count - 1; i >= 0; i--)
                             if (QueueList.Items[i] is QueueItem qi
-                                && string.Equals(qi.Q.Song.Title, keepApi!.Title, StringComparison.OrdinalIgnoreCase)
-                                && string.Equals(qi.Q.Song.Artist, keepApi.Artist, StringComparison.OrdinalIgnoreCase)) { hit = i; break; }
+                                && string.Equals(qi.Q.Song.Title, keepSong!.Title, StringComparison.OrdinalIgnoreCase)
+                                && string.Equals(qi.Q.Song.Artist, keepSong.Artist, StringComparison.OrdinalIgnoreCase)) { hit = i; break; }
                     if (hit >= 0) keep = hit;
                 }
                 QueueList.SelectedIndex = keep;

@@ -83,7 +83,7 @@ public partial class MainWindow : Window
                 $"This song could not start.\n\n{reason}\n\nIt is still in the performer's queue.",
                 "Headliner Karaoke");
         }
-        else Say(null!);
+        else Say(null);
         if (begin.Started) _songsThisRun++;          // the free-trial counter
         RefreshAll();
         UpdateAudienceIdle();
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
     private void UpdateSeekAndMeter()
     {
         // Minutes are not wrapped into hours, so 75 s shows "1:15" and 65 minutes shows "65:00".
-        static string T(TimeSpan t) => $"{(int)t.TotalMinutes}:{t.Seconds:00}";
+        static string MinSec(TimeSpan t) => $"{(int)t.TotalMinutes}:{t.Seconds:00}";
         bool loaded = _svc.Stage.State != StageState.Idle;
         var dur = loaded ? _svc.Stage.PlayDuration : TimeSpan.Zero;
         var pos = loaded ? _svc.Stage.PlayPosition : TimeSpan.Zero;
@@ -174,8 +174,8 @@ public partial class MainWindow : Window
                 SeekSlider.Maximum = dur.TotalSeconds;
             // don't fight the performer while they're dragging
             if (!_seeking) SeekSlider.Value = Math.Min(pos.TotalSeconds, dur.TotalSeconds);
-            SeekElapsed.Text = T(_seeking ? TimeSpan.FromSeconds(SeekSlider.Value) : pos);
-            SeekTotal.Text = T(dur);
+            SeekElapsed.Text = MinSec(_seeking ? TimeSpan.FromSeconds(SeekSlider.Value) : pos);
+            SeekTotal.Text = MinSec(dur);
         }
         else if (SeekSlider.IsEnabled)
         {
@@ -563,9 +563,8 @@ public partial class MainWindow : Window
         // This is sampled before Stage.Tick(), which can move the stage to Idle, and that change
         // is what marks the song's natural end below.
         bool wasPlaying = _svc.Stage.State != StageState.Idle;   // for detecting a song that just ended
-        bool _isTargetPlayEngineMode = _svc.Stage.State is not StageState.Idle;
 
-        if (!_isTargetPlayEngineMode)
+        if (!wasPlaying)
         {
             // safety net: the show should sit on the waiting screen by the second
             if ((DateTime.UtcNow - _idleNudge).TotalSeconds >= 1) { _idleNudge = DateTime.UtcNow; UpdateAudienceIdle(); }
@@ -586,7 +585,7 @@ public partial class MainWindow : Window
         _dj?.SetHold(_svc.Stage.State != StageState.Idle, secondsLeft);
         _audience?.SetCountdown(_svc.Stage.State != StageState.Idle ? secondsLeft : null);
         _audience?.SetDemoPlaying(_svc.Stage.State != StageState.Idle
-                                  && _svc.Stage.PlayPosition.TotalSeconds >= 30);
+                                  && _svc.Stage.PlayPosition.TotalSeconds >= DemoCardAfterSeconds);
         _audience?.SetSlideshow(_dj != null && _dj.SlideshowWanted && _svc.Stage.State == StageState.Idle);
 
         bool djVideo = _dj != null && _audience != null && _dj.VideoWanted && _svc.Stage.State == StageState.Idle;
@@ -643,11 +642,10 @@ public partial class MainWindow : Window
 
         // The rotation is saved every 60 ticks.
         if (++_saveTick >= 60)
-        { _saveTick = 0; SaveRotation(); }          // ~1 min safety net: progress survives a crash
+        { _saveTick = 0; SaveRotation(); }          // ~2 s safety net: progress survives a crash
 
-        // _saveTick wraps at 60, so this refreshes at each multiple of DemoCardAfterSeconds inside
-        // every 60-tick cycle, including at zero.
-        if (_saveTick % DemoCardAfterSeconds == 0)       // the card's time/date/day line
+        // _saveTick wraps at 60, so this refreshes at ticks 0 and 30 of every 60-tick cycle.
+        if (_saveTick % 30 == 0)       // the card's time/date/day line
             UpdateScroller();
 
         // a song that plays through to its end (not stopped or cancelled) follows the

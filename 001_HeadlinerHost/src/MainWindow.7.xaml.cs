@@ -81,8 +81,7 @@ public partial class MainWindow : Window
         // The idle card is shown only while the stage is idle, so it never covers a song in
         // progress.
         if (_audience is null || _svc.Stage.State != StageState.Idle) return;
-        var next = _svc.Engine.UpNext;
-        _audience.ShowIdle(next?.Name);
+        _audience.ShowIdle(_svc.Engine.UpNext?.Name);
     }
 
     /// <summary>Refresh the average list and the queue (after an add/remove/next/adjust).</summary>
@@ -95,7 +94,7 @@ public partial class MainWindow : Window
 
     /// <summary>Bell row icon for a singer's saved celebration kind (empty when none).</summary>
     private string IconOf(long singerId)
-        => _svc.Settings.Celebrations.TryGetValue(singerId, out var icon) ? CelebrationKinds.Find(icon)?.Icon ?? "" : "";
+        => _svc.Settings.Celebrations.TryGetValue(singerId, out var kind) ? CelebrationKinds.Find(kind)?.Icon ?? "" : "";
 
     /// <summary>Double-click a row (avg or pin) = open that singer's Edit dialog.</summary>
     private void SingerList_DoubleClick(object sender, MouseButtonEventArgs e)
@@ -218,7 +217,7 @@ public partial class MainWindow : Window
         if (ask.ShowDialog() != true) { e.Cancel = true; return; }   // No - keep open
 
         _exiting = true;                      // user chose to quit - bypass the close prompt, suppress teardown errors
-        try { _dict?.Dispose(); } catch { }
+        try { _dictation?.Dispose(); } catch { }
         _timer.Stop();
         // Saved with force before the services are disposed on the next lines, which would leave
         // nothing to save with.

@@ -98,7 +98,7 @@ public partial class MainWindow
             };
             // Saved on release, as a drag does not end with a ValueChanged of its own.
             s.AddHandler(PreviewMouseLeftButtonUpEvent, new MouseButtonEventHandler((_, _) => SavePrefs()), true);
-            _eqS[b] = s;
+            _eqSliders[b] = s;
             var label = new TextBlock { Text = EqState.Label(b), HorizontalAlignment = HorizontalAlignment.Center, FontSize = 10 };
             var col = new DockPanel();
             DockPanel.SetDock(label, Dock.Bottom);

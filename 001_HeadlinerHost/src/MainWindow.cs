@@ -14,8 +14,8 @@ public partial class MainWindow : Window
 {
     private readonly DispatcherTimer _usbTimer = new() { Interval = TimeSpan.FromSeconds(2) };
     private readonly BitPlayer _bits = new();
-    private readonly Slider[] _eqS = new Slider[10];
-    private readonly Button[] _instaBtn = new Button[15];
+    private readonly Slider[] _eqSliders = new Slider[10];
+    private readonly Button[] _instaBtn = new Button[InstaPerSet];
     private int _instaKey = -1;
     private readonly PerformanceRecorder _rec = new();
     private DateTime _recEndAt = DateTime.MinValue;
@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     private List<PromoLine> _promos = PromoStore.Load();
     private readonly FrameBitmap _preview = new();
     private bool _lockRows = true;
-    private string _dlPercent = "";
+    private string _modelDownloadProgress = "";
     private string _histSort = "date";
     private bool _histAsc = true;
 
@@ -544,47 +544,47 @@ public partial class MainWindow : Window
     /// <summary>Push the Setup settings to the performer screen and the players now.</summary>
     public void ApplySetup()
     {
-        var s = _svc.Settings.Setup;
+        var setup = _svc.Settings.Setup;
         var hf = _svc.Settings.HeadingFonts;
         _audience?.SetHeadings(
-            new[] { pk("P3", "Display heading line 1"), pk("P3", "Display heading line 2"), pk("P3", "Display heading line 3"), pk("P3", "Display line 4"), pk("P3", "Display line 5") },
-            new[] { pm("Display heading line 1"), pm("Display heading line 2"), pm("Display heading line 3"), pm("Display line 4"), pm("Display line 5"), pm("Singer name") });
+            new[] { SetupText("P3", "Display heading line 1"), SetupText("P3", "Display heading line 2"), SetupText("P3", "Display heading line 3"), SetupText("P3", "Display line 4"), SetupText("P3", "Display line 5") },
+            new[] { HeadingFont("Display heading line 1"), HeadingFont("Display heading line 2"), HeadingFont("Display heading line 3"), HeadingFont("Display line 4"), HeadingFont("Display line 5"), HeadingFont("Singer name") });
         _audience?.SetLayout(_svc.Settings.LineOffsets, _svc.Settings.HiddenLines);
         _audience?.SetWatermarkScale(_svc.Settings.WatermarkScale);
         // Playback settings that map onto the audience player's transitions.
         _audience?.SetPlayback(
-            pn("Karaoke graphics scaling", 0),
-            pn("Entry transition", 7),
-            pn("Entry transition duration (milliseconds)", 600),
-            pn("Exit transition", 7),
-            pn("Exit transition duration (milliseconds)", 600));
+            PlaybackNumber("Karaoke graphics scaling", 0),
+            PlaybackNumber("Entry transition", 7),
+            PlaybackNumber("Entry transition duration (milliseconds)", 600),
+            PlaybackNumber("Exit transition", 7),
+            PlaybackNumber("Exit transition duration (milliseconds)", 600));
         // Audio settings the stage itself uses: retained silence at each end, switch fades.
-        var set = _svc.Settings;
+        var settings = _svc.Settings;
         // Text that doesn't parse leaves the stored silence value unchanged; numbers are clamped
         // to 0 to 20000 ms.
-        if (int.TryParse(pk("P2", "Opening silence retained (milliseconds)"), out int so))
-            set.OpenSilenceMs = Math.Clamp(so, 0, 20000);
-        if (int.TryParse(pk("P2", "Closing silence retained (milliseconds)"), out int sc))
-            set.CloseSilenceMs = Math.Clamp(sc, 0, 20000);
+        if (int.TryParse(SetupText("P2", "Opening silence retained (milliseconds)"), out int so))
+            settings.OpenSilenceMs = Math.Clamp(so, 0, 20000);
+        if (int.TryParse(SetupText("P2", "Closing silence retained (milliseconds)"), out int sc))
+            settings.CloseSilenceMs = Math.Clamp(sc, 0, 20000);
         // Both song players share one fade length, clamped to 0 to 10000 ms; the default is 5000
         // when unset or not a number.
-        _svc.Audio.StartFadeMs = _svc.VideoSong.StartFadeMs = Math.Clamp(pn("Playback start fade (milliseconds)", 5000), 0, 10000);
-        _svc.Audio.ShortFadeMs = _svc.VideoSong.ShortFadeMs = Math.Clamp(pn("Playback end fade (milliseconds)", 350), 0, 10000);
+        _svc.Audio.StartFadeMs = _svc.VideoSong.StartFadeMs = Math.Clamp(PlaybackNumber("Playback start fade (milliseconds)", 5000), 0, 10000);
+        _svc.Audio.ShortFadeMs = _svc.VideoSong.ShortFadeMs = Math.Clamp(PlaybackNumber("Playback end fade (milliseconds)", 350), 0, 10000);
         _audience?.SetLook(
-            pk("P5", "Use custom performer-screen background") != "0",
-            pk("P5", "Background image file"),
-            po("P5", "Custom backdrop sizing"),
-            po("P5", "Performer-screen watermark"),
-            pk("P5", "Custom watermark image"),
-            po("P5", "Watermark placement"));
+            SetupText("P5", "Use custom performer-screen background") != "0",
+            SetupText("P5", "Background image file"),
+            SetupNumber("P5", "Custom backdrop sizing"),
+            SetupNumber("P5", "Performer-screen watermark"),
+            SetupText("P5", "Custom watermark image"),
+            SetupNumber("P5", "Watermark placement"));
         UpdateScroller();
 
         // Setup keys are the page code and label joined by "|", such as "P2|Playback end fade
         // (milliseconds)".
-        string pk(string page, string label) => s.TryGetValue(page + "|" + label, out string? v) ? v : "";
-        string pm(string label) => hf.TryGetValue(label, out string? f) ? f : "";
-        int pn(string label, int def) => int.TryParse(pk("P2", label), out int n) ? n : def;
-        int po(string page, string label) => int.TryParse(pk(page, label), out int n) ? n : 0;
+        string SetupText(string page, string label) => setup.TryGetValue(page + "|" + label, out string? v) ? v : "";
+        string HeadingFont(string label) => hf.TryGetValue(label, out string? f) ? f : "";
+        int PlaybackNumber(string label, int def) => int.TryParse(SetupText("P2", label), out int n) ? n : def;
+        int SetupNumber(string page, string label) => int.TryParse(SetupText(page, label), out int n) ? n : 0;
     }
 
     // ------------------------------------------------------------------ fonts

@@ -48,7 +48,7 @@ public partial class MainWindow
     FloatingSearchWindow? _floatWin;
     bool _exiting;
     DispatcherTimer? _boundsTimer;
-    WhisperDictation? _dict;
+    WhisperDictation? _dictation;
     bool _held;
     bool _dictBusy;
     bool _showHistory;
@@ -128,17 +128,17 @@ public partial class MainWindow
         if (!activate) Say($"USB drive {drive} detected: Backstage Pass is ready.");
     }
 
-    void Backstage_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    void Backstage_Click(object sender, MouseButtonEventArgs e)
         => OpenBackstage(null, true);
 
     public async Task ReloadLibraryForImport() => await LoadLibraryAsync();
     // ---- Audio and video bit boards ------------------------------------------
 
-    static void Canned(List<BitSlot> l, int i, string label, string path, string kind = "image")
+    static void Canned(List<BitSlot> slots, int i, string label, string path, string kind = "image")
     {
-        while (l.Count < 45) l.Add(new BitSlot());
+        while (slots.Count < 45) slots.Add(new BitSlot());
         // Canned pads the list to 45 slots first, so index i up to 44 is always valid.
-        l[i] = new BitSlot { Label = label, Path = path, Kind = kind, Seconds = 3 };
+        slots[i] = new BitSlot { Label = label, Path = path, Kind = kind, Seconds = 3 };
     }
 
     void InitBits()
@@ -388,32 +388,32 @@ public partial class MainWindow
 
     // A replayed (sung) song is copy only, and Ctrl always copies; a queued song
     // otherwise moves.
-    static DragDropEffects DropEffect(DragSong p, DragEventArgs e)
+    static DragDropEffects DropEffect(DragSong drag, DragEventArgs e)
     {
         bool copy = (e.KeyStates & DragDropKeyStates.ControlKey) != 0;
         // Songs already sung or dragged from the history view are copied so the performance record
         // stays intact.
-        bool replayed = p.Q is { Sung: true } || p.FromHistory;
-        return replayed || copy || p.FromSinger == 0 ? DragDropEffects.Copy : DragDropEffects.Move;
+        bool replayed = drag.Q is { Sung: true } || drag.FromHistory;
+        return replayed || copy || drag.FromSinger == 0 ? DragDropEffects.Copy : DragDropEffects.Move;
     }
 
-    void DropOnSinger(DragSong p, RotationSinger target, bool move)
+    void DropOnSinger(DragSong drag, RotationSinger target, bool move)
     {
         try
         {
-            if (p.Song != null) { AddSongTo(p.Song, p.Entry, target); return; }   // a search result
-            if (p.Q == null || p.FromSinger == target.SingerId) return;           // a no-op drop
+            if (drag.Song != null) { AddSongTo(drag.Song, drag.Entry, target); return; }   // a search result
+            if (drag.Q == null || drag.FromSinger == target.SingerId) return;           // a no-op drop
             // Captured before the change so the singer list keeps the same selection after
             // refresh.
             long? thisId = SelectedSinger?.SingerId;                              // the viewed singer
             // Enqueue runs before removal so a failure in between leaves a duplicate rather than a
             // lost song.
-            _svc.Engine.Enqueue(target.SingerId, p.Q.Song, p.Q.KeyShift, p.Q.TempoPercent);
-            if (move) _svc.Engine.RemoveQueued(p.FromSinger, p.Q.Id);
+            _svc.Engine.Enqueue(target.SingerId, drag.Q.Song, drag.Q.KeyShift, drag.Q.TempoPercent);
+            if (move) _svc.Engine.RemoveQueued(drag.FromSinger, drag.Q.Id);
             RefreshSingers(thisId);
             RefreshQueue();
-            Say(move ? $"Moved \"{p.Title}\" to {target.Name}'s queue."
-                     : $"Added \"{p.Title}\" to {target.Name}'s queue.");
+            Say(move ? $"Moved \"{drag.Title}\" to {target.Name}'s queue."
+                     : $"Added \"{drag.Title}\" to {target.Name}'s queue.");
         }
         catch (Exception ex) { Say("Could not drop that song: " + ex.Message); }
     }
