@@ -118,11 +118,11 @@ namespace Headliner.Host
             catch { }
         }
 
-        double _wmScaleClampMin => .3;
+        const double MinWatermarkScale = 0.3;
         public void SetWatermarkScale(double v)
         {
             // Keeps the watermark between 0.3× and 3× its design size.
-            _wmScale = Math.Clamp(v, _wmScaleClampMin, 3);
+            _wmScale = Math.Clamp(v, MinWatermarkScale, 3);
             ApplyWatermarkSize();
         }
         void ApplyWatermarkSize()
@@ -278,8 +278,8 @@ namespace Headliner.Host
                 UIElement content;
                 // "builtin:" is 8 characters; the rest is the clip name. A Bits/<name>.gif next to
                 // the app takes precedence over the drawn card.
-                var gifPath = slot.Path.StartsWith("builtin:") && !string.IsNullOrEmpty(slot.Path) ? System.IO.Path.Combine(AppContext.BaseDirectory, "Bits", slot.Path.Substring(8) + ".gif") : null;
-                if (gifPath is not null && File.Exists(gifPath)) content = GifView(gifPath!);
+                var gifPath = slot.Path.StartsWith("builtin:") ? System.IO.Path.Combine(AppContext.BaseDirectory, "Bits", slot.Path.Substring(8) + ".gif") : null;
+                if (gifPath is not null && File.Exists(gifPath)) content = GifView(gifPath);
                 else if (slot.Path.StartsWith("builtin:") && Builtins.TryGetValue(slot.Path.Substring(8), out var b)) content = BuiltinCard(b.ch, b.color, b.text);
                 else
                 {
@@ -359,11 +359,11 @@ namespace Headliner.Host
                 foreach (var f in dec.Frames)
                 {
                     int left = 0, top = 0, delay = 10, disposal = 0;        // GIF default: 100 ms, "do not dispose"
-                    if (f.Metadata is BitmapMetadata md2)
+                    if (f.Metadata is BitmapMetadata frameMeta)
                     {
-                        try { left = Convert.ToInt32(md2.GetQuery("/imgdesc/Left")); top = Convert.ToInt32(md2.GetQuery("/imgdesc/Top")); } catch { }
-                        try { delay = Convert.ToInt32(md2.GetQuery("/grctlext/Delay")); } catch { }
-                        try { disposal = Convert.ToInt32(md2.GetQuery("/grctlext/Disposal")); } catch { }   // 2 = restore to background
+                        try { left = Convert.ToInt32(frameMeta.GetQuery("/imgdesc/Left")); top = Convert.ToInt32(frameMeta.GetQuery("/imgdesc/Top")); } catch { }
+                        try { delay = Convert.ToInt32(frameMeta.GetQuery("/grctlext/Delay")); } catch { }
+                        try { disposal = Convert.ToInt32(frameMeta.GetQuery("/grctlext/Disposal")); } catch { }   // 2 = restore to background
                     }
                     var dv = new DrawingVisual();
                     using (var dc = dv.RenderOpen())
@@ -647,7 +647,7 @@ namespace Headliner.Host
         {
             // The picture and the idle panel have separate generation counters, so an idle
             // transition can't cancel a picture one.
-            bool pic = target is null; var el = target ?? (FrameworkElement)Picture; int gen = pic ? ++_animGen : ++_idleGen;
+            bool pic = target is null; var el = target ?? Picture; int gen = pic ? ++_animGen : ++_idleGen;
             void resetEl() { el.BeginAnimation(UIElement.OpacityProperty, null); el.Opacity = 1; el.RenderTransform = Transform.Identity; }
             kind = Pick(kind);
             resetEl();

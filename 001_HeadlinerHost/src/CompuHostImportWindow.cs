@@ -49,9 +49,9 @@ public sealed class CompuHostImportWindow : Window
         _main = main;
         _singers = singers;
         _history = history;
-        var shell = FactsUi.MakeWindow(this, 740);
+        var holder = FactsUi.MakeWindow(this, 740);
         var root = new StackPanel();
-        shell.Child = root;
+        holder.Child = root;
 
         root.Children.Add(TextLine("Import from CompuHost", 26, "#FFC21A", true));
         root.Children.Add(TextLine("Brings your singers and every song they sang in CompuHost into Headliner, so their history, times sung and favorites carry over. CompuHost's files are only read, never changed, and importing twice never adds anything twice.", 14, "#DCE6FF"));

@@ -303,7 +303,7 @@ namespace Headliner.Host
             e.Effects = e.Data.GetData(DragFormat) is DjDrag d && d.FromQueue ? System.Windows.DragDropEffects.Move : System.Windows.DragDropEffects.Copy;
             // When the pointer is not over a row, the whole list is highlighted, meaning the drop
             // will append.
-            ShowDrop(ItemsControl.ContainerFromElement(ListBoxFiles, e.OriginalSource as DependencyObject) as System.Windows.UIElement ?? (System.Windows.UIElement)ListBoxFiles);
+            ShowDrop(ItemsControl.ContainerFromElement(ListBoxFiles, e.OriginalSource as DependencyObject) as System.Windows.UIElement ?? ListBoxFiles);
         }
         private async void Queue_Drop(object sender, System.Windows.DragEventArgs e)
         {
@@ -462,7 +462,7 @@ namespace Headliner.Host
         /// actually changes.
         /// </summary>
         private bool _appliedPause;     // what the decks are actually doing
-        private DateTime _last = DateTime.UtcNow;
+        private DateTime _lastTick = DateTime.UtcNow;
         private DateTime _lastRows = DateTime.MinValue;
         private DeckSide _tracedLive;
         private SlideshowSurface? _surface;
@@ -645,20 +645,20 @@ namespace Headliner.Host
         {
             // The modes are "Silent", "Pause" and "Next". An unset mode counts as Silent, which
             // relies only on the hold gain fading the music out.
-            string act = Prefs?.DjDuringKaraoke ?? "Silent";
+            string mode = Prefs?.DjDuringKaraoke ?? "Silent";
             if (held)
             {
                 // Remembered so "Next" mode only moves on to a new song when music was actually
                 // playing.
                 _wasPlaying = _a.IsPlaying || _b.IsPlaying;
-                Splash.Trace($"DJ hold ON (singer on stage): mode {act}, music playing={_wasPlaying}");
+                Splash.Trace($"DJ hold ON (singer on stage): mode {mode}, music playing={_wasPlaying}");
                 // "Next" mode: both decks stop once the fade reaches silence, and a fresh song
                 // starts when the singer is done.
-                if (act == "Next" && _wasPlaying) { _stopWhenSilent = true; _pendingResume = true; }
+                if (mode == "Next" && _wasPlaying) { _stopWhenSilent = true; _pendingResume = true; }
             }
             else
             {
-                Splash.Trace($"DJ hold OFF (music returns): mode {act}, pending next song={_pendingResume}");
+                Splash.Trace($"DJ hold OFF (music returns): mode {mode}, pending next song={_pendingResume}");
                 // A hold that ends before the fade reached silence still stops the old song here,
                 // so it never resumes halfway.
                 if (_stopWhenSilent) StopForNext();
@@ -1314,8 +1314,8 @@ namespace Headliner.Host
             var now = DateTime.UtcNow;
             // Capped at 0.25 s, so after a stall (a dialog, a slow disk) the fades and gains move
             // at most a quarter-second's worth in one step.
-            double dt = Math.Min(0.25, (now - _last).TotalSeconds);
-            _last = now;
+            double dt = Math.Min(0.25, (now - _lastTick).TotalSeconds);
+            _lastTick = now;
             // The slowest tick since the last crossfade trace.
             if (dt > _gapMax) _gapMax = dt;
             if (_tracedLive != _mixer.Live)
@@ -1330,12 +1330,12 @@ namespace Headliner.Host
             double before = (Prefs?.DjStartBeforeMs ?? 5000) / 1000.0;
             // Example: with the default of 5000 ms, the hold lifts once 5 s or less of the
             // singer's song remain.
-            bool onStage = _onStage && !(_remaining.HasValue && _remaining.Value <= before);
-            if (onStage != _heldNow) { _heldNow = onStage; HoldChanged(onStage); }
+            bool held = _onStage && !(_remaining.HasValue && _remaining.Value <= before);
+            if (held != _heldNow) { _heldNow = held; HoldChanged(held); }
             string duringK = Prefs?.DjDuringKaraoke ?? "Silent";
             // "Pause" mode pauses the decks while the singer is on stage; the other modes only
             // change the gain.
-            bool pauseByHold = onStage && duringK == "Pause";
+            bool pauseByHold = held && duringK == "Pause";
             bool pause = pauseByHold || _userPaused;
 
             // Gains are applied even while paused, so a talk-over or hold fade keeps moving.
@@ -1457,16 +1457,16 @@ namespace Headliner.Host
             // _updating stops Fader_Changed from feeding the same value back into the mixer.
             _updating = true; Fader.Value = _mixer.Slider; _updating = false;
             MoveMotorFaders();
-            void Show(VlcDeck g, TextBlock name, System.Windows.Controls.ProgressBar bar, TextBlock time, string label)
+            void ShowDeck(VlcDeck deck, TextBlock name, System.Windows.Controls.ProgressBar bar, TextBlock time, string label)
             {
-                name.Text = g.Path == null ? label + ": empty" : label + ": " + Path.GetFileNameWithoutExtension(g.Path);
-                double d = g.Duration.TotalSeconds;
+                name.Text = deck.Path == null ? label + ": empty" : label + ": " + Path.GetFileNameWithoutExtension(deck.Path);
+                double d = deck.Duration.TotalSeconds;
                 // With no duration (not loaded, or a stream), the bar stays at 0; Min(1, …) caps
                 // it if the position passes the end.
-                bar.Value = d > 0 ? Math.Min(1, g.Position.TotalSeconds / d) : 0;
-                time.Text = g.HasMedia ? Fmt(g.Position) + " / " + Fmt(g.Duration) + (g.IsVideo ? "  video" : "  audio") : (g.Loading ? "loading..." : "");
+                bar.Value = d > 0 ? Math.Min(1, deck.Position.TotalSeconds / d) : 0;
+                time.Text = deck.HasMedia ? Fmt(deck.Position) + " / " + Fmt(deck.Duration) + (deck.IsVideo ? "  video" : "  audio") : (deck.Loading ? "loading..." : "");
             }
-            Show(_a, NameA, BarA, TimeA, "Deck A"); Show(_b, NameB, BarB, TimeB, "Deck B");
+            ShowDeck(_a, NameA, BarA, TimeA, "Deck A"); ShowDeck(_b, NameB, BarB, TimeB, "Deck B");
             // The queue rows are refreshed four times a second.
             if ((DateTime.UtcNow - _lastRows).TotalMilliseconds >= 250)
             {

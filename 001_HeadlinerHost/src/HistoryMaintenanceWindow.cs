@@ -18,7 +18,7 @@ namespace Headliner.Host;
 /// </summary>
 public partial class HistoryMaintenanceWindow : Window
 {
-    HostServices? _s;
+    HostServices? _svc;
     List<Row> _all = new();
     bool _byPerformer = true;
 
@@ -27,7 +27,7 @@ public partial class HistoryMaintenanceWindow : Window
     /// binds to these and the CSV export writes the same strings, so the file matches what was
     /// shown.
     /// </summary>
-    record Row(HistoryEntry E, string Status, string When,
+    record Row(HistoryEntry Entry, string Status, string When,
                string Who, string Title, string Artist, string Key, string Tempo, string Path);
 
     /// <summary>
@@ -45,19 +45,19 @@ public partial class HistoryMaintenanceWindow : Window
     public HistoryMaintenanceWindow()
     {
         InitializeComponent();
-        // Services come from the owning MainWindow; if the window is opened without that owner, _s
+        // Services come from the owning MainWindow; if the window is opened without that owner, _svc
         // stays null and every action returns early.
-        Loaded += (_, _) => { _s = (Owner as MainWindow)?.Services; Reload(); };
+        Loaded += (_, _) => { _svc = (Owner as MainWindow)?.Services; Reload(); };
     }
 
     void Close_Click(object sender, RoutedEventArgs e) => Close();
 
     void Reload()
     {
-        if (_s == null) return;
-        var names = _s.Singers.BrowseAll().ToDictionary(x => x.Singer.Id, x => x.Singer.Name);
-        _rel = _s.Catalog != null ? new Headliner.Core.Catalog.HistoryRelinker(_s.Catalog) : null;
-        _all = _s.History.All().Select(h =>
+        if (_svc == null) return;
+        var names = _svc.Singers.BrowseAll().ToDictionary(x => x.Singer.Id, x => x.Singer.Name);
+        _rel = _svc.Catalog != null ? new Headliner.Core.Catalog.HistoryRelinker(_svc.Catalog) : null;
+        _all = _svc.History.All().Select(h =>
         {
             // Status is "Unknown" when there is no catalog to check against; only "Unresolved"
             // rows survive the Unresolved-only filter, so Unknown rows are hidden by it too.
@@ -82,7 +82,7 @@ public partial class HistoryMaintenanceWindow : Window
         // that produce the same key share a group; the label comes from the first row in the
         // group.
         var groups = (_byPerformer
-            ? _all.GroupBy(r => r.E.SingerId).Select(x => new Group(
+            ? _all.GroupBy(r => r.Entry.SingerId).Select(x => new Group(
                 "P" + x.Key, x.First().Who, x.Count()))
             : _all.GroupBy(r => Headliner.Core.Catalog.HistoryRelinker.Key(r.Artist, r.Title))
                   .Select(x => new Group("S" + x.Key, x.First().Title + " - " + x.First().Artist, x.Count())))
@@ -107,9 +107,9 @@ public partial class HistoryMaintenanceWindow : Window
         if (LeftList.SelectedItem is not Group g) return new();
         // Rows are matched by rebuilding the group id the same way FillLeft built it; the two
         // prefixes and key expressions must stay in step or a group shows no records.
-        return (_byPerformer ? _all.Where(r => "P" + r.E.SingerId == g.Id)
+        return (_byPerformer ? _all.Where(r => "P" + r.Entry.SingerId == g.Id)
             : _all.Where(r => "S" + Headliner.Core.Catalog.HistoryRelinker.Key(r.Artist, r.Title) == g.Id))
-            .OrderByDescending(r => r.E.PerformedUtc).ToList();
+            .OrderByDescending(r => r.Entry.PerformedUtc).ToList();
     }
 
     void ShowRecords()
@@ -153,7 +153,7 @@ public partial class HistoryMaintenanceWindow : Window
 
     void Rename_Click(object sender, RoutedEventArgs e)
     {
-        if (_s == null || LeftList.SelectedItem is not Group g || !_byPerformer) return;
+        if (_svc == null || LeftList.SelectedItem is not Group g || !_byPerformer) return;
         long id = long.Parse(g.Id[1..]);
         var box = new TextBox { Text = g.Label, Padding = new Thickness(6), FontSize = 16,
                                 Margin = new Thickness(0, 8, 0, 14) };
@@ -180,7 +180,7 @@ public partial class HistoryMaintenanceWindow : Window
         string name = box.Text.Trim();
         // An empty name or an unchanged label is a silent no-op.
         if (name.Length == 0 || name == g.Label) return;
-        var clash = _s.Singers.FindByName(name);
+        var clash = _svc.Singers.FindByName(name);
         // A different performer already holding the name blocks the rename; a match on the same id
         // is allowed so case-only changes can go through.
         if (clash != null && clash.Id != id)
@@ -189,7 +189,7 @@ public partial class HistoryMaintenanceWindow : Window
                 + "Merge on the performer list to combine them.", "Name in use", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        try { _s.Singers.Rename(id, name); }
+        try { _svc.Singers.Rename(id, name); }
         catch (Exception ex)
         {
             BrandBox.Show(this, $"Could not rename: {ex.Message}", "Rename", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -203,11 +203,11 @@ public partial class HistoryMaintenanceWindow : Window
 
     void Merge_Click(object sender, RoutedEventArgs e)
     {
-        if (_s == null || LeftList.SelectedItem is not Group g || !_byPerformer) return;
+        if (_svc == null || LeftList.SelectedItem is not Group g || !_byPerformer) return;
         long dupId = long.Parse(g.Id[1..]);
-        var dup = _s.Singers.Get(dupId);
+        var dup = _svc.Singers.Get(dupId);
         if (dup == null) return;
-        var others = _s.Singers.BrowseAll().Select(x => x.Singer)
+        var others = _svc.Singers.BrowseAll().Select(x => x.Singer)
             .Where(x => x.Id != dupId)
             .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase).ToList();
         if (others.Count == 0)
@@ -243,9 +243,9 @@ public partial class HistoryMaintenanceWindow : Window
         var keep = others[combo.SelectedIndex];
         // Preview runs before confirmation so the dialog can say how many shared songs will
         // collapse to a single record.
-        var prev = SingerMerge.Preview(_s.History, keep.Id, dupId);
-        string dupNote = prev.DroppedDuplicates > 0
-            ? $"\n\n{prev.DroppedDuplicates} song{(prev.DroppedDuplicates == 1 ? "" : "s")} appear in both "
+        var preview = SingerMerge.Preview(_svc.History, keep.Id, dupId);
+        string dupNote = preview.DroppedDuplicates > 0
+            ? $"\n\n{preview.DroppedDuplicates} song{(preview.DroppedDuplicates == 1 ? "" : "s")} appear in both "
               + $"histories and will be kept once (the most recent time it was sung)." : "";
         if (BrandBox.Show(this, $"\"{dup.Name}\" will be deleted and all of their history "
             + $"will be merged into \"{keep.Name}\".{dupNote}\n\nAfter this there is only "
@@ -263,7 +263,7 @@ public partial class HistoryMaintenanceWindow : Window
         }
         try
         {
-            var result = SingerMerge.Run(_s.Singers, _s.History, keep.Id, dupId);
+            var result = SingerMerge.Run(_svc.Singers, _svc.History, keep.Id, dupId);
             BrandBox.Show(this, $"Done. \"{dup.Name}\" was merged into \"{keep.Name}\" "
                 + $"({result.Moved} record{(result.Moved == 1 ? "" : "s")} moved, "
                 + $"{result.DroppedDuplicates} duplicate{(result.DroppedDuplicates == 1 ? "" : "s")} removed).",
@@ -283,7 +283,7 @@ public partial class HistoryMaintenanceWindow : Window
 
     void DeleteGroup_Click(object sender, RoutedEventArgs e)
     {
-        if (_s == null || LeftList.SelectedItem is not Group g) return;
+        if (_svc == null || LeftList.SelectedItem is not Group g) return;
         var rows = Current();
         if (rows.Count == 0) return;
         if (BrandBox.Show(this, $"Delete all {rows.Count} history records for \"{g.Label}\"?\n\n"
@@ -292,20 +292,20 @@ public partial class HistoryMaintenanceWindow : Window
         // Performer groups are deleted by singer id in one call; song groups have no such id, so
         // each record is deleted by its own id.
         if (_byPerformer)
-            _s.History.DeleteForSinger(long.Parse(g.Id[1..]));
-        else foreach (var r in rows) _s.History.Delete(r.E.Id);
+            _svc.History.DeleteForSinger(long.Parse(g.Id[1..]));
+        else foreach (var r in rows) _svc.History.Delete(r.Entry.Id);
         Reload();
         (Owner as MainWindow)?.RefreshAfterHistoryChange();
     }
 
     void DeleteRecord_Click(object sender, RoutedEventArgs e)
     {
-        if (_s == null) return;
+        if (_svc == null) return;
         var selected = Records.SelectedItems.OfType<Row>().ToList();
         if (selected.Count == 0) { BrandBox.Show(this, "Select one or more records first.", "Delete Record", MessageBoxButton.OK, MessageBoxImage.Information); return; }
         if (BrandBox.Show(this, $"Delete {selected.Count} selected history record{(selected.Count==1?"":"s")}?\n\nThis cannot be undone.",
                        "Delete Record", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        foreach (var r in selected) _s.History.Delete(r.E.Id);
+        foreach (var r in selected) _svc.History.Delete(r.Entry.Id);
         Reload();
         (Owner as MainWindow)?.RefreshAfterHistoryChange();
     }
@@ -314,7 +314,7 @@ public partial class HistoryMaintenanceWindow : Window
 
     void Purge_Click(object sender, RoutedEventArgs e)
     {
-        if (_s == null) return;
+        if (_svc == null) return;
         // The default cut-off is one year before today.
         var box = new TextBox { Text = DateTime.Today.AddYears(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                                 Padding = new Thickness(6), FontSize = 16, Margin = new Thickness(0, 8, 0, 14) };
@@ -343,11 +343,11 @@ public partial class HistoryMaintenanceWindow : Window
         // The preview count compares UTC times after converting the local cut-off, while
         // PurgeOlderThan receives the local-kind date. The final message reports the store's own
         // count, which can differ from this preview.
-        int n = _all.Count(r => r.E.PerformedUtc < cut.ToUniversalTime());
+        int n = _all.Count(r => r.Entry.PerformedUtc < cut.ToUniversalTime());
         if (BrandBox.Show(this, $"{n} record{(n==1?"":"s")} older than {cut.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)} will be deleted.\n\n"
                 + "This cannot be undone. Continue?", "Purge by Date",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        int deleted = _s.History.PurgeOlderThan(cut);
+        int deleted = _svc.History.PurgeOlderThan(cut);
         Reload();
         (Owner as MainWindow)?.RefreshAfterHistoryChange();
         BrandBox.Show(this, $"{deleted} record{(deleted==1?"":"s")} deleted.", "Purge by Date", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -27,7 +27,7 @@ public sealed class LayoutEditorWindow : Window
     private static readonly double[] DefSize = { 64, 30, 26, 30, 36, 22 };
     private static readonly double[] TopGap = { 0, 10, 10, 22, 24, 16 };
 
-    private readonly MainWindow _m;
+    private readonly MainWindow _main;
     private readonly HostSettings _st;
     // Preview canvas width adapts to the chosen preview shape so the text
     // rarely wraps; the height stays fixed.
@@ -37,7 +37,7 @@ public sealed class LayoutEditorWindow : Window
     private readonly Grid _screen;
     private readonly Border[] _wrap = new Border[7]; // 6 lines + corner logo
     private Image? _wmImg;
-    private double _sc = 1;
+    private double _previewScale = 1;
     private readonly Slider _wmSize;
     private readonly TextBlock[] _text = new TextBlock[6];
     private readonly CheckBox[] _show = new CheckBox[6];
@@ -58,7 +58,7 @@ public sealed class LayoutEditorWindow : Window
 
     public LayoutEditorWindow(MainWindow m, Action<string, int>? setSetup = null)
     {
-        _m = m; _st = m.Settings; _setSetup = setSetup;
+        _main = m; _st = m.Settings; _setSetup = setSetup;
 
         if (Application.Current.TryFindResource("DialogWindow") is Style ds)
             Style = ds;
@@ -188,7 +188,7 @@ public sealed class LayoutEditorWindow : Window
                 if (cb.IsChecked != true) _st.HiddenLines.Add(key);
                 // A failed save is ignored so that the screen still updates live.
                 try { _st.Save(); } catch { }
-                _m.PushLayout();
+                _main.PushLayout();
                 if (_wrap[k] is not null)
                     _wrap[k].Opacity = cb.IsChecked == true ? 1 : 0.3;
             };
@@ -205,9 +205,9 @@ public sealed class LayoutEditorWindow : Window
                          ?? Brushes.Gold,
         });
 
-        string S(string label) => m.SetupValue("P5", label);
+        string SetupText(string label) => m.SetupValue("P5", label);
         int Mode(string label) =>
-            int.TryParse(S(label), out int x) ? x : 0;
+            int.TryParse(SetupText(label), out int x) ? x : 0;
         // A small logo on top of everything. Movable anywhere like the lines.
         stack.Children.Add(new TextBlock
         {
@@ -266,7 +266,7 @@ public sealed class LayoutEditorWindow : Window
             // chosen corner.
             _st.LineOffsets.Remove("watermark");
             try { _st.Save(); } catch { }
-            _m.PushOffsets(); Build();
+            _main.PushOffsets(); Build();
         };
         stack.Children.Add(new TextBlock
         {
@@ -284,7 +284,7 @@ public sealed class LayoutEditorWindow : Window
         {
             _st.WatermarkScale = _wmSize.Value / 100.0;
             ApplyWmSize();
-            _m.PushWatermarkScale();
+            _main.PushWatermarkScale();
         };
         // Saving on mouse release avoids writing settings for every tick of the drag. A change
         // made with the keyboard alone does not reach this handler.
@@ -312,9 +312,9 @@ public sealed class LayoutEditorWindow : Window
             _st.LineOffsets.Clear();
             _st.WatermarkScale = 1;
             _wmSize.Value = 100;
-            _m.PushWatermarkScale();
+            _main.PushWatermarkScale();
             try { _st.Save(); } catch { }
-            _m.PushOffsets();
+            _main.PushOffsets();
             Build();
         };
         stack.Children.Add(reset);
@@ -390,7 +390,7 @@ public sealed class LayoutEditorWindow : Window
     /// Setup's placeholder prompts count as empty, so they are never previewed as real heading
     /// text.
     /// </summary>
-    private static bool Real(string t) =>
+    private static bool IsRealHeading(string t) =>
         !string.IsNullOrWhiteSpace(t)
         && !t.StartsWith("Your Heading") && !t.StartsWith("Your Sub-Heading")
         && !t.StartsWith("Select \"File");
@@ -423,9 +423,9 @@ public sealed class LayoutEditorWindow : Window
         // handler calls Build. This guard defers that call until Loaded triggers the first real
         // Build.
         if (!IsLoaded) return;
-        string S(string page, string label) => _m.SetupValue(page, label);
+        string SetupText(string page, string label) => _main.SetupValue(page, label);
         int Mode(string page, string label) =>
-            int.TryParse(S(page, label), out int x) ? x : 0;
+            int.TryParse(SetupText(page, label), out int x) ? x : 0;
 
         // The "match" width keeps the performer screen's aspect ratio at the fixed 720 height. For
         // example, a 1920x1080 screen gives 720*1920/1080 = 1280. Heights of 50 or less fall back
@@ -434,7 +434,7 @@ public sealed class LayoutEditorWindow : Window
         {
             1 => 1280,
             2 => 960,
-            _ => _m.PerformerScreenSize is { Height: > 50 } ps
+            _ => _main.PerformerScreenSize is { Height: > 50 } ps
                 ? Math.Clamp(DesignH * ps.Width / ps.Height, 480, 2400) : 1280,
         };
         // Sizes are designed for a 960-wide screen and shrink below that width but never grow. So
@@ -457,9 +457,9 @@ public sealed class LayoutEditorWindow : Window
         _screen.Children.Add(above);
 
         // Background image the host set under Setup -> Performer Screen.
-        if (S("P5", "Use custom performer-screen background") != "0")
+        if (SetupText("P5", "Use custom performer-screen background") != "0")
         {
-            var img = Load(S("P5", "Background image file"));
+            var img = Load(SetupText("P5", "Background image file"));
             if (img is not null)
                 above.Children.Add(new Image
                 {
@@ -476,25 +476,22 @@ public sealed class LayoutEditorWindow : Window
         }
 
         var fonts = _st.HeadingFonts;
-        string? F(string k) => fonts.TryGetValue(k, out string? v) ? v : null;
+        string? FontSpec(string label) => fonts.TryGetValue(label, out string? v) ? v : null;
 
         string[] labels = { "Display heading line 1", "Display heading line 2",
                             "Display heading line 3", "Display line 4", "",
                             "Display line 5" };
-        string[] order = { "Display heading line 1", "Display heading line 2",
-                           "Display heading line 3", "Display line 4", "",
-                           "Display line 5" };
         string[] demo = new string[6];
         for (int i = 0; i < 6; i++)
         {
             // Slot 4 is the singer name, which has no Setup text. It always shows a sample so it
             // can be placed.
             if (i == 4) { demo[i] = "JW"; continue; }
-            string sm = S("P3", order[i]);
+            string text = SetupText("P3", labels[i]);
             // Real text wins; otherwise mirror the real renderer's placeholder
             // (title falls back to the app name, the rest stay empty so a
             // hidden line does not appear in the preview at all).
-            demo[i] = Real(sm) ? sm.Trim()
+            demo[i] = IsRealHeading(text) ? text.Trim()
                       : (i == 0 ? "Headliner Karaoke" : "");
         }
 
@@ -528,7 +525,7 @@ public sealed class LayoutEditorWindow : Window
             tb.Foreground = i == 4 ? gold : i is 0 or 3 ? Brushes.White : sub;
             if (i != 4)
             {
-                string? spec = F(labels[i]);
+                string? spec = FontSpec(labels[i]);
                 if (!string.IsNullOrEmpty(spec))
                 {
                     var (fam, size, bold, italic) = FontPickerWindow.Parse(
@@ -554,8 +551,8 @@ public sealed class LayoutEditorWindow : Window
             };
             _wrap[i] = box; _text[i] = tb;
             stack.Children.Add(box);
-            box.MouseEnter += (a, b) => ((Border)a!).BorderBrush = new SolidColorBrush(Color.FromRgb(0x19, 0xC3, 0xFF));
-            box.MouseLeave += (a, b) => { if (_drag != k) ((Border)a!).BorderBrush = new SolidColorBrush(Color.FromArgb(0x99, 0x2F, 0x6B, 0xFF)); };
+            box.MouseEnter += (s, _) => ((Border)s!).BorderBrush = new SolidColorBrush(Color.FromRgb(0x19, 0xC3, 0xFF));
+            box.MouseLeave += (s, _) => { if (_drag != k) ((Border)s!).BorderBrush = new SolidColorBrush(Color.FromArgb(0x99, 0x2F, 0x6B, 0xFF)); };
             box.MouseLeftButtonDown += (s, e) => Down(k, e);
             box.MouseMove += (s, e) => Move(k, e);
             box.MouseLeftButtonUp += (s, e) => Up(k);
@@ -577,19 +574,19 @@ public sealed class LayoutEditorWindow : Window
         {
             0 => new BitmapImage(new Uri(
                 "pack://application:,,,/Assets/HeadlinerStar.png")),
-            1 => Load(S("P5", "Custom watermark image")),
+            1 => Load(SetupText("P5", "Custom watermark image")),
             _ => null,
         };
         // The logo slot is cleared first because the image may fail to load or be turned off. Code
         // that reads _wrap[6] must therefore allow for it being empty.
-        _wrap[6] = null!; _wmImg = null; _sc = scale;
+        _wrap[6] = null!; _wmImg = null; _previewScale = scale;
         if (wmImg is not null)
         {
             _wmImg = new Image
             {
                 Source = wmImg, Stretch = Stretch.Uniform, Opacity = 0.55,
             };
-            // _sc is assigned just above because ApplyWmSize reads it to scale the logo for this
+            // _previewScale is assigned just above because ApplyWmSize reads it to scale the logo for this
             // preview width.
             ApplyWmSize();
             var wbox = new Border
@@ -608,9 +605,9 @@ public sealed class LayoutEditorWindow : Window
                     ? System.Windows.VerticalAlignment.Top
                     : System.Windows.VerticalAlignment.Bottom,
             };
-            wbox.MouseEnter += (a, b) => ((Border)a!).BorderBrush =
+            wbox.MouseEnter += (s, _) => ((Border)s!).BorderBrush =
                 new SolidColorBrush(Color.FromRgb(0x19, 0xC3, 0xFF));
-            wbox.MouseLeave += (a, b) => { if (_drag != 6) ((Border)a!).BorderBrush =
+            wbox.MouseLeave += (s, _) => { if (_drag != 6) ((Border)s!).BorderBrush =
                 new SolidColorBrush(Color.FromArgb(0x99, 0x2F, 0x6B, 0xFF)); };
             wbox.MouseLeftButtonDown += (s, e) => Down(6, e);
             wbox.MouseMove += (s, e) => Move(6, e);
@@ -678,8 +675,8 @@ public sealed class LayoutEditorWindow : Window
         if (_wmImg is null) return;
         // The logo's bounding box at full scale is 56x140, multiplied by the slider factor (0.3 to
         // 2.5) and the preview scale. For example, 1.0 and 0.5 give 28x70.
-        _wmImg.MaxHeight = 56 * _st.WatermarkScale * _sc;
-        _wmImg.MaxWidth = 140 * _st.WatermarkScale * _sc;
+        _wmImg.MaxHeight = 56 * _st.WatermarkScale * _previewScale;
+        _wmImg.MaxWidth = 140 * _st.WatermarkScale * _previewScale;
     }
 
     /// <summary>
@@ -724,7 +721,7 @@ public sealed class LayoutEditorWindow : Window
             _st.LineOffsets.Remove(Key(i));
             ApplyOffset(i);
             try { _st.Save(); } catch { }
-            _m.PushOffsets();
+            _main.PushOffsets();
             ShowWhere(i);
             e.Handled = true; return;
         }
@@ -760,7 +757,7 @@ public sealed class LayoutEditorWindow : Window
         // "standard spot" as an absent key, which is what Off and ShowWhere treat as unmoved.
         if (dx == 0 && dy == 0) _st.LineOffsets.Remove(key);
         else _st.LineOffsets[key] = new[] { dx, dy };
-        ApplyOffset(i); _m.PushOffsets(); ShowWhere(i);
+        ApplyOffset(i); _main.PushOffsets(); ShowWhere(i);
     }
 
     private void Up(int i)

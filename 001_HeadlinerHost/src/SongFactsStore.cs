@@ -213,7 +213,7 @@ public static class SongFactsStore
         // Song-specific facts are added first, then artist-wide ones, which gives the "best first"
         // order.
         if (_bySong!.TryGetValue(a + "|" + t, out var s)) list.AddRange(s);
-        if (_byArtist!.TryGetValue(a, out var r)) list.AddRange(r);
+        if (_byArtist!.TryGetValue(a, out var artistFacts)) list.AddRange(artistFacts);
         return list;
     }
 

@@ -22,8 +22,8 @@ internal static class Splash
     /// <summary>Registration footer on the splash card; App sets it from the licence before Begin.</summary>
     public static string RegistrationLine { get; set; } = "Not registered yet (demo copy)";
     private static readonly ManualResetEventSlim _ready = new();
-    private static Window? _w;
-    private static Dispatcher? _d;
+    private static Window? _window;
+    private static Dispatcher? _dispatcher;
     private static TextBlock? _head, _cute;
     private static Border? _fill;
     private static DateTime _shownAt = DateTime.UtcNow;
@@ -62,8 +62,8 @@ internal static class Splash
             {
                 // This thread's dispatcher is captured so Step and Done can marshal onto it; until
                 // it is set they only write to the log.
-                _d = Dispatcher.CurrentDispatcher;
-                _w = Build();
+                _dispatcher = Dispatcher.CurrentDispatcher;
+                _window = Build();
                 // Signalled before Show so Begin stops waiting as soon as the controls exist; the
                 // catch signals it too, so a failed build never blocks Begin for longer than its
                 // timeout.
@@ -71,7 +71,7 @@ internal static class Splash
                 // The minimum display time in Done counts from here, not from the field's type
                 // initialiser.
                 _shownAt = DateTime.UtcNow;
-                _w.Show();
+                _window.Show();
                 var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1900) };
                 timer.Tick += (_, _) => NextLine();
                 timer.Start();
@@ -107,7 +107,7 @@ internal static class Splash
     public static void Step(string what, double fraction, params string[] lines)
     {
         Trace(what);
-        _d?.BeginInvoke(() =>
+        _dispatcher?.BeginInvoke(() =>
         {
             // Calls queued before Build has finished, or after a failed build, are dropped.
             if (_head == null || _fill == null) return;
@@ -129,7 +129,7 @@ internal static class Splash
         Step(message, 1);
         // _done is set but nothing here reads it.
         _done = true;
-        _d?.BeginInvoke(async () =>
+        _dispatcher?.BeginInvoke(async () =>
         {
             // Remaining time up to the 4500 ms minimum; for example, if 3000 ms have passed it
             // waits 1500 ms, and it always waits at least 700 ms.
@@ -149,10 +149,10 @@ internal static class Splash
 
     private static void Finish()
     {
-        // _w is cleared straight after this check, so a second call from the failsafe or from Done
+        // _window is cleared straight after this check, so a second call from the failsafe or from Done
         // returns here and closes only once.
-        if (_w is not { } w || _d is not { } d) return;
-        _w = null;
+        if (_window is not { } w || _dispatcher is not { } d) return;
+        _window = null;
         Trace("loading screen closing");
         // A window that was never shown cannot fade, so the dispatcher is shut down straight away.
         if (!w.IsVisible) { d.InvokeShutdown(); return; }

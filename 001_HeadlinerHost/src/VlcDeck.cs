@@ -93,8 +93,8 @@ internal sealed class VlcDeck : IDjDeck
                         }
                         return null;
                     }
-                    string? dn = Str("Description"), di = Str("DeviceIdentifier", "Id", "Device");
-                    if (dn != null && !string.IsNullOrEmpty(di) && AudioDevices.SameDevice(dn, name)) { id = di; break; }
+                    string? desc = Str("Description"), devId = Str("DeviceIdentifier", "Id", "Device");
+                    if (desc != null && !string.IsNullOrEmpty(devId) && AudioDevices.SameDevice(desc, name)) { id = devId; break; }
                 }
         }
         catch { /* enumeration failed -> follow the default for this session */ }

@@ -135,7 +135,7 @@ public sealed class VlcKaraoke : Headliner.Core.Playback.IVideoSongPlayer, IDisp
     {
         // Tell libVLC the frame is "RV32" — 32-bit pixels matching
         // WriteableBitmap's Bgr32 layout, so no conversion.
-        Marshal.WriteInt32(chroma, unchecked((int)0x32335652));
+        Marshal.WriteInt32(chroma, 0x32335652);
         // Cap the decoded size, keeping the aspect — see MaxWidth above.
         if (width > MaxWidth)
         {
