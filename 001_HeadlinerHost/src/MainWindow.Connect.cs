@@ -5,7 +5,7 @@ using System.Windows.Markup;
 namespace Headliner.Host;
 
 /// <summary>
-/// Joins MainWindow.xaml to the hand-written wiring in MainWindow.8: the markup loads here, and
+/// Joins MainWindow.xaml to the hand-written wiring in MainWindow.Elements: the markup loads here, and
 /// each element it numbers is passed to ConnectElement. The markup compiler's own copy of this
 /// code is left out of the build (see Headliner.Host.csproj).
 /// </summary>

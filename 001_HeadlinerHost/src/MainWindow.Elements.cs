@@ -3,11 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using WinForms = System.Windows.Forms;
-using Headliner.Storage.Sqlite;
-using LibVLCSharp.Shared;
-using NAudio.Wave;
-using NAudio.Wave.SampleProviders;
 
 namespace Headliner.Host;
 
