@@ -18,11 +18,11 @@ public sealed class UsbFile : INotifyPropertyChanged
     public bool SameSong       { get; set; }   // a song already in our library
 
     private string _artist = "", _title = "", _status = "Checking...";
-    private bool   _checked = true;
+    private bool   _selected = true;
     public string Artist { get => _artist; set { _artist = value;  Changed(nameof(Artist)); } }
     public string Title  { get => _title;  set { _title  = value;  Changed(nameof(Title));  } }
     public string Status { get => _status; set { _status = value;  Changed(nameof(Status)); } }
-    public bool   Selected { get => _checked; set { _checked = value; Changed(nameof(Selected)); } }
+    public bool   Selected { get => _selected; set { _selected = value; Changed(nameof(Selected)); } }
 
     public event PropertyChangedEventHandler? PropertyChanged;
     private void Changed(string n) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));

@@ -332,8 +332,8 @@ public sealed class BackstagePassWindow : Window
     /// <summary>Find the songs we already own. Identical bytes, or the same song, are caught and smartly skipped.</summary>
     private async Task CheckDuplicates(List<UsbFile> found, CancellationToken ct)
     {
-        var conn = _svc.Catalog;
-        var rel = conn == null ? null : new HistoryRelinker(conn);
+        var catalog = _svc.Catalog;
+        var rel = catalog == null ? null : new HistoryRelinker(catalog);
         int done = 0;
         int offline = 0;   // songs we know, but whose file would not open just now (a disconnected drive, say)
         await BackstagePass.RunLow(() =>
@@ -351,7 +351,7 @@ public sealed class BackstagePassWindow : Window
                 // Runs once per file, before any hashing, so a long check can be slowed or
                 // cancelled between files.
                 BackstagePass.Pace(ct);
-                bool exact = false, matchesMine = false, online = false;
+                bool exact = false, matchesMine = false, couldNotOpen = false;
                 string note = "";
 
                 // 1) does our library already hold this song? Then its file (size first, a hash only on ties) decides.
@@ -373,7 +373,7 @@ public sealed class BackstagePassWindow : Window
                             // A library file that cannot be found counts as "could not compare",
                             // not as a difference. The song is then reported as in the list but
                             // not opened.
-                            if (!fi.Exists) { online = true; continue; }
+                            if (!fi.Exists) { couldNotOpen = true; continue; }
                             // Files of different length cannot be identical, so the costly hash is
                             // skipped for them.
                             if (fi.Length != f.Size) continue;
@@ -383,7 +383,7 @@ public sealed class BackstagePassWindow : Window
                             if (BackstagePass.Sha256(path, ct) == usbHash) { exact = true; note = "Already have it (identical)"; break; }
                         }
                         catch (OperationCanceledException) { throw; }
-                        catch { online = true; }
+                        catch { couldNotOpen = true; }
                     }
                 }
 
@@ -405,25 +405,21 @@ public sealed class BackstagePassWindow : Window
 
                 // A song that was proven identical through another version does not count as
                 // offline, even if some other version failed to open.
-                if (online && !exact) Interlocked.Increment(ref offline);
-                int d = Interlocked.Increment(ref done);
-                // The values are copied into locals before the marshalled lambda runs. The lambda
-                // runs later on the UI thread and must see this file's results, not values changed
-                // by later loop steps.
-                var dup = exact; var same = matchesMine; var why = note; var cant = online;
+                if (couldNotOpen && !exact) Interlocked.Increment(ref offline);
+                int checkedSoFar = Interlocked.Increment(ref done);
                 Dispatcher.BeginInvoke(() =>
                 {
-                    f.ExactDuplicate = dup;
+                    f.ExactDuplicate = exact;
                     // SameSong and ExactDuplicate are never both true, so "Select New Only" and
                     // the status text treat an exact duplicate once.
-                    f.SameSong = same && !dup;
-                    f.Status = dup ? why :
-                        same ? (cant ? "Song is in your list (could not open that file to compare)" : "Same song is in your list (different file)") :
+                    f.SameSong = matchesMine && !exact;
+                    f.Status = exact ? note :
+                        matchesMine ? (couldNotOpen ? "Song is in your list (could not open that file to compare)" : "Same song is in your list (different file)") :
                         (f.Artist.Length == 0 || f.Title.Length == 0) ? "New - type the artist and title" : "New";
                     // The status is refreshed only every 25 files and on the last one, which keeps
                     // UI updates in check on large drives. For example, 60 files update the status
                     // at 25, 50 and 60.
-                    if (d % 25 == 0 || d == found.Count) _status.Text = $"Checking against your song list... {d:N0} of {found.Count:N0}";
+                    if (checkedSoFar % 25 == 0 || checkedSoFar == found.Count) _status.Text = $"Checking against your song list... {checkedSoFar:N0} of {found.Count:N0}";
                 }, DispatcherPriority.Background);
             }
         });
@@ -478,7 +474,6 @@ public sealed class BackstagePassWindow : Window
         var failed = new List<string>();
         // The copy gets no cancellation token, so a started import always runs to the end; Closing
         // is blocked instead of cancelling it.
-        var allCt = CancellationToken.None;
         await BackstagePass.RunLow(() =>
         {
             int i = 0;
@@ -490,7 +485,7 @@ public sealed class BackstagePassWindow : Window
                 // The bar is set to n - 1 before each copy, so it shows completed files; it is
                 // never set to Maximum.
                 Dispatcher.BeginInvoke(() => { _status.Text = $"Copying {n:N0} of {todo.Count:N0}: {f.FileName}"; _bar.Value = n - 1; }, DispatcherPriority.Background);
-                string? local = BackstagePass.CopyAndVerify(f, dest, out string err, allCt);
+                string? local = BackstagePass.CopyAndVerify(f, dest, out string err, CancellationToken.None);
                 // ok and failed are filled only on the background worker and are read only after
                 // the await, so they are not touched from two threads at once.
                 if (local != null) ok.Add((f, local));
