@@ -119,7 +119,7 @@ public sealed class SongStream : ISampleProvider, IDisposable
     /// <summary>Channel routing + per-channel peaks for the meters (so they follow the broadcast channel).</summary>
     private void Shape(float[] b, int offset, int samples)
     {
-        int ch = _channel; float l = 0, r = 0;
+        int ch = _channel; float peakL = 0, peakR = 0;
         for (int i = offset; i + 1 < offset + samples; i += 2)
         {
             // Copying one side over the other makes both outputs carry that channel for a mono
@@ -127,12 +127,12 @@ public sealed class SongStream : ISampleProvider, IDisposable
             if (ch == 1) b[i + 1] = b[i];
             else if (ch == 2) b[i] = b[i + 1];
             float left = Math.Abs(b[i]), right = Math.Abs(b[i + 1]);
-            if (left > l) l = left;
-            if (right > r) r = right;
+            if (left > peakL) peakL = left;
+            if (right > peakR) peakR = right;
         }
         // Meters hold their peak and fall by 15% per read.
-        _lvL = Math.Max(l, _lvL * 0.85f);
-        _lvR = Math.Max(r, _lvR * 0.85f);
+        _lvL = Math.Max(peakL, _lvL * 0.85f);
+        _lvR = Math.Max(peakR, _lvR * 0.85f);
     }
 
     private int ReadLocked(float[] buffer, int offset, int count)

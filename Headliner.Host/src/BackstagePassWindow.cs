@@ -335,7 +335,7 @@ public sealed class BackstagePassWindow : Window
         var catalog = _svc.Catalog;
         var rel = catalog == null ? null : new HistoryRelinker(catalog);
         int done = 0;
-        int offline = 0;   // songs we know, but whose file would not open just now (a disconnected drive, say)
+        int couldNotOpenCount = 0;   // songs we know, but whose file would not open just now (a disconnected drive, say)
         await BackstagePass.RunLow(() =>
         {
             // First: anything that is exactly the same file twice on the stick itself (size, then hash only on ties).
@@ -404,8 +404,8 @@ public sealed class BackstagePassWindow : Window
                 }
 
                 // A song that was proven identical through another version does not count as
-                // offline, even if some other version failed to open.
-                if (couldNotOpen && !exact) Interlocked.Increment(ref offline);
+                // unopened, even if some other version failed to open.
+                if (couldNotOpen && !exact) Interlocked.Increment(ref couldNotOpenCount);
                 int checkedSoFar = Interlocked.Increment(ref done);
                 Dispatcher.BeginInvoke(() =>
                 {
@@ -429,7 +429,7 @@ public sealed class BackstagePassWindow : Window
         int dups = found.Count(f => f.ExactDuplicate);
         int fresh = found.Count - dups;
         _status.Text = $"{found.Count:N0} songs found: {fresh:N0} new{(dups > 0 ? $", {dups:N0} you already have" : "")}." +
-                       (offline > 0 ? $" {offline:N0} are in your song list but their files could not be opened to compare (is your karaoke drive connected?)." : "") +
+                       (couldNotOpenCount > 0 ? $" {couldNotOpenCount:N0} are in your song list but their files could not be opened to compare (is your karaoke drive connected?)." : "") +
                        " Tick the ones to import.";
         UpdateCount();
     }

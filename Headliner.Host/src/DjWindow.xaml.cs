@@ -1332,10 +1332,10 @@ namespace Headliner.Host
             // singer's song remain.
             bool held = _onStage && !(_remaining.HasValue && _remaining.Value <= before);
             if (held != _heldNow) { _heldNow = held; HoldChanged(held); }
-            string duringK = Prefs?.DjDuringKaraoke ?? "Silent";
+            string mode = Prefs?.DjDuringKaraoke ?? "Silent";
             // "Pause" mode pauses the decks while the singer is on stage; the other modes only
             // change the gain.
-            bool pauseByHold = held && duringK == "Pause";
+            bool pauseByHold = held && mode == "Pause";
             bool pause = pauseByHold || _userPaused;
 
             // Gains are applied even while paused, so a talk-over or hold fade keeps moving.
@@ -1492,8 +1492,8 @@ namespace Headliner.Host
                 ? Visibility.Collapsed : Visibility.Visible;
             if (_heldNow)
             {
-                string duringK = Prefs?.DjDuringKaraoke ?? "Silent";
-                if (duringK == "Pause") StatusText.Text = "Paused while a singer is on stage.";
+                string mode = Prefs?.DjDuringKaraoke ?? "Silent";
+                if (mode == "Pause") StatusText.Text = "Paused while a singer is on stage.";
             }
         }
         /// <summary>

@@ -77,7 +77,7 @@ public static class ThemeManager
         var panel = ColorOf(d.Panel);
         var line = ColorOf(d.Line);
         var primary = ColorOf(d.Primary);
-        var a2 = ColorOf(d.Accent2);
+        var accent2 = ColorOf(d.Accent2);
 
         r["BgBrush"] = Solid(bg);
         r["SideBrush"] = Solid(side);
@@ -86,7 +86,7 @@ public static class ThemeManager
         r["TextBrush"] = Solid(ColorOf(d.Text));
         r["MutedBrush"] = Solid(ColorOf(d.Muted));
         r["PrimaryBrush"] = Solid(primary);
-        r["Accent2Brush"] = Solid(a2);
+        r["Accent2Brush"] = Solid(accent2);
         r["Accent3Brush"] = Solid(ColorOf(d.Accent3));
         r["GoodBrush"] = Solid(ColorOf(d.Good));
         r["GoldBrush"] = Solid(ColorOf(d.Gold));
@@ -105,7 +105,7 @@ public static class ThemeManager
         // If a theme gives no input colour, it uses the midpoint of the page and sidebar colours.
         r["InputBrush"] = Solid(d.Input != null ? ColorOf(d.Input) : Mix(bg, side, 0.5));
         r["HeaderBrush"] = new LinearGradientBrush(Mix(panel, primary, 0.18), panel, 0);
-        r["AccentGradientBrush"] = new LinearGradientBrush(primary, a2, 0);
+        r["AccentGradientBrush"] = new LinearGradientBrush(primary, accent2, 0);
 
         if (save)
         {

@@ -205,7 +205,7 @@ public static class CompuHostImporter
         // Singers are grouped without regard to case, so "Amy" and "AMY" are one singer and the
         // first spelling met becomes the key.
         var bySinger = rows.GroupBy(r => r.Singer, StringComparer.OrdinalIgnoreCase).ToList();
-        // Names the person might have meant twice: the same letters with different capitals, accents or punctuation.
+        // Names the person might have meant twice: the same letters and digits with different spacing or punctuation.
         var possibleDupes = bySinger
             .GroupBy(g => LettersOnly(g.Key))
             .Where(g => g.Key.Length > 0 && g.Count() > 1)

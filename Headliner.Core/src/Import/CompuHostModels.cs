@@ -38,7 +38,7 @@ namespace Headliner.Core.Import
         /// </summary>
         public List<(string Singer, int Rows)> TopSingers { get; init; } = new();
 
-        /// <summary>Singer names that differ only in case, accents or punctuation, one group each.</summary>
+        /// <summary>Singer names that are the same once spaces and punctuation are dropped, one group each.</summary>
         public List<string[]> PossibleDuplicates { get; init; } = new();
 
         /// <summary>Why the folder couldn't be read well enough to preview, if it couldn't.</summary>
